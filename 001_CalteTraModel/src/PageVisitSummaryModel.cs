@@ -1,0 +1,28 @@
+namespace CalteTra.Model
+{
+    /// <summary>
+    /// user_id is nullable and the visit times are kept as strings, not dates.
+    /// </summary>
+    public sealed class PageVisitSummaryModel
+    {
+        public int? user_id { get; set; }
+
+        public string user_name { get; set; } = "";
+
+        public string ip { get; set; } = "";
+
+        public int access_type { get; set; }
+
+        public int client_type { get; set; }
+
+        public string page_path { get; set; } = "";
+
+        public string page_name { get; set; } = "";
+
+        public long visit_count { get; set; }
+
+        public string first_visit_utc { get; set; } = "";
+
+        public string last_visit_utc { get; set; } = "";
+    }
+}

@@ -1,0 +1,145 @@
+using System.Collections.Generic;
+using System.Data;
+using CalteTra.Model;
+namespace CalteTra.DAL
+{
+    /// <summary>
+    ///【iaed_id】iaed_id,
+    ///【iaed_tt】iaed_tt,
+    ///【iaed_dowhat】iaed_dowhat,
+    ///【iaed_pur】iaed_pur,
+    ///【iaed_money】iaed_money,
+    ///【iaed_addtime】iaed_addtime
+    /// </summary>
+    public class IncomeAndExpenditureDetailsDAL
+    {
+        /// <summary>
+        /// All writes and reads of IncomeAndExpenditureDetails go through this helper and the table
+        /// name below.
+        /// </summary>
+        DataHelper20251029 dataHelper;
+        string TableName = "IncomeAndExpenditureDetails";
+        public IncomeAndExpenditureDetailsDAL(DataHelper20251029 mdataHelper)
+        {
+            this.dataHelper = mdataHelper;
+        }
+        /// <summary>
+        /// The id is sent along with the other columns, so the caller sets iaed_id; what a
+        /// duplicate id does depends on the table's key.
+        /// </summary>
+        public int Insert(IncomeAndExpenditureDetailsModel m)
+        {
+            Dictionary<string, object> dic = new Dictionary<string, object>();
+            dic.Add("iaed_id", m.iaed_id);
+            dic.Add("iaed_tt", m.iaed_tt);
+            dic.Add("iaed_dowhat", m.iaed_dowhat);
+            dic.Add("iaed_pur", m.iaed_pur);
+            dic.Add("iaed_money", m.iaed_money);
+            dic.Add("iaed_addtime", m.iaed_addtime);
+            return dataHelper.InsertRecord(TableName, dic);
+        }
+        /// <summary>
+        /// Every column is written back, so fields left unset on the model overwrite the stored
+        /// values; the row is matched by its iaed_id.
+        /// </summary>
+        public int Change(IncomeAndExpenditureDetailsModel m)
+        {
+            Dictionary<string, object> dic = new Dictionary<string, object>();
+            dic.Add("iaed_id", m.iaed_id);
+            dic.Add("iaed_tt", m.iaed_tt);
+            dic.Add("iaed_dowhat", m.iaed_dowhat);
+            dic.Add("iaed_pur", m.iaed_pur);
+            dic.Add("iaed_money", m.iaed_money);
+            dic.Add("iaed_addtime", m.iaed_addtime);
+            Dictionary<string, object> dicWhere = new Dictionary<string, object>();
+            dicWhere.Add("iaed_id", m.iaed_id);
+            return dataHelper.UpdateRecords(TableName, dic, dicWhere, "iaed_id=@iaed_id");
+        }
+        /// <summary>
+        /// The id is an int joined straight into the condition text, so only a number can reach the
+        /// SQL here.
+        /// </summary>
+        public int Del(int iaed_id)
+        {
+            return dataHelper.DeleteRecords(TableName, "iaed_id=" + iaed_id);
+        }
+
+        /// <summary>
+        /// Returns null when no row has this id.
+        /// </summary>
+        public IncomeAndExpenditureDetailsModel GetModel(int iaed_id)
+        {
+            Dictionary<string, object> dic = new Dictionary<string, object>();
+            dic.Add("iaed_id", iaed_id);
+            DataTable dt = dataHelper.QueryTop1Record(TableName, "iaed_id=@iaed_id", dic);
+            IncomeAndExpenditureDetailsModel md = null;
+            if (dt.Rows.Count > 0)
+            {
+                md = new IncomeAndExpenditureDetailsModel();
+                md.iaed_id = dt.Rows[0]["iaed_id"].ToString();
+                md.iaed_id = dt.Rows[0]["iaed_id"].ToString();
+                md.iaed_tt = dt.Rows[0]["iaed_tt"].ToString();
+                md.iaed_dowhat = dt.Rows[0]["iaed_dowhat"].ToString();
+                md.iaed_pur = dt.Rows[0]["iaed_pur"].ToString();
+                md.iaed_money = dt.Rows[0]["iaed_money"].ToString();
+                md.iaed_addtime = dt.Rows[0]["iaed_addtime"].ToString();
+            }
+            return md;
+        }
+
+        /// <summary>
+        /// The helper receives the page index and page size as its page and row-count arguments,
+        /// with no keyword filter.
+        /// </summary>
+        public List<IncomeAndExpenditureDetailsModel> GetList(PageInfo pi)
+        {
+            List<IncomeAndExpenditureDetailsModel> list = new List<IncomeAndExpenditureDetailsModel>();
+            int RepeatPageSize = pi.PageIndex;
+            int RepeatRowCount = pi.PageSize;
+            string TableName1 = TableName;
+            string Keyword = "";
+            int Asc = 1;
+            // Overwrites whatever sort field the caller set on pi, so paged lists are always
+            // ordered by iaed_id.
+            pi.OrderByFld = "iaed_id";
+            string OrderByFld = pi.OrderByFld;
+            // Whether the helper pages from 0 or 1 is up to it; PageIndex is passed on unchanged.
+            DataTable dt = dataHelper.QueryRecordsWithPagination(TableName1, OrderByFld, false, RepeatPageSize, RepeatRowCount, Keyword, Asc, null);
+            for (int i = 0; i < dt.Rows.Count; i++)
+            {
+                IncomeAndExpenditureDetailsModel md = new IncomeAndExpenditureDetailsModel();
+                md.iaed_id = dt.Rows[i]["iaed_id"].ToString();
+                md.iaed_tt = dt.Rows[i]["iaed_tt"].ToString();
+                md.iaed_dowhat = dt.Rows[i]["iaed_dowhat"].ToString();
+                md.iaed_pur = dt.Rows[i]["iaed_pur"].ToString();
+                md.iaed_money = dt.Rows[i]["iaed_money"].ToString();
+                md.iaed_addtime = dt.Rows[i]["iaed_addtime"].ToString();
+                list.Add(md);
+            }
+            return list;
+        }
+
+        public List<IncomeAndExpenditureDetailsModel> GetList()
+        {
+            // The condition iaed_id>0 leaves out rows whose id is 0 or negative; no order is asked
+            // for.
+            DataTable dt = dataHelper.QueryRecords(TableName, "iaed_id>0", null);
+            List<IncomeAndExpenditureDetailsModel> list = new List<IncomeAndExpenditureDetailsModel>();
+            if (dt.Rows.Count > 0)
+            {
+                for (int i = 0; i < dt.Rows.Count; i++)
+                {
+                    IncomeAndExpenditureDetailsModel md = new IncomeAndExpenditureDetailsModel();
+                    md.iaed_id = dt.Rows[i]["iaed_id"].ToString();
+                    md.iaed_tt = dt.Rows[i]["iaed_tt"].ToString();
+                    md.iaed_dowhat = dt.Rows[i]["iaed_dowhat"].ToString();
+                    md.iaed_pur = dt.Rows[i]["iaed_pur"].ToString();
+                    md.iaed_money = dt.Rows[i]["iaed_money"].ToString();
+                    md.iaed_addtime = dt.Rows[i]["iaed_addtime"].ToString();
+                    list.Add(md);
+                }
+            }
+            return list;
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System.Data;
+using CalteTra.Model;
+
+namespace CalteTra.DAL
+{
+    /// <summary>
+    /// This reads WebsiteRecord through the other DataHelper type.
+    /// </summary>
+    public class WebsiteRecordOldDAL
+    {
+        private DataHelper dataHelper;
+        public WebsiteRecordOldDAL(DataHelper mdataHelper)
+        {
+            dataHelper = mdataHelper;
+        }
+        public WebsiteRecordModel GetData()
+        {
+            // With an empty condition and no order, the row returned is whichever SQLite gives
+            // first, which need not be the newest.
+            DataTable dt_item = dataHelper.QueryTop1Record("WebsiteRecord", "",null);
+            WebsiteRecordModel model = null;
+            if (dt_item.Rows.Count > 0)
+            {
+                model = new WebsiteRecordModel();
+                model.wr_id = dt_item.Rows[0]["wr_id"].ToString();
+                model.wr_json = dt_item.Rows[0]["wr_json"].ToString();
+                model.wr_updatetime = dt_item.Rows[0]["wr_updatetime"].ToString();
+            }
+            return model;
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Data.Sqlite;
+using System;
+using CalteTra.DAL;
+
+namespace CalteTra.Controllers
+{
+    public class TmpController : Controller
+    {
+
+        private readonly IWebHostEnvironment _env;
+        private UserInfoDAL mUserInfoDAL;
+
+        private DataHelper20251029 mDataHelper;
+        public TmpController(IWebHostEnvironment env, DataHelper20251029 _dataHelper)
+        {          
+            _env = env; 
+
+            mDataHelper = _dataHelper;
+
+            mUserInfoDAL = new UserInfoDAL(mDataHelper);   
+        }
+       public string Index()
+        {
+            mUserInfoDAL.ResetPwd();
+            return "重置成功";
+    }
+    }
+}

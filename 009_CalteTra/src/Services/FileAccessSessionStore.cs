@@ -1,0 +1,5 @@
+namespace CalteTra.Services;
+
+public sealed class FileAccessSessionStore
+{
+}
