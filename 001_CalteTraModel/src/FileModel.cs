@@ -109,5 +109,29 @@ namespace CalteTra.Model
         /// Has no JsonProperty, so it is written under "user_name" even when null.
         /// </summary>
         public string user_name { get; set; }
+
+        [JsonProperty("season_number", NullValueHandling = NullValueHandling.Ignore)]
+        public int f_season_number { get; set; }
+
+        [JsonProperty("episode_number", NullValueHandling = NullValueHandling.Ignore)]
+        public int f_episode_number { get; set; }
+
+        /// <summary>
+        /// "auto", "" or "manual"; "manual" keeps automatic detection from overwriting it.
+        /// </summary>
+        [JsonProperty("episode_source", NullValueHandling = NullValueHandling.Ignore)]
+        public string f_episode_source { get; set; }
+
+        [JsonProperty("video_width", NullValueHandling = NullValueHandling.Ignore)]
+        public int f_video_width { get; set; }
+
+        [JsonProperty("video_height", NullValueHandling = NullValueHandling.Ignore)]
+        public int f_video_height { get; set; }
+
+        [JsonProperty("video_status", NullValueHandling = NullValueHandling.Ignore)]
+        public int f_video_status { get; set; }
+
+        [JsonProperty("video_revision", NullValueHandling = NullValueHandling.Ignore)]
+        public string f_video_revision { get; set; }
     }
 }

@@ -6,15 +6,8 @@ namespace CalteTra.Model
     /// One income or expense entry. The type, amount and time are kept as strings, so any numeric
     /// or date handling has to parse them.
     /// </summary>
-    public class IncomeAndExpenditureDetailsModel
+    public partial class IncomeAndExpenditureDetailsModel
     {
-        /// <summary>
-        /// ID
-        /// </summary>
-        [JsonProperty("id", NullValueHandling = NullValueHandling.Ignore)]
-        public string iaed_id { get; set; }
-
-
         /// <summary>
         /// 类型  1支出 2收入
         /// </summary>

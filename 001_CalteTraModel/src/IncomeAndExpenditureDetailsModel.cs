@@ -1,9 +1,10 @@
+using Newtonsoft.Json;
 namespace CalteTra.Model
 {
     /// <summary>
     /// 记账记录模型。表示一笔收入或支出记录。
     /// </summary>
-    public class IncomeAndExpenditureDetailsModel
+    public partial class IncomeAndExpenditureDetailsModel
     {
         /// <summary>
         /// 主键。记录唯一标识（数据库字段：id）。

@@ -4,7 +4,7 @@ namespace CalteTra.Model
     /// Filter for income and expense records. Here tt also allows "0" for all types, and addtime is
     /// a period selector rather than a timestamp.
     /// </summary>
-    public class IncomeAndExpenditureDetailsRequest : BaseRequest
+    public partial class IncomeAndExpenditureDetailsRequest : BaseRequest
     {
         /// <summary>
         /// 类型

@@ -3,7 +3,7 @@ namespace CalteTra.Model
     /// <summary>
     /// 记账请求模型（继承 BaseRequest 以获取公共字段）。
     /// </summary>
-    public class IncomeAndExpenditureDetailsRequest : BaseRequest
+    public partial class IncomeAndExpenditureDetailsRequest : BaseRequest
     {
         /// <summary>类型筛选/记账类型。0=支出、1=收入。</summary>
         public int Type { get; set; }

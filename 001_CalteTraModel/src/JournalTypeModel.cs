@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 namespace CalteTra.Model
 {
     public class JournalTypeModel

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using System.Dynamic;
 
 namespace CalteTra.Model

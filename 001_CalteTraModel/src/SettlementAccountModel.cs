@@ -22,4 +22,10 @@ namespace CalteTra.Model
         [JsonProperty("deleted")]
         public bool Deleted { get; set; }
     }
+
+    public sealed class CompareServiceTokenRequest
+    {
+        [JsonProperty("ServiceToken")]
+        public string ServiceToken { get; set; }
+    }
 }

@@ -125,6 +125,16 @@ namespace CalteTra.Utils
         private static string GetText(JsonElement element, string name) => element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
 
         /// <summary>
+        /// Opens the file so that a running browser may keep writing it.
+        /// </summary>
+        private static JsonDocument ReadJson(string path, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            return JsonDocument.Parse(stream);
+        }
+
+        /// <summary>
         /// Recurses depth first and keeps file order; folders add no entry themselves, and a node
         /// is checked for children whatever its type.
         /// </summary>
