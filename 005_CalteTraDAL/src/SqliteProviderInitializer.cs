@@ -4,7 +4,7 @@ namespace CalteTra.DAL;
 
 /// <summary>
 /// CalteTra\.DAL\SqliteProviderInitializer
-/// 初始化SQLite提供程序以调用e_sqlcipher引擎以访问加密数据库文件。
+/// 初始化SQLite提供程序以调用sqlite3mc（SQLite3 Multiple Ciphers）引擎以访问加密数据库文件。
 /// </summary>
 public static class SqliteProviderInitializer
 {
@@ -22,7 +22,7 @@ public static class SqliteProviderInitializer
             if(initialized)return;
             // The provider must be set before Batteries.Init, so the cipher engine is used instead
             // of a default one.
-            raw.SetProvider(new SQLite3Provider_e_sqlcipher());
+            raw.SetProvider(new SQLite3Provider_sqlite3mc());
             Batteries.Init();
             initialized=true;
         }
