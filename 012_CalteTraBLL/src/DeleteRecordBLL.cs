@@ -451,7 +451,7 @@ namespace CalteTra.BLL
                             if (mFloderListModel != null)
                             {
                                 //如果此文件夹为最后一个被软删除，同时将子文件夹永久删除
-                                List<string> paths = mDeleteRecordDAL.GetPathList(mDeleteRecordModel.dr_path);
+                                List<DeleteRecordModel> paths = mDeleteRecordDAL.GetPathList(mDeleteRecordModel.dr_path);
 
                                 if (paths.Count == 1 && mFloderListModel.fl_deleted == "1")
                                 {

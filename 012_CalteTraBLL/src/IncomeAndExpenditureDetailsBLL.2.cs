@@ -4,29 +4,8 @@ using CalteTra.Model;
 
 namespace CalteTra.BLL
 {
-    public class IncomeAndExpenditureDetailsBLL
+    public partial class IncomeAndExpenditureDetailsBLL
     {
-        DataHelper20251029 dataHelper;
-        IncomeAndExpenditureDetailsDAL mIncomeAndExpenditureDetailsDAL;
-
-        public IncomeAndExpenditureDetailsBLL(DataHelper20251029 mdataHelper)
-        {
-            dataHelper = mdataHelper;
-
-            mIncomeAndExpenditureDetailsDAL = new IncomeAndExpenditureDetailsDAL(dataHelper);
-        }
-
-
-        public int Insert(IncomeAndExpenditureDetailsModel m)
-        {
-            return mIncomeAndExpenditureDetailsDAL.Insert(m);
-        }
-
-        public int Change(IncomeAndExpenditureDetailsModel m)
-        {
-            return mIncomeAndExpenditureDetailsDAL.Change(m);
-        }
-
         public IncomeAndExpenditureDetailsModel GetModel(int iaed_id)
         {
             return mIncomeAndExpenditureDetailsDAL.GetModel(iaed_id);

@@ -7,7 +7,7 @@ namespace CalteTra.BLL
     /// <summary>
     /// 收支明细 数据逻辑类
     /// </summary>
-    public class IncomeAndExpenditureDetailsBLL
+    public partial class IncomeAndExpenditureDetailsBLL
     {
         /// <summary>数据库通用操作工具类</summary>
         private CalteTra.DAL.DataHelper20251029 dataHelper;

@@ -292,7 +292,7 @@ namespace CalteTra.BLL
                 try
                 {
                     FullExportModel model = ReadScriptImport(fileName);
-                    var result = mScriptsDAL.ImportFile(model);
+                    (int Created, int Skipped, int VoiceBindings) result = mScriptsDAL.ImportFile(model);
                     created += result.Created;
                     skipped += result.Skipped;
                     bindings += result.VoiceBindings;
