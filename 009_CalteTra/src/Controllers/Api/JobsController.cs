@@ -184,6 +184,34 @@ namespace CalteTra.Controllers.Api
 
         public void GetList()
         {
+            JsonDataResponse<JobsModel> resp = new JsonDataResponse<JobsModel>();
+            bool isSub = true;
+            string msg = string.Empty;
+            UserInfoModel user = null;
+            string status = string.Empty;
+            bool isAdmin = false;
+            if (isSub)
+            {
+                user = _userBll.ValidateToken(-1,BearerToken, out isAdmin,out status, out msg);
+                if (msg == string.Empty)
+                {
+                    resp.IsAdmin = (isAdmin == true) ? PublicConstant.Status_Yes : PublicConstant.Status_No;
+                }
+                else
+                {
+                    isSub = false;
+                    resp.Status = status;
+                    resp.Message = msg;
+                }
+
+            }
+            if (isSub)
+            {
+                resp.Data = _bll.GetList(Convert.ToInt32(user.ui_id));
+                resp.Status = ApiStatusCode.Status_Success;
+                resp.Message = "success";
+            }
+            returnMsg = JsonConvert.SerializeObject(resp);
         }
     }
 }

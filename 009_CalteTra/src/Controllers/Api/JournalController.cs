@@ -179,7 +179,7 @@ namespace CalteTra.Controllers.Api
                 {
                     // Attachments are synced only once the insert returned a new id, using the
                     // img, video and source targets of the content.
-                    mBusinessAttachmentService.SyncBusinessAttachments(Convert.ToInt32(u.ui_id), BusinessAttachmentService.JournalModuleKey, mayBeNewID, ExtractResourceSrcValues(mReq.content));
+                    mBusinessAttachmentService.SyncBusinessAttachments(Convert.ToInt32(u.ui_id), BusinessAttachmentService.MyJournalModule, mayBeNewID, ExtractResourceSrcValues(mReq.content));
                     jRsp.Status = ApiStatusCode.Status_Success;
                     jRsp.Message = "ok";
                 }
@@ -278,7 +278,7 @@ namespace CalteTra.Controllers.Api
             try
             {
                 int userId = Convert.ToInt32(u.ui_id);
-                resp.obj = await mBusinessAttachmentService.SaveUploadAsync(file, userId, BusinessAttachmentService.JournalModuleKey, true);
+                resp.obj = await mBusinessAttachmentService.SaveUploadAsync(file, userId, BusinessAttachmentService.MyJournalModule, true);
                 // Both stored paths are granted at once, so the uploader can view the file and its
                 // thumbnail straight away.
                 mFileAccessSessionStore.GrantPathsForUser(userId, new[] { resp.obj.ba_original_path, resp.obj.ba_thumbnail_path });
@@ -352,13 +352,13 @@ namespace CalteTra.Controllers.Api
                 // Registers attachments for every resource in the stored content before the row is
                 // removed, so DeleteBusinessAttachments below has them on record even if they were
                 // never tracked.
-                mBusinessAttachmentService.EnsureBusinessAttachments(currentUserId, BusinessAttachmentService.JournalModuleKey, mReq.Id, ExtractResourceSrcValues(journalModel.j_ct));
+                mBusinessAttachmentService.EnsureBusinessAttachments(currentUserId, BusinessAttachmentService.MyJournalModule, mReq.Id, ExtractResourceSrcValues(journalModel.j_ct));
                 int RowsAffected = bLL.Del(mReq.Id);
                 if (RowsAffected > 0)
                 {
                     // Runs only when a row was actually deleted; a failed delete leaves the
                     // attachments in place.
-                    mBusinessAttachmentService.DeleteBusinessAttachments(currentUserId, BusinessAttachmentService.JournalModuleKey, mReq.Id);
+                    mBusinessAttachmentService.DeleteBusinessAttachments(currentUserId, BusinessAttachmentService.MyJournalModule, mReq.Id);
                     jRsp.IsAdmin = isAdmin ? "1" : "0";
                     jRsp.Status = ApiStatusCode.Status_Success;
                     jRsp.Message = "ok";
@@ -469,7 +469,7 @@ namespace CalteTra.Controllers.Api
                 if (rowsAffectedUpdate > 0)
                 {
                     // Sync runs only after the update changed a row, and it uses the new content.
-                    mBusinessAttachmentService.SyncBusinessAttachments(Convert.ToInt32(u.ui_id), BusinessAttachmentService.JournalModuleKey, mReq.Id, ExtractResourceSrcValues(mReq.content));
+                    mBusinessAttachmentService.SyncBusinessAttachments(Convert.ToInt32(u.ui_id), BusinessAttachmentService.MyJournalModule, mReq.Id, ExtractResourceSrcValues(mReq.content));
                     jRsp.IsAdmin = isAdmin ? "1" : "0";
                     jRsp.Status = ApiStatusCode.Status_Success;
                     jRsp.Message = "ok";
@@ -695,13 +695,13 @@ namespace CalteTra.Controllers.Api
             // the comma-joined j_imgs, which holds img sources only.
             List<string> imagePaths = preferContent ? ExtractResourceSrcValues(journalModel.j_ct) : SplitStoredImagePaths(journalModel.j_imgs);
             int businessId = Convert.ToInt32(journalModel.j_id);
-            journalModel.j_attachments = mBusinessAttachmentService.EnsureBusinessAttachments(currentUserId, BusinessAttachmentService.JournalModuleKey, businessId, imagePaths);
+            journalModel.j_attachments = mBusinessAttachmentService.EnsureBusinessAttachments(currentUserId, BusinessAttachmentService.MyJournalModule, businessId, imagePaths);
 
             // Cover choice is the first image that has a thumbnail, then the first image by its
             // original path, and otherwise empty. E.g. [video, image without thumbnail, image with
             // thumbnail] gives the third item's thumbnail.
-            var coverImage = journalModel.j_attachments.FirstOrDefault(element => element.ba_file_type == "image" && !string.IsNullOrWhiteSpace(element.ba_thumbnail_path));
-            var preferredImage = coverImage != null ? coverImage : journalModel.j_attachments.FirstOrDefault(element => element.ba_file_type == "image");
+            var coverImage = journalModel.j_attachments.FirstOrDefault(element => element.ba_media_type == "image" && !string.IsNullOrWhiteSpace(element.ba_thumbnail_path));
+            var preferredImage = coverImage != null ? coverImage : journalModel.j_attachments.FirstOrDefault(element => element.ba_media_type == "image");
             journalModel.j_thumbnail_path = preferredImage == null ? string.Empty : (string.IsNullOrWhiteSpace(preferredImage.ba_thumbnail_path) ? preferredImage.ba_original_path : preferredImage.ba_thumbnail_path);
             // Every non-blank original and thumbnail path of this entry is granted to the caller,
             // so the owner can view the files.

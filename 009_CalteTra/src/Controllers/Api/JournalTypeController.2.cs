@@ -12,7 +12,7 @@ namespace CalteTra.Controllers.Api
 {
     [Route("Api/[controller]")]
     [ApiController]
-    public class JournalTypeController : ControllerBase
+    public class JournalTypeController : BearerControllerBase
     {
         private JournalTypeRequest request;
         private JournalTypeBLL mJournalTypeBLL;
@@ -81,7 +81,7 @@ namespace CalteTra.Controllers.Api
 
             if (flag)
             {
-                user = mUserInfoBLL.ValidateToken(-1, request.Token, out isAdmin, out err_msg, out token);
+                user = mUserInfoBLL.ValidateToken(-1, BearerToken, out isAdmin, out err_msg, out token);
                 if (user == null)
                 {
                     flag = false;
@@ -145,7 +145,7 @@ namespace CalteTra.Controllers.Api
 
             if (flag)
             {
-                user = mUserInfoBLL.ValidateToken(-1, request.Token, out isAdmin, out err_msg, out token);
+                user = mUserInfoBLL.ValidateToken(-1, BearerToken, out isAdmin, out err_msg, out token);
                 if (user == null)
                 {
                     flag = false;
@@ -229,7 +229,7 @@ namespace CalteTra.Controllers.Api
 
             if (flag)
             {
-                user = mUserInfoBLL.ValidateToken(-1, request.Token, out isAdmin, out err_msg, out token);
+                user = mUserInfoBLL.ValidateToken(-1, BearerToken, out isAdmin, out err_msg, out token);
                 if (user == null)
                 {
                     flag = false;
@@ -314,7 +314,7 @@ namespace CalteTra.Controllers.Api
 
             if (flag)
             {
-                user = mUserInfoBLL.ValidateToken(-1, request.Token, out isAdmin, out err_msg, out token);
+                user = mUserInfoBLL.ValidateToken(-1, BearerToken, out isAdmin, out err_msg, out token);
                 if (user == null)
                 {
                     flag = false;

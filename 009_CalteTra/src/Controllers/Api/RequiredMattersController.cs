@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Configuration;
+using static CalteTra.Controllers.RequiredMattersConfig;
 
 namespace CalteTra.Controllers.Api
 {
@@ -85,7 +86,7 @@ namespace CalteTra.Controllers.Api
                 return primaryValue;
             }
 
-            return defaultValue;
+            return configuration[defaultValue]?.Trim();
         }
 
         /// <summary>
@@ -1231,7 +1232,7 @@ namespace CalteTra.Controllers.Api
                         expectedBytes,
                         expectedSha256,
                         speechId);
-                    File.Move(tempFilePath, filePath, true);
+                    System.IO.File.Move(tempFilePath, filePath, true);
                     _logger.LogInformation(
                         "ObsaRixPlus TTS 下载完成, SpeechId:{SpeechId}, DownloadedBytes:{DownloadedBytes}, HasContentHash:{HasContentHash}, ElapsedMs:{ElapsedMs}",
                         speechId,
@@ -1318,7 +1319,7 @@ namespace CalteTra.Controllers.Api
 
             if (!string.IsNullOrWhiteSpace(expectedSha256))
             {
-                await using var downloadedStream = File.OpenRead(destinationPath);
+                await using var downloadedStream = System.IO.File.OpenRead(destinationPath);
                 byte[] actualHash = await SHA256.HashDataAsync(downloadedStream);
                 var actualSha256 = Convert.ToHexString(actualHash);
                 if (!string.Equals(actualSha256, expectedSha256, StringComparison.OrdinalIgnoreCase))
@@ -1334,9 +1335,9 @@ namespace CalteTra.Controllers.Api
         {
             try
             {
-                if (File.Exists(path))
+                if (System.IO.File.Exists(path))
                 {
-                    File.Delete(path);
+                    System.IO.File.Delete(path);
                 }
             }
             catch

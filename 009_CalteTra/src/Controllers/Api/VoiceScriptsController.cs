@@ -5,6 +5,7 @@ using CalteTra.BLL;
 using CalteTra.DAL;
 using CalteTra.Model;
 using CalteTra.Utils;
+using static CalteTra.Model.ApiStatusCode;
 
 namespace CalteTra.Controllers.Api
 {
