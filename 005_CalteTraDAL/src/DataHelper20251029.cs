@@ -498,7 +498,7 @@ namespace CalteTra.DAL
             return n;
         }
 
-        public int UpdateRecords(string tableName, Dictionary<string, object> values, Dictionary<string, object> wherevalues, string whereClause)
+        public int UpdateRecords(string tableName, Dictionary<string, object> values, Dictionary<string, object> wherevalues, string whereClause = "")
         {
             int n = 0;
             var setClause = string.Join(", ", values.Select(item => $"{item.Key}=@{item.Key}"));

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SQLite;
 using CalteTra.Model;
 namespace CalteTra.DAL
 {

@@ -11,50 +11,8 @@ namespace CalteTra.DAL
     ///【iaed_money】iaed_money,
     ///【iaed_addtime】iaed_addtime
     /// </summary>
-    public class IncomeAndExpenditureDetailsDAL
+    public partial class IncomeAndExpenditureDetailsDAL
     {
-        /// <summary>
-        /// All writes and reads of IncomeAndExpenditureDetails go through this helper and the table
-        /// name below.
-        /// </summary>
-        DataHelper20251029 dataHelper;
-        string TableName = "IncomeAndExpenditureDetails";
-        public IncomeAndExpenditureDetailsDAL(DataHelper20251029 mdataHelper)
-        {
-            this.dataHelper = mdataHelper;
-        }
-        /// <summary>
-        /// The id is sent along with the other columns, so the caller sets iaed_id; what a
-        /// duplicate id does depends on the table's key.
-        /// </summary>
-        public int Insert(IncomeAndExpenditureDetailsModel m)
-        {
-            Dictionary<string, object> dic = new Dictionary<string, object>();
-            dic.Add("iaed_id", m.iaed_id);
-            dic.Add("iaed_tt", m.iaed_tt);
-            dic.Add("iaed_dowhat", m.iaed_dowhat);
-            dic.Add("iaed_pur", m.iaed_pur);
-            dic.Add("iaed_money", m.iaed_money);
-            dic.Add("iaed_addtime", m.iaed_addtime);
-            return dataHelper.InsertRecord(TableName, dic);
-        }
-        /// <summary>
-        /// Every column is written back, so fields left unset on the model overwrite the stored
-        /// values; the row is matched by its iaed_id.
-        /// </summary>
-        public int Change(IncomeAndExpenditureDetailsModel m)
-        {
-            Dictionary<string, object> dic = new Dictionary<string, object>();
-            dic.Add("iaed_id", m.iaed_id);
-            dic.Add("iaed_tt", m.iaed_tt);
-            dic.Add("iaed_dowhat", m.iaed_dowhat);
-            dic.Add("iaed_pur", m.iaed_pur);
-            dic.Add("iaed_money", m.iaed_money);
-            dic.Add("iaed_addtime", m.iaed_addtime);
-            Dictionary<string, object> dicWhere = new Dictionary<string, object>();
-            dicWhere.Add("iaed_id", m.iaed_id);
-            return dataHelper.UpdateRecords(TableName, dic, dicWhere, "iaed_id=@iaed_id");
-        }
         /// <summary>
         /// The id is an int joined straight into the condition text, so only a number can reach the
         /// SQL here.

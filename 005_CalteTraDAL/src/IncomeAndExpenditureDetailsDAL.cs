@@ -10,7 +10,7 @@ namespace CalteTra.DAL
     /// 收支明细表 DAL 层
     /// 提供收支明细表数据库操作方法
     /// </summary>
-    public class IncomeAndExpenditureDetailsDAL
+    public partial class IncomeAndExpenditureDetailsDAL
     {
         private DataHelper20251029 dataHelper;
         /// <summary>

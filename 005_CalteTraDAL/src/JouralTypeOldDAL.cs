@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.Data;
 using System.Data.Common;
 using CalteTra.Model;

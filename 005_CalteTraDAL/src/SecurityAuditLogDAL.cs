@@ -139,7 +139,7 @@ VALUES
 
         public long Count()
         {
-            var table = dataHelper.QueryRecords("SELECT COUNT(1) AS Total FROM SecurityAuditLog");
+            var table = dataHelper.QueryRecords(sql: "SELECT COUNT(1) AS Total FROM SecurityAuditLog");
             return table.Rows.Count == 0 ? 0 : Convert.ToInt64(table.Rows[0]["Total"]);
         }
 
@@ -183,8 +183,8 @@ VALUES
                 pageNumber,
                 pageSize,
                 string.Join(" AND ", conditions),
-                sqlParametersCount: 1,
-                sqlParameters: parameters.Count == 0 ? null : parameters);
+                orderBy: 1,
+                paras: parameters.Count == 0 ? null : parameters);
 
             return table.Rows.Cast<DataRow>().Select(Map).ToList();
         }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SQLite;
 using System.Web;
 using CalteTra.Model;
 using CalteTra.Utils;

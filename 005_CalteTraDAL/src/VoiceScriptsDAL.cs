@@ -38,6 +38,19 @@ namespace CalteTra.DAL
             return dataHelper.InsertRecord(TableName, keyValue);
         }
         /// <summary>
+        /// 导入时在调用方的连接与事务中插入，语音关键字指向新脚本 id
+        /// </summary>
+        public int InsertForImport(Microsoft.Data.Sqlite.SqliteConnection con, Microsoft.Data.Sqlite.SqliteTransaction tx, int scriptId, VoiceScriptsModel m, string now)
+        {
+            using var cmd = con.CreateCommand();
+            cmd.Transaction = tx;
+            cmd.CommandText = "INSERT INTO VoiceScripts(vs_kw,vs_script_id,vs_addtime) VALUES(@kw,@script_id,@time)";
+            cmd.Parameters.AddWithValue("@kw", m.vs_kw ?? "");
+            cmd.Parameters.AddWithValue("@script_id", scriptId);
+            cmd.Parameters.AddWithValue("@time", now);
+            return cmd.ExecuteNonQuery();
+        }
+        /// <summary>
         /// Only the keyword and the script id are rewritten, and vs_addtime keeps its insert value.
         /// The row is chosen by vs_id alone.
         /// </summary>

@@ -63,7 +63,7 @@ WHERE wl_id=@linkId AND wl_user_id=@userId AND wl_category_id=@oldCategoryId AND
             return cmd.ExecuteNonQuery();
         }
 
-        public Dictionary<long, Dictionary<string, (long LinkId, string ExistingNormalUrl)>> GetImportNameRecords(int userId, SqliteTransaction transaction, System.Threading.CancellationToken cancellationToken)
+        public Dictionary<long, Dictionary<string, (long LinkId, string NormalizedUrl)>> GetImportNameRecords(int userId, SqliteTransaction transaction, System.Threading.CancellationToken cancellationToken)
         {
             using SqliteCommand cmd = (transaction.Connection ?? throw new InvalidOperationException("事务已结束。")).CreateCommand();
             cmd.Transaction = transaction;
