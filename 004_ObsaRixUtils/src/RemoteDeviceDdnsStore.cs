@@ -67,7 +67,7 @@ namespace ObsaRix.Utils
             // The name is wrapped in a one-endpoint report and passed through the report template
             // check, so a name that saves here is also accepted by the report path.
             var mJArray = new Newtonsoft.Json.Linq.JArray(new Newtonsoft.Json.Linq.JObject { ["Kind"] = 2, ["Ipv6"] = null, ["Hostname"] = mStringHostname, ["Scheme"] = "http", ["Port"] = 5168, ["Priority"] = 4, ["LocalHttpOk"] = false, ["CheckedAt"] = null });
-            RemoteDeviceCloudClient.ValidateReportTemplate("ReportSnapshot", trusted: true, mJArray.ToString(Newtonsoft.Json.Formatting.None));
+            RemoteDeviceCloudClient.ValidateReportTemplate("ReportSnapshot", remoteEnabled: true, mJArray.ToString(Newtonsoft.Json.Formatting.None));
             return mStringHostname;
         }
 

@@ -566,7 +566,15 @@ public enum WebsiteFirewallRuleState
     Missing,
     CheckFailed,
     Blocked,
-    FirewallDisabled
+    FirewallDisabled,
+    /// <summary>
+    /// Set by the desktop, never by a check: the site stopped, the account changed or the port
+    /// moved before the result could be used.
+    /// </summary>
+    Desktop,
+    // Names the desktop windows use for the same states.
+    Allow = Ready,
+    Indeterminate = CheckFailed
 }
 
 /// <summary>
@@ -580,7 +588,12 @@ public enum WebsiteFirewallApplyState
     Failed,
     PolicyBlocked,
     CheckFailed,
-    FirewallDisabled
+    FirewallDisabled,
+    // Names the desktop windows use for the same states: Cancelled is a declined elevation prompt.
+    Ready = Success,
+    Converged = Success,
+    Blocked = PolicyBlocked,
+    Cancelled = PermissionDenied
 }
 
 internal enum MessageDialogKind { Success, Information, Warning, Error, Question }

@@ -70,7 +70,7 @@ namespace ObsaRix.View
             {
                 Width = width_icon,
                 Height = height_icon,
-                Source = new BitmapImage(new Uri("ms-appx://" + icon)),
+                Source = new BitmapImage(new Uri("pack://application:,,,/ObsaRix;component/Resource/" + icon)),
                 Margin = new Thickness(x, top2, 0, 0),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -150,7 +150,7 @@ namespace ObsaRix.View
             {
                 Width = width_icon,
                 Height = height_icon,
-                Source = new BitmapImage(new Uri("ms-appx://" + icon)),
+                Source = new BitmapImage(new Uri("pack://application:,,,/ObsaRix;component/Resource/" + icon)),
                 Margin = new Thickness(x, top2, 0, 0),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,

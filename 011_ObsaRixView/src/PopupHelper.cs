@@ -69,7 +69,7 @@ namespace ObsaRix.View
                 Height = 22,
                 Margin = new Thickness(0, 0, 10, 0), // 边距
                 VerticalAlignment = VerticalAlignment.Center,
-                Source = new BitmapImage(new Uri("ms-appx://" + pic)), // 设置图片资源
+                Source = new BitmapImage(new Uri("pack://application:,,,/ObsaRix;component/Resource/" + pic)), // 设置图片资源
             };
             // The image stays in the default column 0, which is sized to its content.
             grid_image_msg.Children.Add(img); // 将图像添加到第一列
@@ -105,6 +105,7 @@ namespace ObsaRix.View
             // 将 Border 设置到 Canvas 顶层
             Panel.SetZIndex(border, 1000); // Z 轴排序，确保消息框位于最上层
             canvas.Children.Add(border); // 将 Border 添加到 Canvas
+            border.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.5))); // 淡入
 
             // ---------- 动态计算和更新消息框的大小和位置 ----------
             SizeChangedEventHandler _UpdateSizeAndPosition = EventHandler;
