@@ -21,6 +21,7 @@ namespace ObsaRix.Service
         private readonly string mDownloadDirectory;
         private readonly string mSessionFilePath;
         private Process? mProcess;
+        private const string RpcSecret = "<ARIA2_RPC_SECRET>";
 
         public Aria2Service(string downloadDirectory, HttpMessageHandler? mHttpMessageHandler = null)
         {
@@ -35,6 +36,8 @@ namespace ObsaRix.Service
             // This timeout applies to every RPC call, including readiness probes and the task-list
             // queries.
             mHttpClient.Timeout = TimeSpan.FromSeconds(10);
+            // aria2 listens on its default RPC port, on loopback only (--rpc-listen-all=false).
+            mHttpClient.BaseAddress = new Uri("http://127.0.0.1:6800/");
             // A relative path is resolved against the current directory at construction time, not
             // at start.
             mDownloadDirectory = Path.GetFullPath(downloadDirectory);
@@ -95,7 +98,6 @@ namespace ObsaRix.Service
             }
 
             //按固定参数拉起 aria2
-            string rpcSecret = "<ARIA2_RPC_SECRET>";
             string arguments =
                 "--dir=" + EscapeArgument(mDownloadDirectory) +
                 " --input-file=" + EscapeArgument(mSessionFilePath) +
@@ -113,7 +115,7 @@ namespace ObsaRix.Service
                 $" --continue=true" +
                 $" --daemon=false" +
                 $" --summary-interval=0" +
-                " --rpc-secret=" + EscapeArgument(rpcSecret);
+                " --rpc-secret=" + EscapeArgument(RpcSecret);
 
             var startInfo = new ProcessStartInfo
             {
@@ -372,7 +374,7 @@ namespace ObsaRix.Service
                 jsonrpc = "2.0",
                 id = Guid.NewGuid().ToString("N"),
                 method,
-                @params = parameters
+                @params = parameters.Prepend("token:" + RpcSecret).ToArray()
             });
 
             using HttpContent content = new StringContent(requestJson, Encoding.UTF8, "application/json");
