@@ -93,7 +93,7 @@ namespace ObsaRix.Service {
                 await Task.Run(() => {
                     using (Yolov8 yolo = new Yolov8(modelPath)) {
                         foreach (FileModel file in pendingPics) {
-                            string filePath = Path.Combine(this.uploadDirectory, file.FilePath);
+                            string filePath = Path.Combine(this.uploadDirectory, (file.f_route + file.f_files_rel_name).TrimStart('/'));
                             // A picture whose file is missing gets no tags written here, so if the
                             // pending query still selects it, the final check reports work left.
                             if (!File.Exists(filePath)) {
@@ -108,7 +108,7 @@ namespace ObsaRix.Service {
                             // Several objects of the same class give one tag, e.g. two "bus"
                             // detections store a single "公交车".
                             string tags = string.Join(',', labels.Distinct().ToArray());
-                            fileService.UpdateFileTag(file.ID, tags);
+                            fileService.UpdateTags(tags, Convert.ToInt32(file.f_id));
                         }
                     }
                 });

@@ -122,14 +122,14 @@ namespace ObsaRix.Service
                 var entries = _taskBll.BuildEntries(task, _uploadsPath);
                 // Entries sized zero or less are written as directory entries. Only the rest count
                 // toward the file count and byte total.
-                var filesToPack = entries.Where(entry => entry.FileSizeBytes > 0).ToList();
-                var totalBytes = filesToPack.Sum(entry => entry.FileSizeBytes);
+                var filesToPack = entries.Where(entry => entry.FileSize > 0).ToList();
+                var totalBytes = filesToPack.Sum(entry => entry.FileSize);
                 _taskBll.SetPrepared(task.pdt_id, filesToPack.Count, totalBytes);
 
                 await using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1024 * 1024, useAsync: true))
                 using (var archive = new ZipArchive(output, ZipArchiveMode.Create, leaveOpen: false))
                 {
-                    foreach (var directoryEntry in entries.Where(entry => entry.FileSizeBytes <= 0))
+                    foreach (var directoryEntry in entries.Where(entry => entry.FileSize <= 0))
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         // Normalises to exactly one trailing slash, which marks a directory entry:
