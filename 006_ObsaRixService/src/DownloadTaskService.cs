@@ -234,9 +234,9 @@ namespace ObsaRix.Service
                 if (allRegistered) mCompletedRegisteredGids.Add(task.Gid);
             }
 
-            // Desktop-created records are shown from their stored fields, which this pass has
-            // already updated in place.
-            foreach (var task in records.Where(t => t.CreatedFrom == DownloadTaskCreatedFrom.Desktop))
+            // Records are shown from their stored fields, which this pass has already updated in
+            // place. Table DownloadTask keeps no origin, so web and desktop records both show.
+            foreach (var task in records)
             {
                 displayTasks.Add(new Aria2TaskStatus
                 {
