@@ -43,6 +43,15 @@ namespace CalteTra.BLL
             return mJournalDAL.GetModel(j_id);
         }
 
+        /// <summary>
+        /// 只返回该用户自己的日志，其他用户的日志返回null
+        /// </summary>
+        public JournalModel GetModel(int j_id, int j_user_id)
+        {
+            JournalModel m = mJournalDAL.GetModel(j_id);
+            return m != null && m.j_user_id == j_user_id ? m : null;
+        }
+
         public List<JournalModel> GetList(PageInfo pi)
         {
             return mJournalDAL.GetList(pi);
