@@ -13,6 +13,8 @@ namespace CalteTra.DAL
     /// </summary>
     public partial class IncomeAndExpenditureDetailsDAL
     {
+        // 按旧字段名读取收支明细表
+        string OldColumnsView = "(SELECT iaed_id, iaed_type AS iaed_tt, iaed_note AS iaed_dowhat, iaed_object_name AS iaed_pur, iaed_amount AS iaed_money, iaed_record_time AS iaed_addtime FROM IncomeAndExpenditureDetails)";
         /// <summary>
         /// The id is an int joined straight into the condition text, so only a number can reach the
         /// SQL here.
@@ -29,7 +31,7 @@ namespace CalteTra.DAL
         {
             Dictionary<string, object> dic = new Dictionary<string, object>();
             dic.Add("iaed_id", iaed_id);
-            DataTable dt = dataHelper.QueryTop1Record(TableName, "iaed_id=@iaed_id", dic);
+            DataTable dt = dataHelper.QueryTop1Record(OldColumnsView, "iaed_id=@iaed_id", dic);
             IncomeAndExpenditureDetailsModel md = null;
             if (dt.Rows.Count > 0)
             {
@@ -54,7 +56,7 @@ namespace CalteTra.DAL
             List<IncomeAndExpenditureDetailsModel> list = new List<IncomeAndExpenditureDetailsModel>();
             int RepeatPageSize = pi.PageIndex;
             int RepeatRowCount = pi.PageSize;
-            string TableName1 = TableName;
+            string TableName1 = OldColumnsView;
             string Keyword = "";
             int Asc = 1;
             // Overwrites whatever sort field the caller set on pi, so paged lists are always
@@ -81,7 +83,7 @@ namespace CalteTra.DAL
         {
             // The condition iaed_id>0 leaves out rows whose id is 0 or negative; no order is asked
             // for.
-            DataTable dt = dataHelper.QueryRecords(TableName, "iaed_id>0", null);
+            DataTable dt = dataHelper.QueryRecords(OldColumnsView, "iaed_id>0", null);
             List<IncomeAndExpenditureDetailsModel> list = new List<IncomeAndExpenditureDetailsModel>();
             if (dt.Rows.Count > 0)
             {

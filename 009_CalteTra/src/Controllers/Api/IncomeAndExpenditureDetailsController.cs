@@ -206,6 +206,8 @@ namespace CalteTra.Controllers.Api
             if (bNext)
             {
                 PageInfo p = new PageInfo();
+                p.PageSize = request.PageSize <= 0 ? 30 : request.PageSize;
+                p.PageIndex = request.PageIndex <= 0 ? 1 : request.PageIndex;
                 List<IncomeAndExpenditureDetailsModel> m = mIncomeAndExpenditureDetailsBLL.GetList(p);
                 if (m != null)
                 {
