@@ -181,7 +181,7 @@ namespace CalteTra.BLL
         /// <summary>
         /// A failing script is counted and logged without stopping the export of the others.
         /// </summary>
-        public (int SuccessCount, int FailureCount) ExportScriptsToFolder(string directory, Action<string> writeLog = null)
+        public (int Exported, int Failed) ExportScriptsToFolder(string directory, Action<string> writeLog = null)
         {
             directory = Path.GetFullPath(directory);
             if (!Directory.Exists(directory))
@@ -281,7 +281,7 @@ namespace CalteTra.BLL
         /// it once. Each file is handled on its own: a failure is counted and logged, and the
         /// remaining files still run.
         /// </summary>
-        public (int CreatedCount, int SkippedCount, int BindingCount, int FailureCount) ImportScriptFiles(IEnumerable<string> fileNames, Action<string> writeLog = null)
+        public (int Success, int DuplicateSkipped, int VoiceBindings, int Failed) ImportScriptFiles(IEnumerable<string> fileNames, Action<string> writeLog = null)
         {
             int created = 0;
             int skipped = 0;

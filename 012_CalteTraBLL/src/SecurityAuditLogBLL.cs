@@ -48,5 +48,5 @@ public sealed class SecurityAuditLogBLL
 
     public long Count() => securityAuditLogDAL.Count();
 
-    public (bool IsValid, long RecordsChecked, long? FirstInvalidId) VerifyChain() => securityAuditLogDAL.VerifyChain();
+    public (bool intact, long @checked, long? firstBadId) VerifyChain() => securityAuditLogDAL.VerifyChain();
 }

@@ -33,7 +33,7 @@ public sealed class VideoNotesBLL
     /// A NoteId of zero or below returns an empty name with a null byte array, whatever the
     /// declared type says. Callers must check for this before reading bytes.
     /// </summary>
-    public (string, byte[]) GetSnapshot(VideoNotesRequest request, int userId) =>
+    public (string key, byte[] body) GetSnapshot(VideoNotesRequest request, int userId) =>
         request.NoteId > 0 ? _mVideoNotesDAL.GetSnapshot(request, userId) : ("", null!);
 
     /// <summary>
