@@ -283,7 +283,7 @@ WHERE wl_id=@linkId AND wl_user_id=@userId AND wl_deleted=0 AND wl_category_id<>
             };
 
             //影响1行，说明更新成功，返回为1；影响0行，说明更新失败，返回为0
-            string sql = "update " + this.TableName + " set wl_deleted=0,wl_name=@wl_name,wl_url=@wl_url,wl_descr=@wl_descr,wl_account=@wl_account,wl_password_hint=@wl_password_hint where wl_id=@wl_id and wl_user_id=@wl_user_id";//只能修改自己的
+            string sql = "update " + this.TableName + " set wl_deleted=0,wl_name=@wl_name,wl_url=@wl_url,wl_descr=@wl_descr,wl_first_letters=@wl_first_letters,wl_account=@wl_account,wl_password_hint=@wl_password_hint where wl_id=@wl_id and wl_user_id=@wl_user_id";//只能修改自己的
             // Editing also clears wl_deleted, so saving a deleted link makes it active again.
             // Account and password hint are trimmed, with null stored as an empty string.
             return this.dataHelper.UpdateRecords(parameters, sql);

@@ -230,8 +230,8 @@ namespace CalteTra.BLL
                         // 将物理文件由md5名称还原为真实文件名
                         foreach (var model in mFileModelList)
                         {
-                            var path = WebsiteUploadsPath + model.f_route.Replace("/", "\\") + model.f_md5_name;
-                            var path2 = WebsiteUploadsPath + model.f_route.Replace("/", "\\") + model.f_files_rel_name;
+                            var path = WebsiteUploadsPath + model.f_route.Replace('/', System.IO.Path.DirectorySeparatorChar) + model.f_md5_name;
+                            var path2 = WebsiteUploadsPath + model.f_route.Replace('/', System.IO.Path.DirectorySeparatorChar) + model.f_files_rel_name;
                             if (System.IO.File.Exists(path))
                             {
                                 System.IO.File.Move(path, path2);
@@ -539,7 +539,7 @@ namespace CalteTra.BLL
         private void PhysicDeleteFiles(FileModel mFileModel)
         {
             //硬删除物理文件
-            string filePath = mFileModel.f_route.Replace("/", "\\") + mFileModel.f_md5_name;
+            string filePath = mFileModel.f_route.Replace('/', System.IO.Path.DirectorySeparatorChar) + mFileModel.f_md5_name;
             string strVirtualPath = WebsiteUploadsPath + filePath;
             if (System.IO.File.Exists(strVirtualPath))
             {
@@ -573,7 +573,7 @@ namespace CalteTra.BLL
                     imgRelative = imgRelative.Substring("/uploads/".Length);
                 else
                     imgRelative = imgRelative.TrimStart('/');
-                var inlinePath = System.IO.Path.Combine(WebsiteUploadsPath, imgRelative.Replace("/", "\\"));
+                var inlinePath = System.IO.Path.Combine(WebsiteUploadsPath, imgRelative.Replace('/', System.IO.Path.DirectorySeparatorChar));
                 if (System.IO.File.Exists(inlinePath))
                 {
                     System.IO.File.Delete(inlinePath);
@@ -581,7 +581,7 @@ namespace CalteTra.BLL
             }
             if (mFileModel.f_mp4_file != "")   //如果存在mp4文件，则需要删除它
             {
-                string filePath1 = "\\ConvertVideo\\" + mFileModel.f_mp4_file;
+                string filePath1 = System.IO.Path.DirectorySeparatorChar + "ConvertVideo" + System.IO.Path.DirectorySeparatorChar + mFileModel.f_mp4_file;
                 string strVirtualPath1 = WebsiteUploadsPath + filePath1;
                 if (System.IO.File.Exists(strVirtualPath1))
                 {
@@ -592,7 +592,7 @@ namespace CalteTra.BLL
 
         private void PhysicDeleteFolder(FloderListModel mFloderListModel)
         {
-            string folderPath = WebsiteUploadsPath + mFloderListModel.fl_path.Replace("/", "\\");
+            string folderPath = WebsiteUploadsPath + mFloderListModel.fl_path.Replace('/', System.IO.Path.DirectorySeparatorChar);
             if (System.IO.Directory.Exists(folderPath))
             {
                 System.IO.Directory.Delete(folderPath, true);

@@ -310,8 +310,8 @@ namespace CalteTra.BLL
             }
             if (i > 0)
             {
-                string originalFile = WebsiteUploadsPath + mFileModel.f_route.Replace("/", "\\") + mFileModel.f_files_rel_name;
-                string destinationFile = WebsiteUploadsPath + mFileModel.f_route.Replace("/", "\\") + name;
+                string originalFile = WebsiteUploadsPath + mFileModel.f_route.Replace('/', Path.DirectorySeparatorChar) + mFileModel.f_files_rel_name;
+                string destinationFile = WebsiteUploadsPath + mFileModel.f_route.Replace('/', Path.DirectorySeparatorChar) + name;
                 if (System.IO.File.Exists(originalFile))
                 {
                     System.IO.File.Move(originalFile, destinationFile);
@@ -730,8 +730,8 @@ namespace CalteTra.BLL
                         // The physical rename follows Complete. If the file is absent on disk,
                         // only the records change.
                         scope.Complete();
-                        string originalFile = WebsiteUploadsPath + mFileModel.f_route.Replace("/", "\\") + mFileModel.f_files_rel_name;
-                        string destinationFile = WebsiteUploadsPath + mFileModel.f_route.Replace("/", "\\") + mFileModel.f_md5_name;
+                        string originalFile = WebsiteUploadsPath + mFileModel.f_route.Replace('/', Path.DirectorySeparatorChar) + mFileModel.f_files_rel_name;
+                        string destinationFile = WebsiteUploadsPath + mFileModel.f_route.Replace('/', Path.DirectorySeparatorChar) + mFileModel.f_md5_name;
                         if (System.IO.File.Exists(originalFile))
                         {
                             System.IO.File.Move(originalFile, destinationFile);

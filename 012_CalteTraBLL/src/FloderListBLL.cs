@@ -495,7 +495,7 @@ namespace CalteTra.BLL
 
             // 获取相关路径
             //站点绝对路径
-            string WebSitUploadsPath = WebSitePath + "\\uploads\\";
+            string WebSitUploadsPath = WebSitePath + Path.DirectorySeparatorChar + "uploads" + Path.DirectorySeparatorChar;
 
             // 获取被修改文件夹的原始信息
             FloderListModel m = mFloderListDAL.GetModel(id);
@@ -542,8 +542,8 @@ namespace CalteTra.BLL
                 if (flag > 0)
                 {
                     // 生成两个绝对路径
-                    string oldDir = WebSitUploadsPath + old_path.Substring(1, old_path.Length - 1).Replace("/", "\\");
-                    string newDir = WebSitUploadsPath + new_path.Substring(1, new_path.Length - 1).Replace("/", "\\");
+                    string oldDir = WebSitUploadsPath + old_path.Substring(1, old_path.Length - 1).Replace('/', Path.DirectorySeparatorChar);
+                    string newDir = WebSitUploadsPath + new_path.Substring(1, new_path.Length - 1).Replace('/', Path.DirectorySeparatorChar);
 
                     // Both resolved paths must stay under the uploads root, with the same single
                     // trailing separator rule as RepairMissingUploadFolders.
@@ -782,8 +782,8 @@ namespace CalteTra.BLL
                         {
                             foreach (FileModel fl in st_f)
                             {
-                                string old_abs_path = WebsiteUploadsPath + fl.f_route.Replace("/", "\\") + fl.f_files_rel_name;
-                                string new_abs_path = WebsiteUploadsPath + fl.f_route.Replace("/", "\\") + fl.f_md5_name;
+                                string old_abs_path = WebsiteUploadsPath + fl.f_route.Replace('/', Path.DirectorySeparatorChar) + fl.f_files_rel_name;
+                                string new_abs_path = WebsiteUploadsPath + fl.f_route.Replace('/', Path.DirectorySeparatorChar) + fl.f_md5_name;
                                 // Files already missing on disk are skipped. The new name stays in
                                 // the same route as the old one.
                                 if (File.Exists(old_abs_path))

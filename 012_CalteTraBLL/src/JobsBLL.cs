@@ -226,11 +226,11 @@ namespace CalteTra.BLL
                     }
                     if (iResult > 0)
                     {
-                        mWebsiteCategoriesDAL.DelWidthJobId(jobs.j_id,j_user_id);
+                        mWebsiteLinksDAL.DelWidthJobId(jobs.j_id, j_user_id);
                     }
                     if(iResult > 0)
                     {
-                        mWebsiteLinksDAL.DelWidthJobId(jobs.j_id, j_user_id);
+                        mWebsiteCategoriesDAL.DelWidthJobId(jobs.j_id,j_user_id);
                     }
                     if (iResult > 0)
                     {

@@ -104,7 +104,7 @@ namespace CalteTra.BLL
                 {
                     // The returned object is read back from the DAL after the insert, not taken
                     // from the model built above.
-                    var newModel = mWebsiteCategoriesDAL.GetTop1Model(Convert.ToInt32(request.job_id), wc_user_id);
+                    var newModel = mWebsiteCategoriesDAL.GetTop1Model(job_id, wc_user_id);
                     response.obj = newModel;
                     response.Status = ApiStatusCode.Status_Success;
                     response.Message = "添加成功";
@@ -314,7 +314,7 @@ namespace CalteTra.BLL
                         // Links go only after the category row is gone, keyed by the found wc_id
                         // and user. Their count is not checked, so a category without links still
                         // deletes.
-                        mWebsiteLinksDAL.Del(Convert.ToInt32(cModel.wc_id), wc_user_id);
+                        mWebsiteLinksDAL.DelWidthCatId(Convert.ToInt32(cModel.wc_id), wc_user_id);
                     }
 
                     if (num > 0)
