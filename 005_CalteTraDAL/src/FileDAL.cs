@@ -933,7 +933,7 @@ WHERE f_id=@f_id AND f_deleted=0 AND f_route=@old_route AND f_files_rel_name=@ol
         /// Runs one statement on the caller's connection and transaction with its own time limit,
         /// as BatchRecycleDAL.ExecuteCommand does.
         /// </summary>
-        private static object ExecuteInTransaction(SqliteConnection connection, SqliteTransaction transaction, string sql, Dictionary<string, object> values, int timeoutSeconds, bool scalar)
+        internal static object ExecuteInTransaction(SqliteConnection connection, SqliteTransaction transaction, string sql, Dictionary<string, object> values, int timeoutSeconds, bool scalar)
         {
             using (var command = connection.CreateCommand())
             {

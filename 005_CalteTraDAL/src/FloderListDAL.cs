@@ -463,27 +463,13 @@ AND NOT EXISTS (SELECT 1 FROM FloderList c WHERE c.fl_id<>@fl_id AND SUBSTR(c.fl
             return n;
         }
 
-        private static object ExecuteInTransaction(SqliteConnection connection, SqliteTransaction transaction, string sql, Dictionary<string, object> values, int timeoutSeconds, bool scalar)
-        {
-            using (var command = connection.CreateCommand())
-            {
-                command.Transaction = transaction;
-                command.CommandText = sql;
-                command.CommandTimeout = timeoutSeconds;
-                foreach (var pair in values)
-                {
-                    command.Parameters.AddWithValue("@" + pair.Key, pair.Value ?? DBNull.Value);
-                }
-                return scalar ? command.ExecuteScalar() : command.ExecuteNonQuery();
-            }
-        }
 
         /// <summary>批量回收前，在同一事务中统计目录本身及其子目录中的正常文件夹数。</summary>
         public int CountActiveRecycleFolders(string path, SqliteConnection connection, SqliteTransaction transaction, int timeoutSeconds)
         {
             Dictionary<string, object> paras = new Dictionary<string, object>();
             string whereClause = SubtreeClause(paras, path);
-            return Convert.ToInt32(ExecuteInTransaction(connection, transaction, "SELECT COUNT(*) FROM FloderList WHERE fl_deleted=0 AND " + whereClause, paras, timeoutSeconds, true));
+            return Convert.ToInt32(FileDAL.ExecuteInTransaction(connection, transaction, "SELECT COUNT(*) FROM FloderList WHERE fl_deleted=0 AND " + whereClause, paras, timeoutSeconds, true));
         }
 
         /// <summary>在批量回收事务中把一个文件夹设为删除；文件夹未变、仍正常且有权时返回 1。</summary>
@@ -494,7 +480,7 @@ AND NOT EXISTS (SELECT 1 FROM FloderList c WHERE c.fl_id<>@fl_id AND SUBSTR(c.fl
             paras.Add("fl_path", folder.fl_path);
             paras.Add("uid", userId);
             paras.Add("perm", permissionId);
-            return (int)ExecuteInTransaction(connection, transaction, "UPDATE FloderList SET fl_deleted=1 WHERE fl_id=@fl_id AND fl_path=@fl_path AND fl_deleted=0 AND (@perm=1 OR fl_userId=@uid)", paras, timeoutSeconds, false);
+            return (int)FileDAL.ExecuteInTransaction(connection, transaction, "UPDATE FloderList SET fl_deleted=1 WHERE fl_id=@fl_id AND fl_path=@fl_path AND fl_deleted=0 AND (@perm=1 OR fl_userId=@uid)", paras, timeoutSeconds, false);
         }
 
         #endregion
