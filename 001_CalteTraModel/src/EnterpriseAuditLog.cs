@@ -14,6 +14,7 @@ namespace CalteTra.Model
         DesktopTicketCreated = 1005,
         DesktopTicketExchanged = 1006,
         PageViewed = 1101,
+        DataChanged = 1102,
         FileUploaded = 2001,
         FileDownloaded = 2002,
         FilePreviewed = 2003,
@@ -21,12 +22,14 @@ namespace CalteTra.Model
         FilesBatchDeleted = 2005,
         RecycleBinRestored = 2006,
         PermanentlyDeleted = 2007,
+        FileUpdated = 2008,
         FolderCreated = 2101,
         FolderDeleted = 2102,
         UserCreated = 3001,
         UserDeleted = 3002,
         UserPermissionChanged = 3003,
         PasswordReset = 3004,
+        RegistrationForbidden = 3005,
         StorageCreated = 4001,
         StorageChanged = 4002,
         StorageDeleted = 4003,
@@ -37,6 +40,19 @@ namespace CalteTra.Model
         InvalidAuthentication = 7002,
         TvAccessOutsideLan = 7003,
         RepeatedLoginFailures = 7004,
+        HttpPollingAbused = 7005,
+        // Names the web filter and middlewares use for the codes above.
+        UserLogin = LoginSucceeded,
+        UserLoginFailed = LoginFailed,
+        UserLogout = Logout,
+        LoginRepeatedlyFailed = RepeatedLoginFailures,
+        UserPasswordChanged = PasswordReset,
+        PermissionChanged = UserPermissionChanged,
+        BatchDelete = FilesBatchDeleted,
+        RecycleBinPermanentlyDeleted = PermanentlyDeleted,
+        SystemShutdown = Shutdown,
+        FileAccessDenied = AccessDenied,
+        UploadsUnauthorized = InvalidAuthentication,
     }
 
     public enum AuditResourceType
@@ -47,7 +63,8 @@ namespace CalteTra.Model
         User = 3,
         Permission = 4,
         Storage = 5,
-        System = 6
+        System = 6,
+        Api = 7
     }
 
     public enum AuditResult
@@ -55,7 +72,8 @@ namespace CalteTra.Model
         Unknown = 0,
         Success = 1,
         Failure = 2,
-        Denied = 3
+        Denied = 3,
+        Allowed = Success
     }
 
     public enum AuditRiskLevel
@@ -67,6 +85,10 @@ namespace CalteTra.Model
         Normal = 0,
         Notice = 1,
         Suspicious = 2,
-        High = 3
+        High = 3,
+        Critical = 4,
+        Info = Normal,
+        Low = Normal,
+        Medium = Suspicious
     }
 }

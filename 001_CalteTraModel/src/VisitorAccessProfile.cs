@@ -6,7 +6,9 @@ namespace CalteTra.Model
         Web = 1,
         Android = 2,
         Tv = 3,
-        WindowsDesktop = 4
+        WindowsDesktop = 4,
+        Mobile = 5,
+        Internal = WindowsDesktop
     }
 
     public enum VisitorAuthType
@@ -18,7 +20,12 @@ namespace CalteTra.Model
         Bearer = 1,
         FileCookie = 2,
         DesktopTicket = 3,
-        TvSession = 4
+        TvSession = 4,
+        Password = 5,
+        InternalDelay = 6,
+        Native = Bearer,
+        File = FileCookie,
+        Tv = TvSession
     }
 
     public enum VisitorIpSource

@@ -411,7 +411,7 @@ namespace CalteTra.Controllers.Api
                             string fileExt = Path.GetExtension(fileName);
                             long fileSize = file.Length; // 获取文件大小
                             string fileType = FileType.GetTypeName(fileExt);
-                            string vedioImgName = new PasswordHasher().Pwd(fileNameWithoutExt + DateTime.Now.ToString("yyyy-MM-dd")) + ".jpg";
+                            string vedioImgName = new JiaMi().Pwd(fileNameWithoutExt + DateTime.Now.ToString("yyyy-MM-dd")) + ".jpg";
 
 
                             string rpath = Path.Combine(relPath, fileName);

@@ -185,7 +185,7 @@ namespace CalteTra.Controllers.Api
 
                 if (getModel == null)
                 {
-                    PasswordHasher getJieMi = new PasswordHasher();
+                    JiaMi getJieMi = new JiaMi();
                     getModel = getObjBLL.GetAdminModel();
                     isSuccess = false;
                     getR.Status = ApiStatusCode.Status_Token_Err;
@@ -360,7 +360,7 @@ namespace CalteTra.Controllers.Api
 
             //获取请求数据模块
             UserInfoModel getModel;
-            PasswordHasher getJieMi = new PasswordHasher();
+            JiaMi getJieMi = new JiaMi();
             string getTokenMd5Str = string.Empty;
             string getPwdMd5Str = string.Empty;
 
@@ -458,7 +458,7 @@ namespace CalteTra.Controllers.Api
 
             //获取请求数据模块
             UserInfoModel getModel;
-            PasswordHasher getJieMi = new PasswordHasher();
+            JiaMi getJieMi = new JiaMi();
             string getTokenMd5Str = string.Empty;
             string getPwdMd5Str = string.Empty;
 
@@ -661,7 +661,7 @@ namespace CalteTra.Controllers.Api
                 isSuccess = false;
             }
 
-            PasswordHasher getJieMi = new PasswordHasher();
+            JiaMi getJieMi = new JiaMi();
             string getPwdMd5Str = string.Empty;
             string getTokenMd5Str = string.Empty;
 
