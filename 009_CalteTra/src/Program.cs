@@ -1,5 +1,9 @@
+using CalteTra.BLL;
 using CalteTra.DAL;
+using CalteTra.Filters;
 using CalteTra.Logging;
+using CalteTra.Middleware;
+using CalteTra.Model;
 using CalteTra.Services;
 using ObsaRix.Data;
 
@@ -11,16 +15,31 @@ Directory.CreateDirectory(Path.Combine(builder.Environment.ContentRootPath, "App
 var dataFolder = builder.Configuration["DataFolder"];
 if (string.IsNullOrWhiteSpace(dataFolder)) dataFolder = builder.Environment.ContentRootPath;
 Directory.CreateDirectory(dataFolder);
-var dataHelper = new DataHelper20251029(Path.Combine(dataFolder, "ObsaRix.db"));
+var databasePath = Path.Combine(dataFolder, "ObsaRix.db");
+var isNewDatabase = !File.Exists(databasePath);
+var dataHelper = new DataHelper20251029(databasePath);
 
-// 与桌面程序 SetupDatabase 相同：建表（IF NOT EXISTS），再写入网站域名分类规则。
-var databaseSchema = new DatabaseSchemaDAL(dataHelper);
-databaseSchema.ExecuteCreationStatements(SystemData.GetCreateTableSql());
-databaseSchema.ExecuteCreationStatements(SystemData.GetBrowserBookmarkRuleSql());
+// 与桌面程序 SetupDatabase 相同，只在数据库文件新建时建表并写入初始数据（含 GetBrowserBookmarkRuleSql 的网站域名分类规则）。
+if (isNewDatabase)
+{
+    new DatabaseSchemaDAL(dataHelper).ExecuteCreationStatements(SystemData.GetCreateTableSql());
+}
+// 注册和 IPv6 守卫都要读取 SystemInfo 的第一行：没有时写入一行空的系统信息（同桌面程序）。
+var systemInfoBLL = new SystemInfoBLL(dataHelper);
+if (systemInfoBLL.GetTop1Model() == null)
+{
+    systemInfoBLL.Insert(new SystemInfoModel { si_version = "", si_windows_version = "", si_windows_memory = "", si_windows_cpu_info = "", si_mac_address = "", si_start_time = "" });
+}
 
 builder.Logging.AddProvider(new DailyFileLoggerProvider());
 
 builder.Services.AddSingleton(dataHelper);
+builder.Services.AddScoped<UserInfoBLL>();
+builder.Services.AddScoped<FileBLL>();
+builder.Services.AddScoped<FloderListBLL>();
+builder.Services.AddScoped<SystemInfoBLL>();
+builder.Services.AddScoped<VisitorSessionBLL>();
+builder.Services.AddScoped<SecurityAuditLogBLL>();
 builder.Services.AddMemoryCache();
 builder.Services.AddHttpClient("WebsiteDatasource");
 builder.Services.AddHttpClient("ObsaRixDataProbe");
@@ -32,10 +51,23 @@ builder.Services.AddSingleton<DesktopHostBrowserMarker>();
 builder.Services.AddSingleton<ClientIpResolver>();
 builder.Services.AddScoped<VisitorRequestContext>();
 builder.Services.Configure<VisitorAuditOptions>(builder.Configuration.GetSection(VisitorAuditOptions.SectionName));
-builder.Services.AddControllersWithViews();
+builder.Services.AddSingleton<VisitorSessionTracker>();
+builder.Services.AddScoped<SecurityAuditService>();
+builder.Services.AddScoped<BusinessAttachmentService>();
+builder.Services.AddHostedService<StorageInfoRefreshService>();
+// 模型的字符串字段在不属于本次 Act 时保持 null（Nullable 注解不应把它们变成必填）。
+builder.Services.AddControllersWithViews(options =>
+{
+    options.Filters.Add<SecurityAuditActionFilter>();
+    options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
+});
 
 var app = builder.Build();
 
+// IPv6 守卫最先；访客跟踪填好 VisitorRequestContext 后才能审计；/Uploads 守卫要在静态文件之前。
+app.UseMiddleware<Ipv6RemoteAccessMiddleware>();
+app.UseMiddleware<VisitorTrackingMiddleware>();
+app.UseMiddleware<UploadsAuthorizationMiddleware>();
 app.UseStaticFiles();
 app.UseRouting();
 app.MapControllerRoute("default", "{controller}/{action=Index}/{id?}");

@@ -51,7 +51,8 @@ namespace CalteTra.Filters
             var response = GetResponseText(executed.Result);
             var status = GetJsonValue(response, "Status");
             var message = GetJsonValue(response, "Message");
-            var statusCode = executed.HttpContext.Response.StatusCode;
+            // The action result has not run yet, so its own status code (401, 403 …) comes first.
+            var statusCode = (executed.Result as Microsoft.AspNetCore.Mvc.Infrastructure.IStatusCodeActionResult)?.StatusCode ?? executed.HttpContext.Response.StatusCode;
             // Success needs an HTTP status below 400 and a body Status that is either absent or
             // exactly "200"; a 200 response carrying Status "500" counts as a failure.
             var ok = statusCode < 400 && (string.IsNullOrWhiteSpace(status) || status == "200");

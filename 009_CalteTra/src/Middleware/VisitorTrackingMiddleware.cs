@@ -130,6 +130,17 @@ public sealed partial class VisitorTrackingMiddleware
 
     private static bool IsWrite(string method, string path) => IsWrite(method, path, out _);
 
+    /// <summary>
+    /// POST、PUT、PATCH、DELETE 是写请求。resource 是接口名，例如 "/Api/UserInfo" 为 "UserInfo"，其他路径取第一段。
+    /// </summary>
+    private static bool IsWrite(string method, string path, out string resource)
+    {
+        var parts = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        resource = parts.Length > 1 && parts[0].Equals("api", StringComparison.OrdinalIgnoreCase) ? parts[1]
+            : parts.Length > 0 ? parts[0] : string.Empty;
+        return HttpMethods.IsPost(method) || HttpMethods.IsPut(method) || HttpMethods.IsPatch(method) || HttpMethods.IsDelete(method);
+    }
+
     private static string NormalizePath(string path)
     {
         if (string.IsNullOrWhiteSpace(path)) return "/";
