@@ -140,7 +140,7 @@ namespace CalteTra.Tests
         }
 
         [Fact]
-        public async Task Accounts_FirstUserIsAdmin_LaterUsersHaveNoAccessUntilPermissionSet()
+        public async Task Accounts_FirstUserIsAdmin_LaterUsersHaveNoAccess()
         {
             var admin = await _client.Api("Api/UserInfo", new { Act = "GetUserInfo" }, Admin);
             Assert.Equal("1", (string)admin["IsAdmin"]!);
