@@ -59,6 +59,8 @@ namespace CalteTra.Controllers.Api
         public string Post([FromBody] UserInfoRequest req)
         {
             this.req = req;
+            // BLL 从 request.BearerToken 读取登录 Token（两种 JSON 序列化都不读它），这里由请求头填入。
+            req.BearerToken = BearerToken;
             if (req.Act == Act.Get)
             {
                 GetUserInfo();
@@ -185,7 +187,7 @@ namespace CalteTra.Controllers.Api
 
                 if (getModel == null)
                 {
-                    PasswordHasher getJieMi = new PasswordHasher();
+                    JiaMi getJieMi = new JiaMi();
                     getModel = getObjBLL.GetAdminModel();
                     isSuccess = false;
                     getR.Status = ApiStatusCode.Status_Token_Err;
@@ -360,7 +362,7 @@ namespace CalteTra.Controllers.Api
 
             //获取请求数据模块
             UserInfoModel getModel;
-            PasswordHasher getJieMi = new PasswordHasher();
+            JiaMi getJieMi = new JiaMi();
             string getTokenMd5Str = string.Empty;
             string getPwdMd5Str = string.Empty;
 
@@ -458,7 +460,7 @@ namespace CalteTra.Controllers.Api
 
             //获取请求数据模块
             UserInfoModel getModel;
-            PasswordHasher getJieMi = new PasswordHasher();
+            JiaMi getJieMi = new JiaMi();
             string getTokenMd5Str = string.Empty;
             string getPwdMd5Str = string.Empty;
 
@@ -661,7 +663,7 @@ namespace CalteTra.Controllers.Api
                 isSuccess = false;
             }
 
-            PasswordHasher getJieMi = new PasswordHasher();
+            JiaMi getJieMi = new JiaMi();
             string getPwdMd5Str = string.Empty;
             string getTokenMd5Str = string.Empty;
 
