@@ -59,6 +59,7 @@ builder.Services.AddHostedService<StorageInfoRefreshService>();
 builder.Services.AddControllersWithViews(options =>
 {
     options.Filters.Add<SecurityAuditActionFilter>();
+    options.Filters.Add<BearerTokenActionFilter>();
     options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
 });
 

@@ -59,8 +59,6 @@ namespace CalteTra.Controllers.Api
         public string Post([FromBody] UserInfoRequest req)
         {
             this.req = req;
-            // BLL 从 request.BearerToken 读取登录 Token（两种 JSON 序列化都不读它），这里由请求头填入。
-            req.BearerToken = BearerToken;
             if (req.Act == Act.Get)
             {
                 GetUserInfo();
