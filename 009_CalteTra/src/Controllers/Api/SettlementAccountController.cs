@@ -195,6 +195,7 @@ namespace CalteTra.Controllers.Api
             {
                 try
                 {
+                    _request.Act = "Add"; // SettlementAccountBLL.Save 的Act为 Add、Change、Delete
                     // A null result from Save is reported as NoData rather than as an error.
                     item = _bll.Save(_request, Convert.ToInt32(user.ui_id));
                     if (item == null)
@@ -288,6 +289,7 @@ namespace CalteTra.Controllers.Api
             {
                 try
                 {
+                    _request.Act = "Change"; // SettlementAccountBLL.Save 的Act为 Add、Change、Delete
                     item = _bll.Save(_request, Convert.ToInt32(user.ui_id));
                     if (item == null)
                     {
