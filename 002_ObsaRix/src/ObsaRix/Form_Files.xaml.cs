@@ -9,7 +9,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using ObsaRix.Controls;
 using ObsaRix.Utils;
 using CalteTra.BLL;
 using CalteTra.DAL;
@@ -17,9 +16,7 @@ using CalteTra.Model;
 using CalteTra.Utils;
 using ObsaRix.View;
 using SQLitePCL;
-using ObsaRix.BLL;
 using ObsaRix.Service;
-using ObsaRix.DataExtra;
 using ObsaRix.Config;
 
 namespace ObsaRix

@@ -286,7 +286,7 @@ namespace ObsaRix
                         Grid.SetColumn(value, y);
                         value.MouseLeftButtonDown += (object sender, MouseButtonEventArgs e) =>
                         {
-                            OpenUplodFloder();
+                            BtnOpenWebSiteUploadsPath_ClickAsync(sender, e);
                         };
                         sw.Children.Add(value);
                     }

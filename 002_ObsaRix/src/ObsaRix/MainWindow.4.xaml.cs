@@ -13,7 +13,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using ObsaRix.Model;
 using ObsaRix.Utils;
 using System.Diagnostics;
 using ObsaRix.View;

@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using ObsaRix.Service;
-using ObsaRix.Service.Jobs;
 using ObsaRix.Setting;
 
 using static ObsaRix.Utils.NetworkHelper;
@@ -959,7 +958,7 @@ namespace ObsaRix
         public void BtnOpenWebsite_Click(object sender, System.EventArgs e)
         {
             // The start button is disabled and shows progress text until the site reports ready.
-            mWebsiteProcessManager.StartWebsite(elevateFirewallIfNeeded: true, source: "BtnOpenWebsite_Click",
+            mWebsiteProcessManager.StartWebsite(runAutoBrowser: true, source: "BtnOpenWebsite_Click",
                 onStarting: (message) =>
                 {
                     SetWebSiteControlBtn(false);

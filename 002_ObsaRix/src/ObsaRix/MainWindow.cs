@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using ObsaRix.BLL;
 using ObsaRix.Service;
 using ObsaRix.Utils;
 using CalteTra.BLL;

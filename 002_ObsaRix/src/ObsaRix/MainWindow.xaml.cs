@@ -1,4 +1,3 @@
-using ObsaRix.BLL;
 using ObsaRix.Config;
 using ObsaRix.Service;
 using ObsaRix.Utils;

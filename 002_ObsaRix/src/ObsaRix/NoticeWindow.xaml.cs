@@ -16,12 +16,6 @@ using CalteTra.Model;
 namespace ObsaRix
 {
 
-    public class ComboBoxOption
-    {
-        public string Content { get; set; }
-        public string Tag { get; set; }
-    }
-
     public partial class NoticeWindow : Window
     {
         // 固定写死的基础参数

@@ -18,8 +18,6 @@ using System.Drawing.Imaging;
 using System.Threading;
 using System.Media;
 
-using ObsaRix.BLL.BLL;
-using ObsaRix.Model.Entity;
 using Base64Image = ObsaRix.Models.Base64Image;
 
 
