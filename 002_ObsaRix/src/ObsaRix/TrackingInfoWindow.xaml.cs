@@ -18,7 +18,6 @@ using System.Drawing.Imaging;
 using System.Threading;
 using System.Media;
 
-using Base64Image = ObsaRix.Models.Base64Image;
 
 
 
