@@ -98,6 +98,12 @@ namespace CalteTra.Model
         public string si_phone { get; set; }
 
         /// <summary>
+        /// 网站运行环境错误：非空表示网站未运行在可用的内网地址上（桌面端开启远程访问前检查）
+        /// </summary>
+        [JsonProperty("profile_error", NullValueHandling = NullValueHandling.Ignore)]
+        public string si_profile_error { get; set; }
+
+        /// <summary>
         /// 服务器时间
         /// </summary>
         [JsonProperty("server_time", NullValueHandling = NullValueHandling.Ignore)]

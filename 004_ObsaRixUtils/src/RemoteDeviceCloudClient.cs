@@ -23,6 +23,17 @@ public sealed class RemoteDeviceCloudClient : IDisposable
     /// Each request is capped at this many seconds on top of the caller's own token.
     /// </summary>
     internal const int RequestTimeoutSeconds = 20;
+    // Names the desktop window uses for this client's statuses, acts and endpoint rules
+    // (RemoteDeviceUtil.ReadReportEndpoints: kind 1 is an IPv6 address, at most four; kind 2 a
+    // hostname).
+    public static string SuccessStatus => ApiStatusCode.Status_Success;
+    public static string FailedStatus => ApiStatusCode.Status_Err;
+    public const string UnbindActName = "Unbind";
+    public const string EnableDiscoveryActName = "EnableDiscovery";
+    public const int IpEndpointKind = 1;
+    public const int HostnameEndpointKind = 2;
+    public const int MaxPublicAddresses = 4;
+    public const string PhysicalFailureMessage = "本机设备记录读取失败，请检查存储后重试。";
 
     private readonly ApiHelper mApiHelper;
 

@@ -593,7 +593,14 @@ public enum WebsiteFirewallApplyState
     Ready = Success,
     Converged = Success,
     Blocked = PolicyBlocked,
-    Cancelled = PermissionDenied
+    Cancelled = PermissionDenied,
+    Applied = Success,
+    RequiresAdministrator = PermissionDenied,
+    /// <summary>
+    /// Set by the desktop, never by a check: the site is stopped or the account does not match,
+    /// so the firewall was not touched.
+    /// </summary>
+    NotApplied = 100
 }
 
 internal enum MessageDialogKind { Success, Information, Warning, Error, Question }

@@ -42,7 +42,7 @@ namespace ObsaRix.Service
         // API 发布的不可变快照，始终整体替换引用。
         private Snapshot current = new(0, 0, MonitorState.Stopped, [], ":body.ip_monitor_stopped:");
 
-        internal Ipv6AddressMonitor(
+        public Ipv6AddressMonitor(
             Func<CancellationToken, Task<List<string>>> addressSource,
             Func<string, int, CancellationToken, Task<ObsaRix.Utils.NetworkHelper.LocalWebsiteCheckResult>> pageChecker,
             TimeSpan debounceDelay,
@@ -411,6 +411,12 @@ namespace ObsaRix.Service
             Completed = 4,
             TimedOut = 5,
             Failed = 6,
+            // Names the desktop window uses for the same states.
+            Idle = Stopped,
+            Starting = Pending,
+            AddressStarting = Pending,
+            Refreshing = Checking,
+            Active = Completed,
         }
     }
 }

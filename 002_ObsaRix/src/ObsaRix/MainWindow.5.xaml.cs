@@ -104,8 +104,6 @@ namespace ObsaRix
         {
             Dispatcher.VerifyAccess();
             int ownerUserId = _mInt32RemoteDeviceOwnerUserId;
-            int accessTokenVersion =
-                RemoteDeviceUtil.GetCurrentAccessTokenVersion();
             string token = _mStringRemoteDeviceToken ?? string.Empty;
             RemoteDeviceRegistrationService service =
                 _mRemoteDeviceRegistrationService;
@@ -128,8 +126,6 @@ namespace ObsaRix
             try
             {
                 response = await service.UnbindAsync(
-                        ownerUserId,
-                        accessTokenVersion,
                         token,
                         cancellationToken)
                     .ConfigureAwait(true);
@@ -225,8 +221,6 @@ namespace ObsaRix
             // account switch during an await fails the call instead of reporting for the new
             // account.
             int ownerUserId = _mInt32RemoteDeviceOwnerUserId;
-            int accessTokenVersion =
-                RemoteDeviceUtil.GetCurrentAccessTokenVersion();
             int loginVersion = _mInt32RemoteDeviceLoginVersion;
             string token = _mStringRemoteDeviceToken;
 
@@ -310,9 +304,8 @@ namespace ObsaRix
                         enabled && hasPublicAddressReadiness
                             ? await EnsureRemoteDeviceIpv6FirewallAsync(cancellationToken)
                                 .ConfigureAwait(true)
-                            : await WebsiteFirewallAccess.EnsureLocalSubnetAsync(
-                                    port,
-                                    cancellationToken)
+                            : await WebsiteFirewallAccess.EnsureAsync(
+                                    port)
                                 .ConfigureAwait(true);
                 }
                 catch (OperationCanceledException)
@@ -379,15 +372,12 @@ namespace ObsaRix
             try
             {
                 // endpoints is "[]" whenever no address was ready in the step above.
-                response = await mSystemInfoBLL.ReportAsync(
-                        act,
-                        localAddressRefreshScheduled,
-                        endpoints,
-                        retryOnly: retryOnly,
-                        userId: ownerUserId,
-                        accessTokenVersion: accessTokenVersion,
-                        accessToken: token,
-                        cancellationToken: cancellationToken)
+                RemoteDeviceRegistrationService service = _mRemoteDeviceRegistrationService;
+                response = await (service == null
+                        ? Task.FromResult(RemoteDeviceDiscoveryFailure(act, RemoteDeviceCloudClient.FailedStatus, "设备服务尚未就绪，请确认后重试。"))
+                        : retryOnly
+                            ? service.RetryPendingReportAsync(act, token, cancellationToken)
+                            : service.ReportAsync(act, enabled, endpoints, token, cancellationToken))
                     .ConfigureAwait(true);
             }
             catch (OperationCanceledException)
@@ -758,14 +748,12 @@ namespace ObsaRix
                     (deviceName, cancellationToken) => RegisterRemoteDeviceAsync(
                         deviceName,
                         cancellationToken,
-                        launchAuthentication: true),
+                        rebind: true),
                     EnsureRemoteDeviceIpv6FirewallAsync,
                     UnbindRemoteDeviceAsync,
-                    null,
                     RefreshRemoteDeviceCloudStateAsync,
                     CheckRemoteDeviceMembershipAsync,
                     OpenMembershipCenter,
-                    null,
                     mWebsiteProcessManager.ReadEngineerWechat(),
                     CheckRemoteDeviceIpv6FirewallAsync)
                 {
@@ -798,10 +786,10 @@ namespace ObsaRix
                     "正在确认设备登记状态…");
             }
 
-            RemoteDeviceIdentityStore.Snapshot snapshot;
+            RemoteDeviceIdentityStore.Identity snapshot;
             try
             {
-                snapshot = await RemoteDeviceUtil.ReadSnapshotAsync(cancellationToken)
+                snapshot = await Task.Run(RemoteDeviceUtil.GetRemoteDeviceIdentity, cancellationToken)
                     .ConfigureAwait(true);
             }
             catch (OperationCanceledException)
@@ -836,7 +824,7 @@ namespace ObsaRix
 
             // Bound means only that a stored access token exists.
             return new Ipv6RemoteAccessWindow.DeviceState(
-                snapshot?.HasStoredAccessToken == true
+                snapshot?.DeviceId != null && !snapshot.Revoked
                     ? Ipv6RemoteAccessWindow.DeviceBindingState.Bound
                     : Ipv6RemoteAccessWindow.DeviceBindingState.NotBound,
                 RemoteDeviceWindowStatusText);

@@ -180,7 +180,7 @@ namespace ObsaRix
                                 {
                                     // Film details are fetched only for videos whose thumbnail had
                                     // no error and exists on disk, not for the icon fallback.
-                                    await mFilmService.GetFilmInfoAsync(ent_file.f_id);
+                                    await mFilmService.GetFilmInfoAsync();
                                 }
                             }
                         }

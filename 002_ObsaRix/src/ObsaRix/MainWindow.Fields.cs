@@ -136,7 +136,7 @@ namespace ObsaRix
         #region 路径与数据
         private static readonly string WebSitePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Website");
         private static readonly string WebsiteUploadsPath = Path.Combine(WebSitePath, "wwwroot", "uploads");
-        private static readonly string DbPath = Path.Combine(WebSitePath, "ObsaRix.db");
+        private readonly string DbPath = Path.Combine(WebSitePath, "ObsaRix.db");
         // 旧版数据库，以及旧数据迁移完成后写下的标记文件
         private static readonly string OldDbPath = DatabaseMigrationService.OldDatabasePath(WebSitePath);
         private static readonly string MyHomeBackupCompeletePath = DatabaseMigrationService.CompletedMarkerPath(WebSitePath);
