@@ -265,6 +265,34 @@ namespace ObsaRix
             lock (_mObjectIpv6MonitorLifecycle)
             {
                 _mBooleanIpv6MonitoringEnabled = isStart;
+                // 网站第一次运行起来时开始监视本机公网 IPv6 地址（30 秒一轮，地址变化后 2 秒内重查）
+                if (isStart && !_mBooleanIpv6MonitorDisposed && _mIpv6AddressMonitor == null)
+                {
+                    _mIpv6AddressMonitor = new Ipv6AddressMonitor(
+                        cancellationToken => Task.Run(NetworkHelper.GetIPv6Addresses, cancellationToken),
+                        CheckLocalWebsiteAsync,
+                        TimeSpan.FromSeconds(30),
+                        TimeSpan.FromSeconds(2),
+                        TimeSpan.FromSeconds(30));
+                    _mIpv6AddressMonitor.Start(WebSitePort);
+                }
+            }
+        }
+
+        /// <summary>
+        /// 从本机按 IPv6 地址访问网站首页：有任何 HTTP 应答即为可访问。
+        /// </summary>
+        private static async Task<NetworkHelper.LocalWebsiteCheckResult> CheckLocalWebsiteAsync(string address, int port, CancellationToken cancellationToken)
+        {
+            try
+            {
+                using var client = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+                using var response = await client.GetAsync($"http://[{address}]:{port}/", cancellationToken);
+                return new NetworkHelper.LocalWebsiteCheckResult { Status = NetworkHelper.LocalWebsiteCheckStatus.Success };
+            }
+            catch (Exception) when (!cancellationToken.IsCancellationRequested)
+            {
+                return new NetworkHelper.LocalWebsiteCheckResult { Status = NetworkHelper.LocalWebsiteCheckStatus.Failed };
             }
         }
 
