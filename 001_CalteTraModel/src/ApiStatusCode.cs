@@ -59,6 +59,11 @@ namespace CalteTra.Model
         public static string Status_NoThisDevice { get; } = "40303";
 
         /// <summary>
+        /// 请求参数异常，已被系统拒绝
+        /// </summary>
+        public static string Status_Bad { get; } = "400";
+
+        /// <summary>
         /// 成功
         /// </summary>
         public static string Status_Success { get; } = "200";

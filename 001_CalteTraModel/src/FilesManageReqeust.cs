@@ -29,5 +29,19 @@ namespace CalteTra.Model
         public int[] FloderIdArr { get; set; }
         public int[] PermissionIds { get; set; }
         public string QQName { get; set; }
+        /// <summary>
+        /// 歌词文件名（.lrc）、内容，LyricsClear 为 true 时清除歌词
+        /// </summary>
+        public string LyricsName { get; set; }
+        public string LyricsText { get; set; }
+        public bool LyricsClear { get; set; }
+        /// <summary>
+        /// 用户评分，0.5 到 5，0.5 的倍数
+        /// </summary>
+        public double Rating { get; set; }
+        /// <summary>
+        /// 打包下载任务号
+        /// </summary>
+        public string TaskId { get; set; }
     }
 }

@@ -413,7 +413,7 @@ namespace CalteTra.Services
             try
             {
                 string ffmpegPath = Path.Combine(webRootPath, "Video", "TransCode", "ffmpeg.exe");
-                (string thumbnailPath, string error) = await VideoUtil.GetVideoThumbnailAsync(ffmpegPath, sourcePath, extension, tempFramePath);
+                (string thumbnailPath, string error) = await VideoUtil.GetVideoThumbnailAsync(ffmpegPath, extension, sourcePath, tempFramePath);
                 // An empty path means extraction failed. The upload still succeeds with no
                 // thumbnail.
                 if (string.IsNullOrWhiteSpace(thumbnailPath))

@@ -84,15 +84,15 @@ namespace CalteTra.Controllers.Api
             }
             else if (req.Act == "StartTask")
             {
-                SetDesiredTask("desired_paused");
+                SetDesiredTask("run");
             }
             else if (req.Act == "PauseTask")
             {
-                SetDesiredTask("desired_pause");
+                SetDesiredTask("pause");
             }
             else if (req.Act == "DeleteTask")
             {
-                SetDesiredTask("desired_remove");
+                SetDesiredTask("remove");
             }
             else if (req.Act == "PauseAllDownloadTasks")
             {

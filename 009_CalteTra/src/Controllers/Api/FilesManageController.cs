@@ -44,7 +44,7 @@ namespace CalteTra.Controllers.Api
             _webHostEnvironment = env;
             tvAccessSession = tvAccessSessionStore;
             fileAccessSession = fileAccessSessionStore;
-            webRootPath = Path.Combine(_webHostEnvironment.WebRootPath, @"\Files\files\");
+            webRootPath = Path.Combine(_webHostEnvironment.WebRootPath, "uploads");
             contentRootPath = _webHostEnvironment.ContentRootPath;
             dataHelper = _dataHelper;
             mFileBLL = new FileBLL(dataHelper);
@@ -364,8 +364,8 @@ namespace CalteTra.Controllers.Api
                     }
                     else
                     {
-                        string t_relPath = @"\Files\files\" + type;
-                        t_relPath = t_relPath.Replace('/', '\\');
+                        string t_relPath = "uploads" + type;
+                        t_relPath = t_relPath.Replace('/', Path.DirectorySeparatorChar);
                         relPath = Path.Combine(_webHostEnvironment.WebRootPath, t_relPath);
                         if (!IsPathUnderFolder(webRootPath, relPath))
                         {
@@ -545,6 +545,7 @@ namespace CalteTra.Controllers.Api
             string rootPath = contentRootPath;
 
             string apath = Path.Combine(rootPath, "ffmpeg\\ffmpeg.exe");
+            if (!System.IO.File.Exists(apath)) apath = "ffmpeg";//未部署 ffmpeg.exe 时（如 Linux）使用系统 PATH 中的 ffmpeg
 
 
             // 创建并配置ProcessStartInfo对象
@@ -1231,7 +1232,7 @@ namespace CalteTra.Controllers.Api
             string jsonStr = string.Empty;
             if (isSuccess)
             {
-                string fileName_1 = @"\Files\files\" + model.f_route.Replace('/', '\\') + model.f_files_rel_name;
+                string fileName_1 = "uploads" + model.f_route.Replace('/', Path.DirectorySeparatorChar) + model.f_files_rel_name;
                 string absolutePath = Path.Combine(_webHostEnvironment.WebRootPath, fileName_1);
                 if (!System.IO.File.Exists(absolutePath))
                 {

@@ -31,7 +31,7 @@ namespace CalteTra.Controllers.Api
             _fileAccessSessionStore = fileAccessSessionStore;
             this._dataHelper = _dataHelper;
             _parentPath = Path.Combine(_env.WebRootPath);
-            _uploadPath = Path.Combine(_env.WebRootPath,"UpFiles");
+            _uploadPath = Path.Combine(_env.WebRootPath,"uploads");
             _bll = new FloderListBLL(this._dataHelper);
             _userBll = new UserInfoBLL(this._dataHelper);
         }
@@ -170,7 +170,7 @@ namespace CalteTra.Controllers.Api
             if (isSub)
             {
                 path = req.Path + req.Name;
-                string physRelative = "UpFiles" + path.Replace('/', '\\');
+                string physRelative = "uploads" + path.Replace('/', Path.DirectorySeparatorChar);
                 string fullPath = Path.Combine(_env.WebRootPath, physRelative);
                 if (!Directory.Exists(fullPath))
                 {

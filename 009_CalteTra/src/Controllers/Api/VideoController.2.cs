@@ -27,6 +27,8 @@ namespace CalteTra.Controllers.Api
             _env = env;
             // ffmpeg.exe 路径
             _ffmpegPath = Path.Combine(_env.WebRootPath ?? _env.ContentRootPath, "Exe", "ffmpeg.exe");
+            // 没有随站点部署 ffmpeg.exe 时（如 Linux）使用系统 PATH 中的 ffmpeg
+            if (!System.IO.File.Exists(_ffmpegPath)) _ffmpegPath = "ffmpeg";
         }
 
         /// <param name="fileName">原始视频文件名(含后缀), e.g., my_movie.mp4</param>
