@@ -69,7 +69,10 @@ var app = builder.Build();
 app.UseMiddleware<Ipv6RemoteAccessMiddleware>();
 app.UseMiddleware<VisitorTrackingMiddleware>();
 app.UseMiddleware<UploadsAuthorizationMiddleware>();
-app.UseStaticFiles();
+// 视频 HLS（VideoController）转码到 wwwroot/hls_cache 后重定向到 index.m3u8，默认的类型表里没有 .m3u8。
+var staticContentTypes = new Microsoft.AspNetCore.StaticFiles.FileExtensionContentTypeProvider();
+staticContentTypes.Mappings[".m3u8"] = "application/vnd.apple.mpegurl";
+app.UseStaticFiles(new StaticFileOptions { ContentTypeProvider = staticContentTypes });
 app.UseRouting();
 app.MapControllerRoute("default", "{controller}/{action=Index}/{id?}");
 

@@ -389,7 +389,7 @@ namespace CalteTra.Controllers.Api
                         f_permission_ids = permissionIds
                     };
 
-                    int recordId = _fileBLL.Insert(record);
+                    int recordId = _fileBLL.InsertAndGetId(record);
                     if (recordId <= 0)
                     {
                         throw new InvalidOperationException("文件记录写入数据库失败");

@@ -213,7 +213,7 @@ namespace CalteTra.Controllers.Api
                     requestModel.Path ?? "\\",
                     requestModel.FileIdArr,
                     requestModel.FloderIdArr,
-                    ref createError);
+                    out createError);
                 if (task == null)
                 {
                     isSuccess = false;
@@ -315,11 +315,11 @@ namespace CalteTra.Controllers.Api
             bool isSuccess = true;
             if (string.IsNullOrEmpty(type))
             {
-                type = "\\";
+                type = "/";//根目录，与文件表 f_route 的写法一致
             }
             if (toTvType == "music_desktop")
             {
-                type = @"\我的音乐\";
+                type = "/我的音乐/";
             }
             Console.WriteLine($"各线程入口：{id}");
             if (Request.Form != null)
@@ -357,8 +357,8 @@ namespace CalteTra.Controllers.Api
                 if (files.Count > 0)
                 {
                     string relPath = string.Empty;
-                    string realPath = webRootPath + @"\Image\video\";
-                    if (type == "\\")
+                    string realPath = Path.Combine(webRootPath, "Image", "video");
+                    if (type == "/")
                     {
                         relPath = this.webRootPath;
                     }
@@ -479,7 +479,7 @@ namespace CalteTra.Controllers.Api
                         }
                         catch (Exception ex)
                         {
-                            ApiUtil.SubmitWinformReportAsync("文件上传失败！", ex.ToString());
+                            LogUtils.LogError("[FilesManageController.UploadFiles]", "文件上传失败！", ex);
                             mJsonDetail.Status = ApiStatusCode.Status_Err;
                             mJsonDetail.Message = ex.ToString();
                         }
@@ -1032,7 +1032,7 @@ namespace CalteTra.Controllers.Api
             }
 
             FileModel? fileModel = mFileBLL.GetModel(id);
-            if (fileModel == null || fileModel.f_type != "audio")
+            if (fileModel == null || fileModel.f_type != "音频")
             {
                 return "媒体不存在或不是音频";
             }
@@ -1042,7 +1042,7 @@ namespace CalteTra.Controllers.Api
                 return string.Empty;
             }
 
-            if (fileModel.f_show != "on")
+            if (fileModel.f_show != "1")
             {
                 return "无查看歌词权限";
             }
@@ -1494,7 +1494,7 @@ namespace CalteTra.Controllers.Api
                     retResp.Message = "未找到指定文件 ";
 
                 }
-                else if (fileModel.f_type != "video")
+                else if (fileModel.f_type != "视频")
                 {
                     isSuccess = false;
                     retResp.Status = ApiStatusCode.Status_Err;
@@ -1671,7 +1671,7 @@ namespace CalteTra.Controllers.Api
             if (isSuccess)//开始批量删除
             {
                 msg_1 = string.Empty;
-                int ret = mFileBLL.DelFolderListForMoveFinish(model, webRootPath, requestModel.FloderIdArr, ref msg_1);
+                int ret = mFileBLL.DelFolderListForMoveFinish(model, webRootPath, requestModel.FloderIdArr, out msg_1);
                 if (ret > 0)
                 {
                     retResp.Status = ApiStatusCode.Status_Success;
@@ -1755,7 +1755,7 @@ namespace CalteTra.Controllers.Api
             if (isSuccess)//开始移动
             {
                 msg_1 = string.Empty;
-                int ret = mFileBLL.MoveFile(webRootPath, requestModel.Id, requestModel.SourceFile, requestModel.MovePath, ref msg_1, model);
+                int ret = mFileBLL.MoveFile(webRootPath, requestModel.Id, requestModel.SourceFile, requestModel.MovePath, out msg_1, model);
                 if (ret > 0)
                 {
                     retResp.Status = ApiStatusCode.Status_Success;
@@ -1830,7 +1830,7 @@ namespace CalteTra.Controllers.Api
             {
                 msg_1 = string.Empty;
                 List<int> fileIdList = new List<int>(requestModel.FileIdArr);
-                List<FileModel> fileInfoModelList = mFileBLL.GetMoveFilesInfoAndCreateFolder(userInfoModel, webRootPath, requestModel.SourcePath, requestModel.MovePath, fileIdList, requestModel.FloderIdArr, ref msg_1);
+                List<FileModel> fileInfoModelList = mFileBLL.GetMoveFilesInfoAndCreateFolder(userInfoModel, webRootPath, requestModel.SourcePath, requestModel.MovePath, fileIdList, requestModel.FloderIdArr, out msg_1);
 
                 if (!string.IsNullOrEmpty(msg_1))
                 {
