@@ -217,7 +217,8 @@ namespace CalteTra.Tests
             Assert.Equal(HttpStatusCode.Forbidden, (await Tv("Api/TV/Session", null, "127.0.0.1", "127.0.0.1")).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await Tv("Api/TV/Session", null, "192.168.77.20", "localhost")).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await Tv("Api/FilesManage", new { Act = "GetInfoForTV" }, "192.168.77.20", "localhost")).StatusCode);
-            Assert.Equal(HttpStatusCode.Forbidden, (await Tv("Api/FloderList", new { Act = "GetListForTV" }, "8.8.8.8", "localhost")).StatusCode);
+            var outside = await Tv("Api/FloderList", new { Act = "GetListForTV" }, "8.8.8.8", "localhost");
+            Assert.Equal((HttpStatusCode.Forbidden, "TvIpDenied"), (outside.StatusCode, (string)JObject.Parse(await outside.Content.ReadAsStringAsync())["code"]!));
 
             // 本机有私有 IPv4 网卡时，再走通过的一支：同网段调用方拿到会话，凭会话列出文件夹和文件；换一个地址就不认。
             var local = NetworkInterface.GetAllNetworkInterfaces().Where(i => i.OperationalStatus == OperationalStatus.Up && i.NetworkInterfaceType != NetworkInterfaceType.Loopback)
