@@ -23,6 +23,7 @@ namespace CalteTra.Model
         public string? Id { get; set; }
         public string? Job { get; set; }
         public List<WebSiteTypeJson>? TypeDataArr { get; set; }
+        public string? Tag { get; set; }
     }
     
     public class WebSiteTypeJson
@@ -32,6 +33,16 @@ namespace CalteTra.Model
         public string? SubTitle { get; set; }
         public bool TopMenu { get; set; }
         public List<WebsiteJson>? UrlArr { get; set; }
+        public string? Tag { get; set; }
+    }
+
+    /// <summary>
+    /// Tag values that mark dynamic (generated) entries of a WebSiteRecordJson; WebsiteManage refuses to import them.
+    /// </summary>
+    public static class WebsiteTags
+    {
+        public const string CardBind = "CardBind";
+        public const string AmountInputCalculator = "AmountInputCalculator";
     }
     
     public class WebsiteJson
@@ -67,4 +78,9 @@ namespace CalteTra.Model
     {
         public string? JsonStr { get; set; }
     }
+
+    /// <summary>
+    /// Act values of api/WebsiteManage (compared by member name).
+    /// </summary>
+    public enum WebsiteRecordAct { Save, GetData, ImportData }
 }

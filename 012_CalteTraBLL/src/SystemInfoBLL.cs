@@ -10,6 +10,7 @@ public class SystemInfoBLL
     private DataHelper20251029 dataHelper;
     private SystemInfoDAL mSystemInfoDAL;
     private UserInfoBLL mUserInfoBLL;
+    public string MembershipServiceUrl { get; set; } = "https://www.membership-service.example/Api/BuyWPFVip";
     /// <summary>
     /// Adds unicast NAS MAC addresses to the stored JSON list. Existing entries come first and the
     /// list stops at 64, so once it is full new addresses are dropped rather than old ones
@@ -227,7 +228,7 @@ public class SystemInfoBLL
             Token = systemInfo.si_ui_token,
             Action = "GetMembership"
         });
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://www.membership-service.example/Api/BuyWPFVip");
+        using var request = new HttpRequestMessage(HttpMethod.Post, MembershipServiceUrl);
         request.Content = new StringContent(sentJson, System.Text.Encoding.UTF8, "application/json");
         using var data = mHttpClient.Send(request);
         data.EnsureSuccessStatusCode();

@@ -17,6 +17,7 @@ namespace CalteTra.BLL
         private readonly WebsiteLinksDAL _mWebsiteLinksDAL;
         private readonly WebsiteDatasourceImportDAL _mWebsiteDatasourceImportDAL;
         private readonly HttpClient _mHttpClient;
+        public string CloudUrl { get; set; } = "https://cloud.example/api/WebsiteDatasource";
 
         /// <summary>
         /// The supplied HttpClient is used as is and never disposed here, so the caller owns its
@@ -197,7 +198,7 @@ namespace CalteTra.BLL
             var mRequestMessageContent = JsonConvert.SerializeObject(mWebsiteDatasourceRequest);
             using var mHttpRequestMessage = new HttpRequestMessage(
                 HttpMethod.Post,
-                "https://cloud.example/api/WebsiteDatasource")
+                CloudUrl)
             {
                 Content = new StringContent(
                     mRequestMessageContent,

@@ -27,13 +27,14 @@ namespace CalteTra.Controllers.Api
         private static readonly SemaphoreSlim _vipLock = new SemaphoreSlim(1, 1);
         private string responseJsonString = string.Empty;
         private SystemInfoRequest QData = null;
-        public SystemInfoController(DataHelper20251029 _dataHelper, ILogger<SystemInfoController> logger, IMemoryCache memoryCache, IHttpClientFactory httpClientFactory)
+        public SystemInfoController(DataHelper20251029 _dataHelper, ILogger<SystemInfoController> logger, IMemoryCache memoryCache, IHttpClientFactory httpClientFactory, IConfiguration configuration)
         {
             this._logger = logger;
             this._memoryCache = memoryCache;
             this._httpClientFactory = httpClientFactory;
             this.dataHelper = _dataHelper;
             this.systemInfoBLL = new CalteTra.BLL.SystemInfoBLL(this.dataHelper);
+            this.systemInfoBLL.MembershipServiceUrl = configuration["MembershipService:Url"] ?? this.systemInfoBLL.MembershipServiceUrl;
             this.userInfoBLL = new CalteTra.BLL.UserInfoBLL(this.dataHelper);
         }
         [HttpPost]

@@ -199,7 +199,40 @@ namespace CalteTra.Controllers.Api
             res = JsonConvert.SerializeObject(response);
         }
 
-        public void GetList() { }
+        public void GetList()
+        {
+            JsonDataResponse<WebsiteCategoriesModel> response = new JsonDataResponse<WebsiteCategoriesModel>();
+            bool flag = true;
+            string msg = "";
+            string status = "";
+            UserInfoModel mUserInfoModel = null;
+            bool isAdmin = false;
+
+            if (flag)
+            {
+                mUserInfoModel = mUserInfoBLL.ValidateToken(-1, request.Token, out isAdmin, out status, out msg);
+                if (msg == "")
+                {
+                    response.IsAdmin = isAdmin ? "1" : "0";
+                }
+                else
+                {
+                    flag = false;
+                    response.Status = status;
+                    response.Message = msg;
+                }
+            }
+
+            if (flag)
+            {
+                // The token user's rows, as WebsiteManage GetData reads them.
+                response.Data = mWebsiteCategoriesBLL.GetList(Convert.ToInt32(mUserInfoModel.ui_id));
+                response.Status = ApiStatusCode.Status_Success;
+                response.Message = "success";
+            }
+
+            res = JsonConvert.SerializeObject(response);
+        }
     }
 
     /// <summary>
@@ -382,9 +415,43 @@ namespace CalteTra.Controllers.Api
             res = JsonConvert.SerializeObject(response);
         }
 
-        public void GetList() { }
+        public void GetList()
+        {
+            JsonDataResponse<WebsiteLinksModel> response = new JsonDataResponse<WebsiteLinksModel>();
+            bool flag = true;
+            string msg = "";
+            string status = "";
+            UserInfoModel mUserInfoModel = null;
+            bool isAdmin = false;
+
+            if (flag)
+            {
+                mUserInfoModel = mUserInfoBLL.ValidateToken(-1, request.Token, out isAdmin, out status, out msg);
+                if (msg == "")
+                {
+                    response.IsAdmin = isAdmin ? "1" : "0";
+                }
+                else
+                {
+                    flag = false;
+                    response.Status = status;
+                    response.Message = msg;
+                }
+            }
+
+            if (flag)
+            {
+                // The token user's rows, as WebsiteManage GetData reads them.
+                response.Data = mWebsiteLinksBLL.GetList(Convert.ToInt32(mUserInfoModel.ui_id));
+                response.Status = ApiStatusCode.Status_Success;
+                response.Message = "success";
+            }
+
+            res = JsonConvert.SerializeObject(response);
+        }
     }
 
+#if WEBSITEMANAGE_REPEAT // repeat of WebsiteManageController (the fuller copy is WebsiteManageController.cs): kept out of the build
     /// <summary>
     /// Bulk endpoint. Act "GetData" exports the collection and Act "ImportData" merges a previously
     /// exported one.
@@ -761,4 +828,5 @@ namespace CalteTra.Controllers.Api
             res = JsonConvert.SerializeObject(response);
         }
     }
+#endif
 }

@@ -29,11 +29,12 @@ namespace CalteTra.Controllers.Api
         public WebsiteDatasourceController(
             DataHelper20251029 mDataHelper20251029,
             IHttpClientFactory mIHttpClientFactory,
-            ILogger<WebsiteDatasourceController> mILogger)
+            ILogger<WebsiteDatasourceController> mILogger, IConfiguration configuration)
         {
             // The HTTP client comes from IHttpClientFactory under the name "WebsiteDatasource", so
             // that named client's configuration applies to the BLL's outbound calls.
             wdsBLL = new WebsiteDatasourceBLL(mDataHelper20251029, mIHttpClientFactory.CreateClient("WebsiteDatasource"));
+            wdsBLL.CloudUrl = configuration["WebsiteDatasource:CloudUrl"] ?? wdsBLL.CloudUrl;
             uiBLL = new UserInfoBLL(mDataHelper20251029);
             _logger = mILogger;
         }

@@ -341,7 +341,7 @@ namespace CalteTra.Controllers.Api
         {
             // Links are grouped once by category id. A category with no links gets an empty
             // sequence from the lookup, not an exception.
-            var linksByCat = _lstLinks.ToLookup(l => l.wl_wc_id);
+            var linksByCat = _lstLinks.ToLookup(l => l.wl_category_id);
             return lstCat.Select(c =>
             {
                 var urlArr = linksByCat[c.wc_id].Select(l => new WebsiteJson
@@ -398,14 +398,14 @@ namespace CalteTra.Controllers.Api
                 List<WebsiteCategoriesModel> _lstCats = m_bllCat.GetList(nUserId);
                 List<WebsiteLinksModel> _lstLinks = m_bllWeb.GetList(nUserId);
 
-                // Categories with job id -1 form the ungrouped list, ordered by id. Their links
+                // Categories with job id 0 form the ungrouped list, ordered by id. Their links
                 // are ordered by wl_id.
-                var defaultCategories = _lstCats.Where(a => a.wc_job_id == -1).ToList();
+                var defaultCategories = _lstCats.Where(a => a.wc_job_id == "0").ToList();
                 defaultCategories = defaultCategories.OrderBy(a => a.wc_id).ToList();
                 for (int cc = 0; cc < defaultCategories.Count; cc++)
                 {
                     var item = defaultCategories[cc];
-                    var itemLinks = _lstLinks.Where(a => a.wl_wc_id == item.wc_id).ToList();
+                    var itemLinks = _lstLinks.Where(a => a.wl_category_id == item.wc_id).ToList();
                     itemLinks = itemLinks.OrderBy(a => a.wl_id).ToList();
                     var typeData = new WebSiteTypeJson();
                     typeData.Id = item.wc_id;
@@ -431,7 +431,7 @@ namespace CalteTra.Controllers.Api
                 for (int cj = 0; cj < _lstJobs.Count; cj++)
                 {
                     var itemJob = _lstJobs[cj];
-                    List<WebsiteCategoriesModel> lstCats = _lstCats.Where(a => a.wc_job_id == itemJob.j_id).ToList();
+                    List<WebsiteCategoriesModel> lstCats = _lstCats.Where(a => a.wc_job_id == itemJob.j_id.ToString()).ToList();
                     lstCats = lstCats.OrderBy(a => a.wc_id).ToList();
                     // This is the same list as lstJobTypeDataArr, so adding to it fills the
                     // response.
@@ -447,7 +447,7 @@ namespace CalteTra.Controllers.Api
                                 SubTitle = cat.wc_sub_title,
                                 Id = cat.wc_id,
                                 TopMenu = cat.wc_is_top_menu == ConstDefine.const_Integer_1 ? true : false,
-                                UrlArr = _lstLinks.Where(l => l.wl_wc_id == cat.wc_id)
+                                UrlArr = _lstLinks.Where(l => l.wl_category_id == cat.wc_id)
                                 .Select(l => new WebsiteJson
                                 {
                                     Name = l.wl_name,
