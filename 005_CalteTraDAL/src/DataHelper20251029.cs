@@ -130,7 +130,7 @@ namespace CalteTra.DAL
                 {
                     foreach (var item in values)
                     {
-                        command.Parameters.AddWithValue($"@{item.Key}", item.Value);
+                        command.Parameters.AddWithValue($"@{item.Key}", item.Value ?? DBNull.Value);
                     }
 
                     n = command.ExecuteNonQuery();
@@ -157,7 +157,7 @@ namespace CalteTra.DAL
                 {
                     foreach (var item in values)
                     {
-                        command.Parameters.AddWithValue($"@{item.Key}", item.Value);
+                        command.Parameters.AddWithValue($"@{item.Key}", item.Value ?? DBNull.Value);
                     }
 
                     object result = command.ExecuteScalar();
@@ -234,7 +234,7 @@ namespace CalteTra.DAL
                     {
                         foreach (var item in paras)
                         {
-                            command.Parameters.AddWithValue($"@{item.Key}", item.Value);
+                            command.Parameters.AddWithValue($"@{item.Key}", item.Value ?? DBNull.Value);
                         }
                     }
 
@@ -282,7 +282,7 @@ namespace CalteTra.DAL
                     {
                         foreach (var item in paras)
                         {
-                            command.Parameters.AddWithValue($"@{item.Key}", item.Value);
+                            command.Parameters.AddWithValue($"@{item.Key}", item.Value ?? DBNull.Value);
                         }
                     }
                     using (var reader = command.ExecuteReader())
@@ -324,7 +324,7 @@ namespace CalteTra.DAL
                     {
                         foreach (var item in paras)
                         {
-                            command.Parameters.AddWithValue($"@{item.Key}", item.Value);
+                            command.Parameters.AddWithValue($"@{item.Key}", item.Value ?? DBNull.Value);
                         }
                     }
                     
@@ -366,7 +366,7 @@ namespace CalteTra.DAL
                     {
                         foreach (var item in paras)
                         {
-                            command.Parameters.AddWithValue($"@{item.Key}", item.Value);
+                            command.Parameters.AddWithValue($"@{item.Key}", item.Value ?? DBNull.Value);
                         }
                     }
 
@@ -488,7 +488,7 @@ namespace CalteTra.DAL
                     {
                         foreach (var item in wherevalues)
                         {
-                            command.Parameters.AddWithValue($"@{item.Key}", item.Value);
+                            command.Parameters.AddWithValue($"@{item.Key}", item.Value ?? DBNull.Value);
                         }
                     }
                    
@@ -523,13 +523,13 @@ namespace CalteTra.DAL
                 {
                     foreach (var item in values)
                     {
-                        command.Parameters.AddWithValue($"@{item.Key}", item.Value);
+                        command.Parameters.AddWithValue($"@{item.Key}", item.Value ?? DBNull.Value);
                     }
                     if (wherevalues != null)
                     {
                         foreach (var item in wherevalues)
                         {
-                            command.Parameters.AddWithValue($"@{item.Key}", item.Value);
+                            command.Parameters.AddWithValue($"@{item.Key}", item.Value ?? DBNull.Value);
                         }
                     }
                         
@@ -558,7 +558,7 @@ namespace CalteTra.DAL
                 {
                     foreach (var item in values)
                     {
-                        command.Parameters.AddWithValue($"@{item.Key}", item.Value);
+                        command.Parameters.AddWithValue($"@{item.Key}", item.Value ?? DBNull.Value);
                     }
 
                     n = command.ExecuteNonQuery();

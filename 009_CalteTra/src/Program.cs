@@ -61,6 +61,8 @@ builder.Services.AddControllersWithViews(options =>
     options.Filters.Add<SecurityAuditActionFilter>();
     options.Filters.Add<BearerTokenActionFilter>();
     options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
+    // 动作先设 Response.ContentType = "application/json; charset=utf-8" 再返回已序列化的字符串时（SystemInfo 的 VIP/CST/RDI/NML），原样写出。
+    options.OutputFormatters.OfType<Microsoft.AspNetCore.Mvc.Formatters.StringOutputFormatter>().First().SupportedMediaTypes.Add("application/json; charset=utf-8");
 });
 
 var app = builder.Build();

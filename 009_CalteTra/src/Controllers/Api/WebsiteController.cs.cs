@@ -22,7 +22,7 @@ namespace CalteTra.Controllers.Api
     /// </summary>
     [Route("api/[controller]")]
     [ApiController]
-    public class WebsiteCategoriesController : ControllerBase
+    public class WebsiteCategoriesController : BearerControllerBase
     {
         /// <summary>
         /// The serialized response is held in a field. ASP.NET Core creates a new controller per
@@ -45,6 +45,7 @@ namespace CalteTra.Controllers.Api
         public string Post([FromBody] WebsiteCategoriesRequest req)
         {
             this.request = req;
+            req.Token = BearerToken; // the token comes as Authorization: Bearer (Token is not read from the body)
 
             if (req.Act == "GetList")
             {
@@ -240,7 +241,7 @@ namespace CalteTra.Controllers.Api
     /// </summary>
     [Route("api/[controller]")]
     [ApiController]
-    public class WebsiteLinksController : ControllerBase
+    public class WebsiteLinksController : BearerControllerBase
     {
         private string res = "";
         private WebsiteLinksRequest request;
@@ -262,6 +263,7 @@ namespace CalteTra.Controllers.Api
         public string Post([FromBody] WebsiteLinksRequest req)
         {
             this.request = req;
+            req.Token = BearerToken; // the token comes as Authorization: Bearer (Token is not read from the body)
 
             if (req.Act == "GetList")
             {

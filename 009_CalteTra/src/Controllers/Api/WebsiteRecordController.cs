@@ -12,7 +12,7 @@ namespace CalteTra.Controllers.Api
 {
     [Route("Api/[controller]")]
     [ApiController]
-    public class WebsiteRecordController : ControllerBase
+    public class WebsiteRecordController : BearerControllerBase
     {
         WebsiteRecordReqeust request;
         private readonly IWebHostEnvironment _env;
@@ -32,6 +32,7 @@ namespace CalteTra.Controllers.Api
         public string Post([FromBody] WebsiteRecordReqeust req)
         {
             request = req;
+            req.Token = BearerToken; // the token comes as Authorization: Bearer (Token is not read from the body)
             if (req.Act == "Add") Add();
             else if (req.Act == "GetData") GetData();
             else if(req.Act == "UpdateData") UpdateData();
