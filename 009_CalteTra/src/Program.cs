@@ -61,6 +61,8 @@ builder.Services.AddControllersWithViews(options =>
     options.Filters.Add<SecurityAuditActionFilter>();
     options.Filters.Add<BearerTokenActionFilter>();
     options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
+    // 动作先设 Response.ContentType = "application/json; charset=utf-8" 再返回已序列化的字符串时（SystemInfo 的 VIP/CST/RDI/NML），原样写出。
+    options.OutputFormatters.OfType<Microsoft.AspNetCore.Mvc.Formatters.StringOutputFormatter>().First().SupportedMediaTypes.Add("application/json; charset=utf-8");
 });
 
 var app = builder.Build();
@@ -69,7 +71,10 @@ var app = builder.Build();
 app.UseMiddleware<Ipv6RemoteAccessMiddleware>();
 app.UseMiddleware<VisitorTrackingMiddleware>();
 app.UseMiddleware<UploadsAuthorizationMiddleware>();
-app.UseStaticFiles();
+// 视频 HLS（VideoController）转码到 wwwroot/hls_cache 后重定向到 index.m3u8，默认的类型表里没有 .m3u8。
+var staticContentTypes = new Microsoft.AspNetCore.StaticFiles.FileExtensionContentTypeProvider();
+staticContentTypes.Mappings[".m3u8"] = "application/vnd.apple.mpegurl";
+app.UseStaticFiles(new StaticFileOptions { ContentTypeProvider = staticContentTypes });
 app.UseRouting();
 app.MapControllerRoute("default", "{controller}/{action=Index}/{id?}");
 
