@@ -4,6 +4,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using ObsaRix;
 using ZXing;
 using ZXing.Common;
 using ZXing.QrCode;
@@ -32,8 +33,8 @@ namespace App
             this.url = url;
             Title = "二维码";
             Width = windowWidth;
-            Background = BrushHelper.dbk();
-            Foreground = BrushHelper.qd();
+            Background = MainWindowAppearance.Surface;
+            Foreground = MainWindowAppearance.Text;
             FontFamily = new FontFamily("Microsoft YaHei, Segoe UI");
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             SizeToContent = SizeToContent.Height;
@@ -76,8 +77,8 @@ namespace App
                 Width = qrImageWidth + 20,
                 Margin = new Thickness(0, 12, 0, 0),
                 Padding = new Thickness(8),
-                Background = BrushHelper.pz(),
-                BorderBrush = BrushHelper.qc(),
+                Background = MainWindowAppearance.Card,
+                BorderBrush = MainWindowAppearance.Outline,
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(8)
             };
@@ -96,7 +97,7 @@ namespace App
                 VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
                 ToolTip = "点击复制按钮即可复制完整链接"
             };
-            BrushHelper.py(linkTextBox);
+            MainWindowAppearance.StyleTextBox(linkTextBox);
             linkTextBox.BorderThickness = new Thickness(0);
             AutomationProperties.SetName(linkTextBox, "连接地址");
             linkGrid.Children.Add(linkTextBox);
@@ -111,7 +112,7 @@ namespace App
                     new System.Windows.Shapes.Path
                     {
                         Data = Geometry.Parse("M8 6H18V16H8Z M4 8H6V18H16V20H4Z"),
-                        Stroke = BrushHelper.qf(),
+                        Stroke = MainWindowAppearance.Cyan,
                         StrokeThickness = 1.8,
                         StrokeStartLineCap = PenLineCap.Round,
                         StrokeEndLineCap = PenLineCap.Round,
@@ -133,7 +134,7 @@ namespace App
                 VerticalAlignment = VerticalAlignment.Center,
                 ToolTip = "复制链接"
             };
-            BrushHelper.py(copyButton, BrushHelper.pz(), BrushHelper.qf(), BrushHelper.qc());
+            MainWindowAppearance.StyleButton(copyButton, MainWindowAppearance.Card, MainWindowAppearance.Cyan, MainWindowAppearance.Outline);
             AutomationProperties.SetName(copyButton, "复制链接");
             copyButton.Click += OnCopyButtonClick;
             Grid.SetColumn(copyButton, 1);
@@ -146,7 +147,7 @@ namespace App
                 Margin = new Thickness(0, 6, 0, 0),
                 FontSize = 12,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = BrushHelper.qe(),
+                Foreground = MainWindowAppearance.Muted,
                 Visibility = Visibility.Collapsed
             };
             panel.Children.Add(copyStatusText);
@@ -158,7 +159,7 @@ namespace App
                 Margin = new Thickness(0, 10, 0, 0),
                 VerticalAlignment = VerticalAlignment.Top,
                 HorizontalContentAlignment = HorizontalAlignment.Center,
-                Foreground = BrushHelper.qi(),
+                Foreground = MainWindowAppearance.Warning,
                 FontSize = 12,
                 Content = "使用手机扫描二维码连接",
                 Visibility = isIpv6 ? Visibility.Collapsed : Visibility.Visible
@@ -183,12 +184,12 @@ namespace App
             {
                 copyAction(url);
                 copyStatusText.Text = "✅ 链接已复制到剪贴板";
-                copyStatusText.Foreground = BrushHelper.qf();
+                copyStatusText.Foreground = MainWindowAppearance.Cyan;
             }
             catch (Exception ex) when (ex is System.Runtime.InteropServices.ExternalException || ex is InvalidOperationException)
             {
                 copyStatusText.Text = "⚠️ 复制失败，请手动复制";
-                copyStatusText.Foreground = BrushHelper.qi();
+                copyStatusText.Foreground = MainWindowAppearance.Warning;
                 // Only the exception type is logged, never the link or the message text.
                 System.Diagnostics.Trace.TraceError("Copy congest link failed: {0}", ex.GetType().Name);
             }
