@@ -18,7 +18,6 @@ using ObsaRix.Utils;
 using CalteTra.BLL;
 using CalteTra.Model;
 using CalteTra.Utils;
-using static ObsaRix.Service.AppLocalizationService;
 using Border = System.Windows.Controls.Border;
 using ComboBox = System.Windows.Controls.ComboBox;
 using ContentAlignment = System.Drawing.ContentAlignment;

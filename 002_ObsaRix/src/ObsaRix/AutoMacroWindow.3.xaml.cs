@@ -124,7 +124,7 @@ namespace ObsaRix
             // 1. 插入如果活动窗口开头节点
             string jsonStart = JsonConvert.SerializeObject(new
             {
-                TargetWindow = softwareName
+                TargetSoftware = softwareName
             });
             // The start and its BlockEnd are inserted together, so the block structure stays
             // balanced for AutomationBlockStructure.Validate.

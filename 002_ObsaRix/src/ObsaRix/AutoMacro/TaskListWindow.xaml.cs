@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using ObsaRix.BLL;
 using ObsaRix.Utils;
 using CalteTra.BLL;
 using CalteTra.DAL;
