@@ -40,8 +40,8 @@ namespace ObsaRix
 
         #region 代码创建的控件
         private Button Btn_StartWebSite, Btn_StopWebSite, Btn_OpenAI, Btn_FullAmountAddFile, Btn_FloderToDatabase, Btn_ImportBrowserBookmarks;
-        private Button btn_open_website, btn_reset_count, btn_manage_permission, btn_manage_user, btn_enable_public_network_user;
-        private StackPanel rechargePanel, exitPanel, _logStackPanel;
+        private Button btn_open_website, btn_reset_count, btn_manage_permission, btn_enable_public_network_user;
+        private StackPanel rechargePanel, _logStackPanel;
         private TextBlock nicknameText;
         private Label labProgressPersent, lab_voice_lisener, _labConvertVideoStatus;
         private ProgressBar pbUnzipProgress, _progressBarConvertVideo;
