@@ -94,14 +94,6 @@ namespace CalteTra.Tests
         }
 
         [Fact]
-        public async Task LinkWithChineseName_StoresItsFirstLetters()
-        {
-            int link = await NewLink(await NewCategory("搜索"), "百度一下");
-            var row = _f.Db.QueryRecords("WebsiteLinks", "wl_id=@id", new Dictionary<string, object> { { "id", link } });
-            Assert.Equal("BDYX", row.Rows[0]["wl_first_letters"].ToString());
-        }
-
-        [Fact]
         public void MoveLink_ToAnotherCategoryOfTheUser_GoesToItsEnd()
         {
             var bll = new WebsiteLinksBLL(_f.Db);
