@@ -1,5 +1,6 @@
 using System.Data;
 using System.Data.SqlTypes;
+using System.Data.SQLite;
 using System.Runtime.CompilerServices;
 using Microsoft.Data.Sqlite;
 using CalteTra.Model;
@@ -507,6 +508,22 @@ namespace CalteTra.DAL
            
         }
 
+
+        /// <summary>
+        /// 实现正则匹配
+        /// </summary>
+        [SQLiteFunction(Name = "REGEXP", Arguments = 2, FuncType = FunctionType.Scalar)]
+        public class RegexpFunction : SQLiteFunction
+        {
+            public override object Invoke(object[] args)
+            {
+                // A DB NULL argument turns into an empty string here. If the SQL NULL arrives as a
+                // null reference, ToString throws.
+                var pattern = args[0].ToString();
+                var input = args[1].ToString();
+                return Regex.IsMatch(input, pattern);
+            }
+        }
 
         private enum SqlConnectionOwnership
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SQLite;
 using CalteTra.Model;
 namespace CalteTra.DAL
 {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Data;
 using System.Data.Common;
 using CalteTra.Model;

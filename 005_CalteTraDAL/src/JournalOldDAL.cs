@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Data.SQLite;
 using System.Data;
 using System.Data.Common;
 using CalteTra.Model;

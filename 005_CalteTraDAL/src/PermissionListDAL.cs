@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Data;
 using System.Data.Common;
 using CalteTra.Model;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SQLite;
 using System.Web;
 using CalteTra.Model;
 using CalteTra.Utils;
