@@ -571,10 +571,7 @@ public enum WebsiteFirewallRuleState
     /// Set by the desktop, never by a check: the site stopped, the account changed or the port
     /// moved before the result could be used.
     /// </summary>
-    Desktop,
-    // Names the desktop windows use for the same states.
-    Allow = Ready,
-    Indeterminate = CheckFailed
+    Desktop
 }
 
 /// <summary>
@@ -589,13 +586,6 @@ public enum WebsiteFirewallApplyState
     PolicyBlocked,
     CheckFailed,
     FirewallDisabled,
-    // Names the desktop windows use for the same states: Cancelled is a declined elevation prompt.
-    Ready = Success,
-    Converged = Success,
-    Blocked = PolicyBlocked,
-    Cancelled = PermissionDenied,
-    Applied = Success,
-    RequiresAdministrator = PermissionDenied,
     /// <summary>
     /// Set by the desktop, never by a check: the site is stopped or the account does not match,
     /// so the firewall was not touched.

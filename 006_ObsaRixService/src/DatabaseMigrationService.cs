@@ -19,6 +19,8 @@ namespace ObsaRix.Service
     {
         private const string OldDatabaseFileName = "MyHome.db";
         private const string CompletedMarkerFileName = "MyHomeBackupCompelete.txt";
+        // 旧版 DataHelper 打开 MyHome.db 时不带密码
+        private const string OldDatabaseKey = "";
 
         public static string OldDatabasePath(string webSitePath) => Path.Combine(webSitePath, OldDatabaseFileName);
 
@@ -46,33 +48,39 @@ namespace ObsaRix.Service
                 connection.Open();
                 using (var attach = connection.CreateCommand())
                 {
-                    attach.CommandText = "ATTACH DATABASE @path AS old";
+                    // 不写 KEY 时 SQLite3 Multiple Ciphers 会用新库的密钥去读旧库
+                    attach.CommandText = "ATTACH DATABASE @path AS old KEY @key";
                     attach.Parameters.AddWithValue("@path", oldDbPath);
+                    attach.Parameters.AddWithValue("@key", OldDatabaseKey);
                     attach.ExecuteNonQuery();
                 }
-                List<string> tables = ReadNames(connection, "SELECT name FROM main.sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%'")
-                    .Intersect(ReadNames(connection, "SELECT name FROM old.sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%'"), StringComparer.OrdinalIgnoreCase)
-                    .ToList();
-                for (int i = 0; i < tables.Count; i++)
+                try
                 {
-                    string table = tables[i];
-                    progress?.Invoke(i * 100.0 / tables.Count, "正在迁移数据：" + table);
-                    // 表名、列名来自两个库自己的结构表，不是外部输入
-                    List<string> columns = ReadNames(connection, $"SELECT name FROM pragma_table_info('{table}', 'main')")
-                        .Intersect(ReadNames(connection, $"SELECT name FROM pragma_table_info('{table}', 'old')"), StringComparer.OrdinalIgnoreCase)
+                    List<string> tables = ReadNames(connection, "SELECT name FROM main.sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%'")
+                        .Intersect(ReadNames(connection, "SELECT name FROM old.sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%'"), StringComparer.OrdinalIgnoreCase)
                         .ToList();
-                    if (columns.Count == 0)
+                    for (int i = 0; i < tables.Count; i++)
                     {
-                        continue;
+                        string table = tables[i];
+                        progress?.Invoke(i * 100.0 / tables.Count, "正在迁移数据：" + table);
+                        // 表名、列名来自两个库自己的结构表，不是外部输入
+                        List<string> columns = ReadNames(connection, $"SELECT name FROM pragma_table_info('{table}', 'main')")
+                            .Intersect(ReadNames(connection, $"SELECT name FROM pragma_table_info('{table}', 'old')"), StringComparer.OrdinalIgnoreCase)
+                            .ToList();
+                        if (columns.Count == 0)
+                        {
+                            continue;
+                        }
+                        string columnList = string.Join(", ", columns.Select(column => "\"" + column + "\""));
+                        using var copy = connection.CreateCommand();
+                        copy.CommandText = $"INSERT OR IGNORE INTO main.\"{table}\" ({columnList}) SELECT {columnList} FROM old.\"{table}\"";
+                        int rows = copy.ExecuteNonQuery();
+                        LogUtils.LogInfo($"迁移表 {table}：{rows} 行", LogType.UpdateInfo);
                     }
-                    string columnList = string.Join(", ", columns.Select(column => "\"" + column + "\""));
-                    using var copy = connection.CreateCommand();
-                    copy.CommandText = $"INSERT OR IGNORE INTO main.\"{table}\" ({columnList}) SELECT {columnList} FROM old.\"{table}\"";
-                    int rows = copy.ExecuteNonQuery();
-                    LogUtils.LogInfo($"迁移表 {table}：{rows} 行", LogType.UpdateInfo);
                 }
-                using (var detach = connection.CreateCommand())
+                finally
                 {
+                    using var detach = connection.CreateCommand();
                     detach.CommandText = "DETACH DATABASE old";
                     detach.ExecuteNonQuery();
                 }

@@ -441,6 +441,7 @@ namespace ObsaRix.Service
 
         /// <summary>
         /// Files every downloaded path into the user's index and throws on the first problem.
+        /// Each file is first moved from the task directory into the user's download folder.
         /// Registered stays false, so the next pass retries the whole list, including files already
         /// filed.
         /// </summary>
@@ -456,16 +457,30 @@ namespace ObsaRix.Service
                 throw new InvalidOperationException("下载任务没有可登记的文件");
             var normalizedDirectoryPath = Path.GetFullPath(directoryPath).TrimEnd(Path.DirectorySeparatorChar) +
                                           Path.DirectorySeparatorChar;
+            // EnsureUserDownloadFolder 建好的用户下载目录（下载文件/账号N），下载窗口也看这里
+            var userFolder = Path.Combine(mUploadsPath, FileBLL.DownloadFolderName, "账号" + record.UserId);
+            var filedPaths = new List<string>();
             foreach (var filePath in filePaths)
             {
                 // Each path must lie in the task directory. One outside stops filing at that
                 // point.
                 if (!Path.GetFullPath(filePath).StartsWith(normalizedDirectoryPath, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("下载文件不在任务目录中");
-                error = mFileBLL.RegisterCompletedDownload(mUploadsPath, filePath, record.UserId);
+                var target = Path.Combine(userFolder, Path.GetRelativePath(normalizedDirectoryPath, Path.GetFullPath(filePath)));
+                if (File.Exists(filePath))
+                {
+                    // 同名文件已在下载目录时，与 FileBLL.Insert 一样加上时间戳
+                    if (File.Exists(target))
+                        target = Path.Combine(Path.GetDirectoryName(target)!, Path.GetFileNameWithoutExtension(target) + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + Path.GetExtension(target));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    File.Move(filePath, target);
+                }
+                error = mFileBLL.RegisterCompletedDownload(mUploadsPath, target, record.UserId);
                 if (!string.IsNullOrEmpty(error))
                     throw new InvalidOperationException(error);
+                filedPaths.Add(target);
             }
+            record.FilePathsJson = JsonConvert.SerializeObject(filedPaths);
             record.Registered = true;
             record.ErrorMessage = string.Empty;
         }

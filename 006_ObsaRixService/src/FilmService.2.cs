@@ -45,7 +45,7 @@ namespace ObsaRix.Service
                 // 不中断主流程
             }
         }
-        public async Task GetFilmInfoAsync()
+        public async Task GetFilmInfoAsync(string fileId = null)
         {
             // The volatile flag stops a second run from starting while one is active; the check
             // and the set are separate steps, so two calls arriving together can both get through.
@@ -59,7 +59,7 @@ namespace ObsaRix.Service
                 FileBLL mFileBLL = new FileBLL(_dataHelper);
                 SystemInfoBLL mSystemInfoBLL = new SystemInfoBLL(_dataHelper);
                 SystemInfoModel mSystemInfoModel = mSystemInfoBLL.GetTop1Model();
-                List<FileModel> mFileModels = mFileBLL.GetNoPosterFilms();
+                List<FileModel> mFileModels = mFileBLL.GetNoPosterFilms(fileId);
                 if (mFileModels == null || mFileModels.Count == 0)
                 {
                     return;

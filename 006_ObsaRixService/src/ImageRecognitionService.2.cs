@@ -136,28 +136,30 @@ namespace ObsaRix.Service
         /// <summary>
         /// 异步扫描并更新待打标签的图片
         /// </summary>
-        public async Task SetWaitSetTagsPicAsync()
+        public async Task<bool> SetWaitSetTagsPicAsync()
         {
             // 防止并发重叠执行
-            if (_isProcessing) return;
+            if (_isProcessing) return false;
             // This flag is cleared only in the finally block, so any failure inside the scan still
             // allows the next call to run.
             _isProcessing = true;
 
             try
             {
+                // 只有AI识图开关为1时才识别
+                if (new SystemInfoBLL(_dataHelper).GetImageRecognitionState() != 1) return false;
                 var mFileBLL = new FileBLL(_dataHelper);
-                List<FileModel> waitFile = mFileBLL.GetWaitSetTagsPic();
+                List<FileModel> waitFile = mFileBLL.GetWaitSetTagsPic(20);
 
                 // Nothing is pending, so the method returns before the model existence check and
                 // the model load.
-                if (waitFile == null || waitFile.Count == 0) return;
+                if (waitFile == null || waitFile.Count == 0) return true;
                 // If the model is missing, no picture is touched, and the pending rows stay
                 // pending for a later call.
                 if (!File.Exists(_modelPath))
                 {
                     LogUtils.LogInfo($"[ImageRecognitionService] 错误：找不到模型文件，路径: {_modelPath}", LogType.GetPicTags);
-                    return;
+                    return false;
                 }
 
                 // 在后台线程池中执行极其繁重的 ONNX 推理
@@ -237,6 +239,8 @@ namespace ObsaRix.Service
                         }
                     }
                 });
+                // 处理完这一批后没有待识别的图片才返回 true
+                return mFileBLL.GetWaitSetTagsPic(1).Count == 0;
             }
             catch (Exception ex)
             {
@@ -248,6 +252,7 @@ namespace ObsaRix.Service
                     errorMsg += $" | InnerException: {ex.InnerException.Message}";
                 }
                 LogUtils.LogInfo($"[ImageRecognitionService] 顶层服务发生异常: {errorMsg}", LogType.GetPicTags);
+                return false;
             }
             finally
             {

@@ -146,13 +146,13 @@ public class SystemInfoBLL
         return mSystemInfoDAL.SetWaitConvertVideo(ConvertVideo);
     }
 
-    public int SetWaitGetThumbnail(bool GetThumbnail)
+    public int SetWaitGetThumbnail(bool isWait)
     {
-        return mSystemInfoDAL.SetWaitGetThumbnail(GetThumbnail);
+        return mSystemInfoDAL.SetWaitGetThumbnail(isWait);
     }
-    public int SetWaitGetPoster(bool waitGetPoster)
+    public int SetWaitGetPoster(bool isWait)
     {
-        return mSystemInfoDAL.SetWaitGetPoster(waitGetPoster);
+        return mSystemInfoDAL.SetWaitGetPoster(isWait);
     }
 
     public int SetWaitGetPosterImmediately()

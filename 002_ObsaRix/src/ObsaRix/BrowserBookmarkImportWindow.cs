@@ -28,7 +28,8 @@ namespace ObsaRix
         private readonly Button _openWebsiteButton;
         private readonly CancellationTokenSource _cancellation = new CancellationTokenSource();
 
-        public BrowserBookmarkImportWindow(BrowserBookmarkImportBLL bll, int websitePort)
+        /// <summary>MainWindow 在端口之后传入五个 null，本窗口不使用它们。</summary>
+        public BrowserBookmarkImportWindow(BrowserBookmarkImportBLL bll, int websitePort, object unused1, object unused2, object unused3, object unused4, object unused5)
         {
             _bll = bll;
             _websitePort = websitePort;

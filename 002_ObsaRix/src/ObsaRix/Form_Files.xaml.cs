@@ -16,6 +16,7 @@ using CalteTra.Model;
 using CalteTra.Utils;
 using ObsaRix.View;
 using SQLitePCL;
+using ObsaRix.BLL;
 using ObsaRix.Service;
 using ObsaRix.Config;
 

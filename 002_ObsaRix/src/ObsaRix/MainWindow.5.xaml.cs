@@ -95,6 +95,7 @@ namespace ObsaRix
                 ? firewallState
                 : WebsiteFirewallApplyState.NotApplied;
         }
+#if UNBINDREMOTEDEVICE_REPEAT // repeat of UnbindRemoteDeviceAsync (the fuller copy is in MainWindow.8.xaml.cs): kept out of the build
         /// <summary>
         /// Asks the cloud service to unbind this device for the current account. Failures come back
         /// as responses rather than exceptions, except cancellation outside shutdown.
@@ -104,6 +105,8 @@ namespace ObsaRix
         {
             Dispatcher.VerifyAccess();
             int ownerUserId = _mInt32RemoteDeviceOwnerUserId;
+            int accessTokenVersion =
+                RemoteDeviceUtil.GetCurrentAccessTokenVersion();
             string token = _mStringRemoteDeviceToken ?? string.Empty;
             RemoteDeviceRegistrationService service =
                 _mRemoteDeviceRegistrationService;
@@ -126,6 +129,8 @@ namespace ObsaRix
             try
             {
                 response = await service.UnbindAsync(
+                        ownerUserId,
+                        accessTokenVersion,
                         token,
                         cancellationToken)
                     .ConfigureAwait(true);
@@ -179,6 +184,7 @@ namespace ObsaRix
                 Message = "当前没有可登录的本地账号。"
             };
         }
+#endif
         private Task<JsonDetailResponse<RemoteDeviceIdentityStore.ReportConfirmation>>
             SetRemoteDeviceDiscoveryAsync(
                 bool enabled,
@@ -340,7 +346,7 @@ namespace ObsaRix
 
             // A distinct status lets the window tell missing elevation apart from other firewall
             // failures.
-            if (firewallState == WebsiteFirewallApplyState.RequiresAdministrator)
+            if (firewallState == WebsiteFirewallApplyState.PermissionDenied)
             {
                 return RemoteDeviceDiscoveryFailure(
                     act,
@@ -350,7 +356,7 @@ namespace ObsaRix
                         : "关闭互联网连接需要以管理员身份重新打开本应用。");
             }
 
-            if (firewallState != WebsiteFirewallApplyState.Applied)
+            if (firewallState != WebsiteFirewallApplyState.Success)
             {
                 return RemoteDeviceDiscoveryFailure(
                     act,
@@ -751,9 +757,11 @@ namespace ObsaRix
                         rebind: true),
                     EnsureRemoteDeviceIpv6FirewallAsync,
                     UnbindRemoteDeviceAsync,
+                    null,
                     RefreshRemoteDeviceCloudStateAsync,
                     CheckRemoteDeviceMembershipAsync,
                     OpenMembershipCenter,
+                    null,
                     mWebsiteProcessManager.ReadEngineerWechat(),
                     CheckRemoteDeviceIpv6FirewallAsync)
                 {

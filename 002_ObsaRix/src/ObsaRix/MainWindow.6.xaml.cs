@@ -182,7 +182,7 @@ namespace ObsaRix
                     if(!IsRemoteDeviceAccountCurrent(userId, localToken, loginVersion))
                         throw new OperationCanceledException(cancellationToken);
 
-                    if(firewallState != WebsiteFirewallApplyState.Converged)
+                    if(firewallState != WebsiteFirewallApplyState.Success)
                     {
                         string message = WebsiteFirewallAccess.GetIpv6FailureMessage(firewallState);
                         WriteRemoteDeviceHostLog(message);

@@ -14,6 +14,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
+using ObsaRix.BLL;
 using ObsaRix.Config;
 using ObsaRix.Service;
 using ObsaRix.Utils;
@@ -180,7 +181,7 @@ namespace ObsaRix
                                 {
                                     // Film details are fetched only for videos whose thumbnail had
                                     // no error and exists on disk, not for the icon fallback.
-                                    await mFilmService.GetFilmInfoAsync();
+                                    await mFilmService.GetFilmInfoAsync(ent_file.f_id);
                                 }
                             }
                         }

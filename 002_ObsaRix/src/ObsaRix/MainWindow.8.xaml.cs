@@ -22,6 +22,7 @@ using System.Windows.Forms;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
+using ObsaRix.BLL;
 using ObsaRix.Data;
 using ObsaRix.Service;
 using ObsaRix.Utils;
@@ -219,6 +220,83 @@ namespace ObsaRix
                 WriteRemoteDeviceHostLog("设备上报权限已被拒绝，自动维护已暂停，请检查设备解绑或发现开关状态。");
             }
             return result;
+        }
+
+        /// <summary>确认账号后清除本机访问状态，再向云端解绑。</summary>
+        private async Task<JsonDetailResponse<ReportConfirmation>> UnbindRemoteDeviceAsync(CancellationToken cancellationToken)
+        {
+            Dispatcher.VerifyAccess();
+            var ownerUserId = _mInt32RemoteDeviceOwnerUserId;
+            var loginVersion = _mInt32RemoteDeviceLoginVersion;
+            var accountToken = _mStringRemoteDeviceToken;
+            cancellationToken.ThrowIfCancellationRequested();
+            if (!IsRemoteDeviceAccountCurrent(ownerUserId, accountToken, loginVersion))
+            {
+                return RemoteDeviceDiscoveryFailure(
+                    "Unbind", ApiStatusCode.Status_Token_Err, "请等待当前云端账号确认后重试解绑。");
+            }
+            await _mTaskRemoteDeviceRegistrationStopping;
+            cancellationToken.ThrowIfCancellationRequested();
+            if (!IsRemoteDeviceAccountCurrent(ownerUserId, accountToken, loginVersion))
+            {
+                throw new OperationCanceledException(cancellationToken);
+            }
+
+            try
+            {
+                var systemInfo = mSystemInfoBLL.GetTop1Model();
+                if (systemInfo == null ||
+                    !string.Equals(systemInfo.si_ui_token, accountToken, StringComparison.Ordinal))
+                {
+                    return RemoteDeviceDiscoveryFailure(
+                        "Unbind", ApiStatusCode.Status_Token_Err, "登录已变化，请重新验证后重试解绑。");
+                }
+                // Local access state is cleared before the cloud is asked to unbind. If saving the
+                // cleared device id fails, the method returns before any cloud call is made.
+                var store = new RemoteDeviceIdentityStore(ownerUserId);
+                // PrepareUnbind runs off the UI thread. The token only prevents it from starting,
+                // and the await resumes on the dispatcher before the account is checked again.
+                await Task.Run(store.PrepareUnbind, cancellationToken);
+                if (!IsRemoteDeviceAccountCurrent(ownerUserId, accountToken, loginVersion))
+                {
+                    throw new OperationCanceledException(cancellationToken);
+                }
+                _mRemoteDevicePresenceService?.RefreshDiscoveryState();
+                // A result of zero or less means the cleared device id was not stored, so
+                // unbinding stops here.
+                if (mSystemInfoBLL.SetRemoteDeviceId("") <= 0)
+                {
+                    return RemoteDeviceDiscoveryFailure(
+                        "Unbind", ApiStatusCode.Status_Err_Status, "本机访问状态尚未保存，请检查存储后重试解绑。");
+                }
+                _mRemoteDeviceReportScheduler?.RequestRefresh();
+
+                cancellationToken.ThrowIfCancellationRequested();
+                _mRemoteDeviceRegistrationService ??= new RemoteDeviceRegistrationService(ownerUserId);
+                var registrationService = _mRemoteDeviceRegistrationService;
+                var result = await registrationService.UnbindAsync(accountToken, cancellationToken);
+                cancellationToken.ThrowIfCancellationRequested();
+                if (!IsRemoteDeviceAccountCurrent(ownerUserId, accountToken, loginVersion) ||
+                    !ReferenceEquals(registrationService, _mRemoteDeviceRegistrationService))
+                {
+                    throw new OperationCanceledException(cancellationToken);
+                }
+                return result;
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception)
+            {
+                if (!IsRemoteDeviceAccountCurrent(ownerUserId, accountToken, loginVersion))
+                {
+                    throw new OperationCanceledException(cancellationToken);
+                }
+                WriteRemoteDeviceHostLog("解绑尚未确认完成，已保留原身份；请检查存储及网络后重试解绑。");
+                return RemoteDeviceDiscoveryFailure(
+                    "Unbind", ApiStatusCode.Status_Err, "解绑尚未确认完成，请检查存储及网络后重试解绑。");
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using ObsaRix.BLL;
 using ObsaRix.Service;
 using ObsaRix.Utils;
 using CalteTra.BLL;
@@ -165,11 +166,11 @@ public partial class MainWindow : Window
             // These flags are only set here, never cleared, and only when pending work is found.
             if (mFileBLL.GetNoThumbnailFiles(1).Count > 0)
             {
-                mSystemInfoBLL.SetWaitGetThumbnail(true);
+                mSystemInfoBLL.SetWaitGetThumbnail(isWait: true);
             }
             if (mFileBLL.GetNoPosterFilms().Count > 0 || mFloderListBLL.GetNoPosterFilmFolders().Count > 0)
             {
-                mSystemInfoBLL.SetWaitGetPoster(true);
+                mSystemInfoBLL.SetWaitGetPoster(isWait: true);
             }
 
             // Window_Activated calls this method on every activation, so everything in it must
@@ -506,7 +507,7 @@ public partial class MainWindow : Window
         private void Btn_ImportBrowserBookmarks_Click(object sender, RoutedEventArgs e)
         {
             var bll = new BrowserBookmarkImportBLL(new DataHelper20251029(this.DbPath));
-            var win = new BrowserBookmarkImportWindow(bll, this.WebSitePort)
+            var win = new BrowserBookmarkImportWindow(bll, this.WebSitePort, null, null, null, null, null)
             {
                 Owner = this
             };

@@ -1,3 +1,4 @@
+using ObsaRix.BLL;
 using ObsaRix.Config;
 using ObsaRix.Service;
 using ObsaRix.Utils;
@@ -440,7 +441,7 @@ namespace ObsaRix
 
             switch (state)
             {
-                case WebsiteFirewallRuleState.Allow:
+                case WebsiteFirewallRuleState.Ready:
                     return true;
                 case WebsiteFirewallRuleState.Missing:
                 case WebsiteFirewallRuleState.Blocked:
@@ -481,7 +482,7 @@ namespace ObsaRix
                 {
                     return;
                 }
-                if (state == WebsiteFirewallRuleState.Allow)
+                if (state == WebsiteFirewallRuleState.Ready)
                 {
                     DarkMessageBox.Show(
                         $"当前网络下 TCP {port} 已具备入站放行条件，无需重复绑定。",
@@ -490,7 +491,7 @@ namespace ObsaRix
                         MessageBoxImage.Information);
                     return;
                 }
-                if (state == WebsiteFirewallRuleState.Indeterminate)
+                if (state == WebsiteFirewallRuleState.CheckFailed)
                 {
                     DarkMessageBox.Show(
                         "暂时无法确认端口绑定状态，尚未修改规则。请稍后通过“设置 → 端口绑定”重试。",
@@ -505,7 +506,7 @@ namespace ObsaRix
                     return;
                 }
 
-                // Reached only for the remaining state, a missing rule. Allow, Indeterminate and
+                // Reached only for the remaining state, a missing rule. Ready, CheckFailed and
                 // Blocked have each returned above with their own message.
                 MessageBoxResult confirmation = DarkMessageBox.Show(
                     this,
@@ -534,7 +535,7 @@ namespace ObsaRix
                 {
                     return;
                 }
-                if (result == WebsiteFirewallApplyState.Ready)
+                if (result == WebsiteFirewallApplyState.Success)
                 {
                     LogUtils.LogInfo(
                         $"Windows 防火墙规则 CalteTra 已允许专用和公用网络的本地子网访问 TCP {port}，边缘遍历已禁用。",
@@ -552,15 +553,15 @@ namespace ObsaRix
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                 }
-                else if (result == WebsiteFirewallApplyState.Blocked)
+                else if (result == WebsiteFirewallApplyState.PolicyBlocked)
                 {
                     ShowWebsitePortBlockedMessage(port);
                 }
                 else
                 {
-                    // Every result other than Ready, Blocked and Cancelled falls into the generic
-                    // failure text. Both texts are logged as errors as well as shown.
-                    string details = result == WebsiteFirewallApplyState.Cancelled
+                    // Every result other than Success, PolicyBlocked and PermissionDenied falls into the
+                    // generic failure text. Both texts are logged as errors as well as shown.
+                    string details = result == WebsiteFirewallApplyState.PermissionDenied
                         ? "未完成管理员授权，端口尚未绑定。需要时可再次点击“设置 → 端口绑定”重试。"
                         : "端口绑定或复查失败，尚未确认放行。请检查系统权限后通过“设置 → 端口绑定”重试。";
                     LogUtils.LogInfo(

@@ -98,6 +98,7 @@ namespace ObsaRix.Setting
         // 最近一次失败的开关操作（EnableDiscovery/DisableDiscovery），用于“重试”
         private string _failedAct;
 
+        /// <summary>MainWindow 在 unbind 与 openMembershipCenter 之后各传入一个 null（unused1、unused2），本窗口不使用它们。</summary>
         public Ipv6RemoteAccessWindow(
             Func<Ipv6AddressMonitor.Snapshot> readSnapshot,
             Func<bool> requestRefresh,
@@ -110,9 +111,11 @@ namespace ObsaRix.Setting
             Func<string, CancellationToken, Task<JsonDetailResponse<RemoteDeviceCloudClient.RegistrationData>>> rebind,
             Func<CancellationToken, Task<WebsiteFirewallApplyState>> ensureFirewall,
             Func<CancellationToken, Task<JsonDetailResponse<RemoteDeviceIdentityStore.ReportConfirmation>>> unbind,
+            object unused1,
             Func<CancellationToken, Task<JsonDetailResponse<RemoteDeviceCloudClient.RegistrationData>>> refreshCloudState,
             Func<CancellationToken, Task<JsonBaseResponse>> checkMembership,
             Action<Window> openMembershipCenter,
+            object unused2,
             string engineerWechat,
             Func<CancellationToken, Task<WebsiteFirewallRuleState>> checkFirewall)
         {
