@@ -35,7 +35,7 @@ namespace CalteTra.DAL
             var values = new Dictionary<string, object>
     {
         { "rm_tt", m.rm_tt },
-        { "rm_ct", m.rm_ct },
+        { "rm_ct", m.rm_ct ?? "" },
         { "rm_play_count", m.rm_play_count },
         { "rm_type", m.rm_type }
     };
@@ -73,7 +73,7 @@ namespace CalteTra.DAL
             var values = new Dictionary<string, object>
     {
         { "rm_tt", m.rm_tt },
-        { "rm_ct", m.rm_ct },
+        { "rm_ct", m.rm_ct ?? "" },
         { "rm_play_count", m.rm_play_count },
         { "rm_type", m.rm_type }
     };

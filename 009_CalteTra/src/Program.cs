@@ -75,6 +75,9 @@ app.UseMiddleware<UploadsAuthorizationMiddleware>();
 var staticContentTypes = new Microsoft.AspNetCore.StaticFiles.FileExtensionContentTypeProvider();
 staticContentTypes.Mappings[".m3u8"] = "application/vnd.apple.mpegurl";
 app.UseStaticFiles(new StaticFileOptions { ContentTypeProvider = staticContentTypes });
+// 文件保存在 wwwroot/uploads，地址写作 /Uploads/…：区分大小写的文件系统上两种写法都指向 wwwroot/uploads（在守卫之后）。
+var uploadsFolder = Directory.CreateDirectory(Path.Combine(app.Environment.WebRootPath, "uploads")).FullName;
+app.UseStaticFiles(new StaticFileOptions { RequestPath = "/Uploads", FileProvider = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(uploadsFolder), ContentTypeProvider = staticContentTypes });
 app.UseRouting();
 app.MapControllerRoute("default", "{controller}/{action=Index}/{id?}");
 

@@ -817,9 +817,9 @@ namespace CalteTra.BLL
                 {
                     string newPermissionIds = PermissionUtil.GetIntStr(new List<int>(request.PermissionIds));
 
-                    // The stored value is compared with the string that PermissionUtil.GetIntStr
-                    // produces, so an identical set in the same format counts as no change.
-                    if (mFileModel.f_permission_ids == newPermissionIds)
+                    // FileDAL hands the stored value back as PermissionUtil.GetOutStr ("[1,3]"), so the
+                    // new set is compared in that form; an identical set in the same order counts as no change.
+                    if (mFileModel.f_permission_ids == PermissionUtil.GetOutStr(newPermissionIds))
                     {
                         isSuccess = false;
                         response.Status = ApiStatusCode.Status_Err;

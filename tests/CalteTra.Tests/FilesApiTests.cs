@@ -105,9 +105,12 @@ namespace CalteTra.Tests
             Assert.Equal("200", Status(await Files(new { Act = "GetPackageDownload", TaskId = task })));
 
             Assert.Equal("0", Status(await Files(new { Act = "GetFromQQ", Id = clip, QQName = "10001" })));
-            new ScriptsDAL(_factory.Services.GetRequiredService<DataHelper20251029>()).Insert(new ScriptsModel { s_name = "auto-1", s_script = "[]" });
+            var scripts = new ScriptsDAL(_factory.Services.GetRequiredService<DataHelper20251029>());
+            scripts.Insert(new ScriptsModel { s_name = "auto-1", s_script = "[]" });
             Assert.Equal("200", Status(await Files(new { Act = "GetFromQQ", Id = clip, QQName = "10001" })));
             Assert.Equal("文件正在运行中", (string)(await Files(new { Act = "GetFromQQResult" }))["Message"]!);
+            scripts.SetRunResult(Convert.ToInt32(scripts.GetModel("auto-1").s_id), "done");
+            Assert.Equal("200", Status(await Files(new { Act = "GetFromQQResult" })));
 
             int sub = await FolderId("/media/", "sub");
             var plan = await Files(new { Act = "GetMoveFilesInfoAndCreateFolder", SourcePath = "/media/", MovePath = "/moved/", FileIdArr = new[] { clip }, FloderIdArr = new[] { sub } });
@@ -120,6 +123,17 @@ namespace CalteTra.Tests
             Assert.Equal("200", Status(await Files(new { Act = "Delete", Id = song })));
             Assert.Equal("200", Status(await Files(new { Act = "DeleteSomeFiles", FileIdArr = new[] { root }, FloderIdArr = Array.Empty<int>() })));
             Assert.Equal("2", Status(await Files(new { Act = "GetList", Path = "/media/" })));
+        }
+
+        [Fact]
+        public async Task Files_EmptyRenameAndUnchangedPermissionRefused()
+        {
+            await Upload("/refuse/", "keep.jpg", new byte[] { 1 });
+            int id = await FileId("/refuse/", "keep.jpg");
+            Assert.Equal("0", Status(await Files(new { Act = "Rename", Id = id, Name = "" })));
+            Assert.True(File.Exists(Path.Combine(Uploads, "refuse", "keep.jpg")));
+            Assert.Equal("200", Status(await Files(new { Act = "SetPermission", Id = id, PermissionIds = new[] { 1, 3 } })));
+            Assert.Equal("未做任何修改", (string)(await Files(new { Act = "SetPermission", Id = id, PermissionIds = new[] { 1, 3 } }))["Message"]!);
         }
 
         [Fact]
@@ -178,14 +192,19 @@ namespace CalteTra.Tests
         }
 
         [Fact]
-        public async Task Video_HlsTranscodesIntoCache()
+        public async Task Video_HlsTranscodesIntoCache_ParallelRequestsLeaveTheServerAnswering()
         {
-            Directory.CreateDirectory(Uploads);
-            File.WriteAllBytes(Path.Combine(Uploads, "hls.mp4"), MakeVideo());
+            var video = MakeVideo();
+            var lists = Enumerable.Range(0, 6).Select(i => $"/hls_cache/hls{i}/index.m3u8").ToList();
+            for (int i = 0; i < 6; i++) File.WriteAllBytes(Path.Combine(Uploads, $"hls{i}.mp4"), video);
             var client = _factory.CreateClient(new Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-            var start = await client.GetAsync("api/Video/hls/hls.mp4");
-            Assert.Equal("/hls_cache/hls/index.m3u8", start.Headers.Location!.ToString());
-            Assert.StartsWith("#EXTM3U", await client.GetStringAsync("/hls_cache/hls/index.m3u8"));
+            var starts = await Task.WhenAll(Enumerable.Range(0, 6).Select(i => client.GetAsync($"api/Video/hls/hls{i}.mp4")));
+            Assert.Equal(lists, starts.Select(start => start.Headers.Location!.ToString()));
+            // 每个 ffmpeg 结束时关闭它的日志流：服务器（这个测试进程）要活过这些时刻。
+            foreach (var list in lists)
+                for (int i = 0; i < 100 && !(await client.GetStringAsync(list)).Contains("#EXT-X-ENDLIST"); i++) await Task.Delay(100);
+            await Task.Delay(1000);
+            Assert.StartsWith("#EXTM3U", await client.GetStringAsync(lists[0]));
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/Video/hls/missing.mp4")).StatusCode);
         }
 

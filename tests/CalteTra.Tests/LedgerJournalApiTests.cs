@@ -167,6 +167,24 @@ namespace CalteTra.Tests
         }
 
         [Fact]
+        public async Task Reminder_WithoutContentSavedAndChanged()
+        {
+            Assert.Equal("200", Status(await Act("Api/RequiredMatters", "Add", new { tt = "无内容", type = "每日", notice_time = "08:00" })));
+            int id = (int)(await Act("Api/RequiredMatters", "GetList", new { type = "每日" }))["Data"]!.First(r => (string)r["tt"]! == "无内容")["id"]!;
+            Assert.Equal("200", Status(await Act("Api/RequiredMatters", "Update", new { Id = id, tt = "无内容", type = "每日", notice_time = "09:00" })));
+        }
+
+        [Fact]
+        public async Task Journal_EntryWithoutCategoryRefused()
+        {
+            Assert.StartsWith("日志分類ID不能为空", (string)(await Act("api/Journal", "JournalAdd", new { title = "无分类", content = "x" }))["Message"]!);
+            await Act("api/Journal", "JournalAdd", new { CategoryId = 1, title = "有分类", content = "x" });
+            int id = (int)(await Act("api/Journal", "JournalGetList", new { }))["Data"]!.First(j => (string)j["tt"]! == "有分类")["id"]!;
+            Assert.StartsWith("日志分類ID不能为空", (string)(await Act("api/Journal", "JournalChange", new { Id = id, title = "无分类", content = "y" }))["Message"]!);
+            Assert.DoesNotContain((await Act("api/Journal", "JournalGetList", new { }))["Data"]!, j => (string)j["tt"]! == "无分类");
+        }
+
+        [Fact]
         public async Task Journal_AnotherUsersEntryRefused()
         {
             await _client.Api("api/PermissionList", new { Act = "add", name = "journal-other" }, Admin);

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
+using CalteTra.Model;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -171,15 +172,15 @@ namespace CalteTra.Tests
         }
 
         [Fact]
-        public async Task FileAccessSession_OpensAndClosesUploads()
+        public async Task FileAccessSession_OpensAndClosesUploads_InBothSpellings()
         {
-            Directory.CreateDirectory(Path.Combine(_factory.Folder, "wwwroot", "Uploads"));
-            File.WriteAllText(Path.Combine(_factory.Folder, "wwwroot", "Uploads", "f.txt"), "hello");
+            File.WriteAllText(Path.Combine(_factory.Folder, "wwwroot", "uploads", "f.txt"), "hello");
             var client = _factory.CreateClient();
             Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/Uploads/f.txt")).StatusCode);
             var session = await client.Send(HttpMethod.Post, "Api/FileAccess/Session", null, Admin);
             Assert.Equal(HttpStatusCode.OK, session.StatusCode);
             Assert.Equal("hello", await client.GetStringAsync("/Uploads/f.txt"));
+            Assert.Equal("hello", await client.GetStringAsync("/uploads/f.txt"));
             Assert.Equal(HttpStatusCode.OK, (await client.Send(HttpMethod.Delete, "Api/FileAccess/Session", null, Admin)).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await client.Send(HttpMethod.Post, "Api/FileAccess/Session")).StatusCode);
         }
@@ -206,6 +207,22 @@ namespace CalteTra.Tests
             Assert.True((bool)(await _client.Get("Api/VisitorAudit/VerifyChain", Admin))["data"]!["valid"]!);
             Assert.Equal(HttpStatusCode.Unauthorized, (await _client.GetAsync("Api/VisitorAudit/Summary")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await _client.GetAsync("/VisitorAudit")).StatusCode);
+        }
+
+        [Fact]
+        public async Task SecurityAudit_RecordsPermissionListFolderAndRegistrationWrites()
+        {
+            int id = await NewPermission("audited");
+            await _client.Api("api/PermissionList", new { Act = "edit", Id = id, name = "audited2" }, Admin);
+            await _client.Api("api/PermissionList", new { Act = "del", Id = id }, Admin);
+            await _client.Api("Api/FloderList", new { Act = "Add", Path = "/", Name = "audited" }, Admin);
+            var folder = (await _client.Api("Api/FloderList", new { Act = "GetList", Path = "/" }, Admin))["Data"]!.First(f => (string)f["name"]! == "audited");
+            await _client.Api("Api/FloderList", new { Act = "Del", Id = (int)folder["id"]! }, Admin);
+            await _client.Api("Api/SystemInfo", new { Act = "FR" }, Admin);
+            await _client.Api("Api/SystemInfo", new { Act = "FR" }, Admin);
+            foreach (var (type, action) in new[] { (AuditEventType.PermissionChanged, "PermissionCreated"), (AuditEventType.PermissionChanged, "PermissionEdited"),
+                (AuditEventType.PermissionChanged, "PermissionDeleted"), (AuditEventType.FolderCreated, "Create"), (AuditEventType.FolderDeleted, "Delete"), (AuditEventType.RegistrationForbidden, "ForbiddenReg") })
+                Assert.Contains((await _client.Get($"Api/VisitorAudit/Events?eventType={(int)type}", Admin))["data"]!, e => (string)e["sal_action"]! == action);
         }
 
         [Fact]

@@ -133,8 +133,8 @@ namespace CalteTra.Filters
             },
             "FloderList" => act switch
             {
-                "Create" => new(AuditEventType.FolderCreated, act, AuditResourceType.Folder),
-                "Delete" => new(AuditEventType.FolderDeleted, act, AuditResourceType.Folder, AuditRiskLevel.Notice),
+                "Add" => new(AuditEventType.FolderCreated, "Create", AuditResourceType.Folder),
+                "Del" => new(AuditEventType.FolderDeleted, "Delete", AuditResourceType.Folder, AuditRiskLevel.Notice),
                 "SetPermission" => new(AuditEventType.PermissionChanged, "FolderPermissionChanged", AuditResourceType.Permission, AuditRiskLevel.Notice),
                 "Rename" or "ShowOrHide" => new(AuditEventType.FileUpdated, act, AuditResourceType.Folder),
                 "GetListForTV" => new(AuditEventType.HttpPollingAbused, "TvFolderListRequest", AuditResourceType.Folder, AuditRiskLevel.Notice),
@@ -149,15 +149,15 @@ namespace CalteTra.Filters
             },
             "SystemInfo" => act switch
             {
-                "Shutdown" => new(AuditEventType.SystemShutdown, act, AuditResourceType.System, AuditRiskLevel.Critical),
-                "ForbiddenReg" => new(AuditEventType.RegistrationForbidden, act, AuditResourceType.System, AuditRiskLevel.High),
+                "S" => new(AuditEventType.SystemShutdown, "Shutdown", AuditResourceType.System, AuditRiskLevel.Critical),
+                "FR" => new(AuditEventType.RegistrationForbidden, "ForbiddenReg", AuditResourceType.System, AuditRiskLevel.High),
                 _ => null
             },
             "PermissionList" => act switch
             {
-                "Add" => new(AuditEventType.PermissionChanged, "PermissionCreated", AuditResourceType.Permission, AuditRiskLevel.High),
-                "Edit" => new(AuditEventType.PermissionChanged, "PermissionEdited", AuditResourceType.Permission, AuditRiskLevel.High),
-                "Delete" => new(AuditEventType.PermissionChanged, "PermissionDeleted", AuditResourceType.Permission, AuditRiskLevel.Critical),
+                "add" => new(AuditEventType.PermissionChanged, "PermissionCreated", AuditResourceType.Permission, AuditRiskLevel.High),
+                "edit" => new(AuditEventType.PermissionChanged, "PermissionEdited", AuditResourceType.Permission, AuditRiskLevel.High),
+                "del" => new(AuditEventType.PermissionChanged, "PermissionDeleted", AuditResourceType.Permission, AuditRiskLevel.Critical),
                 _ => null
             },
             "FileUpload" when actionName.StartsWith("Complete", StringComparison.OrdinalIgnoreCase) =>

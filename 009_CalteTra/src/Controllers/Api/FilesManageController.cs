@@ -1360,7 +1360,7 @@ namespace CalteTra.Controllers.Api
 
             if (isSuccess)
             {
-                if (smodel_m.s_waiting_run == "off")
+                if (smodel_m.s_waiting_run == "0")
                 {
                     retResp.Status = ApiStatusCode.Status_Success;
                     retResp.Message = "成功";
@@ -1397,6 +1397,7 @@ namespace CalteTra.Controllers.Api
             {
                 if (string.IsNullOrEmpty(name))
                 {
+                    isSuccess = false;
                     retResp.Status = ApiStatusCode.Status_Err;
                     retResp.Message = "请输入要修改文件名称";
                 }

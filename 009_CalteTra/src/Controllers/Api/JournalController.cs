@@ -127,7 +127,7 @@ namespace CalteTra.Controllers.Api
 
             if (flagContinue == true)
             {
-                if (mReq.CategoryId <= 0)
+                if (mReq.CategoryId == null || mReq.CategoryId <= 0)
                 {
                     jRsp.Message = "日志分類ID不能为空" + CodeSite.ToString();
                     flagContinue = false;
@@ -422,7 +422,7 @@ namespace CalteTra.Controllers.Api
             CodeSite++;
             if (flagContinue == true)
             {
-                if (mReq.CategoryId <= 0)
+                if (mReq.CategoryId == null || mReq.CategoryId <= 0)
                 {
                     jRsp.Message = "日志分類ID不能为空" + CodeSite.ToString();
                     flagContinue = false;

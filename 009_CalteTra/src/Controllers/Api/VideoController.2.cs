@@ -147,8 +147,9 @@ namespace CalteTra.Controllers.Api
                             // 启用事件调用
                             process.EnableRaisingEvents = true;
 
-                            // 3. 进程结束时关闭文件流 (释放文件句柄)
+                            // 3. 进程结束且输出读完后关闭文件流 (释放文件句柄)
                             process.Exited += (sender, e) => {
+                                process.WaitForExit(); // Exited 可能先于最后几行输出：等异步读取结束，再关闭
                                 lock (writerLock) { writer.Dispose(); } // 进程结束，关闭日志文件流
 
                                 // 清理内存记录
