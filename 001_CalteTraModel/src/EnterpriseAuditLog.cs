@@ -41,18 +41,6 @@ namespace CalteTra.Model
         TvAccessOutsideLan = 7003,
         RepeatedLoginFailures = 7004,
         HttpPollingAbused = 7005,
-        // Names the web filter and middlewares use for the codes above.
-        UserLogin = LoginSucceeded,
-        UserLoginFailed = LoginFailed,
-        UserLogout = Logout,
-        LoginRepeatedlyFailed = RepeatedLoginFailures,
-        UserPasswordChanged = PasswordReset,
-        PermissionChanged = UserPermissionChanged,
-        BatchDelete = FilesBatchDeleted,
-        RecycleBinPermanentlyDeleted = PermanentlyDeleted,
-        SystemShutdown = Shutdown,
-        FileAccessDenied = AccessDenied,
-        UploadsUnauthorized = InvalidAuthentication,
     }
 
     public enum AuditResourceType
@@ -72,8 +60,7 @@ namespace CalteTra.Model
         Unknown = 0,
         Success = 1,
         Failure = 2,
-        Denied = 3,
-        Allowed = Success
+        Denied = 3
     }
 
     public enum AuditRiskLevel
@@ -86,9 +73,6 @@ namespace CalteTra.Model
         Notice = 1,
         Suspicious = 2,
         High = 3,
-        Critical = 4,
-        Info = Normal,
-        Low = Normal,
-        Medium = Suspicious
+        Critical = 4
     }
 }

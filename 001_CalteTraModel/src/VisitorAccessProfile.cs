@@ -7,8 +7,7 @@ namespace CalteTra.Model
         Android = 2,
         Tv = 3,
         WindowsDesktop = 4,
-        Mobile = 5,
-        Internal = WindowsDesktop
+        Mobile = 5
     }
 
     public enum VisitorAuthType
@@ -22,10 +21,7 @@ namespace CalteTra.Model
         DesktopTicket = 3,
         TvSession = 4,
         Password = 5,
-        InternalDelay = 6,
-        Native = Bearer,
-        File = FileCookie,
-        Tv = TvSession
+        InternalDelay = 6
     }
 
     public enum VisitorIpSource

@@ -9,9 +9,6 @@ namespace CalteTra.Model
         Lan = 1,
         Remote = 2,
         DesktopLocal = 3,
-        Tv = 4,
-        Intranet = Lan,
-        External = Remote,
-        InternalDelay = DesktopLocal
+        Tv = 4
     }
 }

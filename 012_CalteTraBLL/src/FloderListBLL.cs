@@ -418,9 +418,9 @@ namespace CalteTra.BLL
                 else
                 {
                     string NewPermissionStr = PermissionUtil.GetIntStr(new List<int>(request.PermissionIds));
-                    // This is plain string equality with the stored value. An unchanged value is
-                    // reported as an error, not as success.
-                    if (m.fl_permission_ids == NewPermissionStr)//修改数据和原始数据一样，不进行修改
+                    // FloderListDAL hands the stored value back as PermissionUtil.GetOutStr ("[1,3]"), so the
+                    // new set is compared in that form. An unchanged value is reported as an error, not as success.
+                    if (m.fl_permission_ids == PermissionUtil.GetOutStr(NewPermissionStr))//修改数据和原始数据一样，不进行修改
                     {
                         flag = false;
                         response.Status = ApiStatusCode.Status_Err;

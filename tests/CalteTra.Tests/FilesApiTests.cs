@@ -71,6 +71,7 @@ namespace CalteTra.Tests
             Assert.True(Directory.Exists(Path.Combine(Uploads, "fold", "inner2")));
             Assert.Equal("200", Status(await Folders(new { Act = "ShowOrHide", Id = id, Show = "0" })));
             Assert.Equal("200", Status(await Folders(new { Act = "SetPermission", Id = id, PermissionIds = new[] { 1, 2 } })));
+            Assert.Equal("未做任何修改", (string)(await Folders(new { Act = "SetPermission", Id = id, PermissionIds = new[] { 1, 2 } }))["Message"]!);
             var folder = (await Folders(new { Act = "GetList", Path = "/fold/" }))["Data"]![0]!;
             Assert.Equal(("/fold/inner2/", "0", "[1,2]"), ((string)folder["path"]!, (string)folder["show"]!, (string)folder["permission_ids"]!));
             Assert.Equal("200", Status(await Folders(new { Act = "Del", Id = id })));

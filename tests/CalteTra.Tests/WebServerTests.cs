@@ -220,8 +220,8 @@ namespace CalteTra.Tests
             await _client.Api("Api/FloderList", new { Act = "Del", Id = (int)folder["id"]! }, Admin);
             await _client.Api("Api/SystemInfo", new { Act = "FR" }, Admin);
             await _client.Api("Api/SystemInfo", new { Act = "FR" }, Admin);
-            foreach (var (type, action) in new[] { (AuditEventType.PermissionChanged, "PermissionCreated"), (AuditEventType.PermissionChanged, "PermissionEdited"),
-                (AuditEventType.PermissionChanged, "PermissionDeleted"), (AuditEventType.FolderCreated, "Create"), (AuditEventType.FolderDeleted, "Delete"), (AuditEventType.RegistrationForbidden, "ForbiddenReg") })
+            foreach (var (type, action) in new[] { (AuditEventType.UserPermissionChanged, "PermissionCreated"), (AuditEventType.UserPermissionChanged, "PermissionEdited"),
+                (AuditEventType.UserPermissionChanged, "PermissionDeleted"), (AuditEventType.FolderCreated, "Create"), (AuditEventType.FolderDeleted, "Delete"), (AuditEventType.RegistrationForbidden, "ForbiddenReg") })
                 Assert.Contains((await _client.Get($"Api/VisitorAudit/Events?eventType={(int)type}", Admin))["data"]!, e => (string)e["sal_action"]! == action);
         }
 

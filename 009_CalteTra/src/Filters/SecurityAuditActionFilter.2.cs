@@ -64,7 +64,7 @@ namespace CalteTra.Filters
             // descriptor.
             var result = ok ? AuditResult.Success : statusCode is 401 or 403 ? AuditResult.Denied : AuditResult.Failure;
             var risk = result == AuditResult.Denied ? AuditRiskLevel.High : descriptor.Risk;
-            if (descriptor.EventType == AuditEventType.UserLogin)
+            if (descriptor.EventType == AuditEventType.LoginSucceeded)
             {
                 var name = GetString(request, "Name");
                 if (ok)
@@ -79,7 +79,7 @@ namespace CalteTra.Filters
                 {
                     descriptor = descriptor with
                     {
-                        EventType = AuditEventType.UserLoginFailed,
+                        EventType = AuditEventType.LoginFailed,
                         Action = "LoginFailed"
                     };
                     // Failures are counted per name and remote address pair, hashed before use as
@@ -91,7 +91,7 @@ namespace CalteTra.Filters
                     cache.Set(key, count, TimeSpan.FromMinutes(10));
                     // The fifth failure and every later one within the window become a critical
                     // repeated-failure event instead of a plain failed login.
-                    if (count >= 5) { risk = AuditRiskLevel.Critical; descriptor = descriptor with { EventType = AuditEventType.LoginRepeatedlyFailed, Action = "RepeatedLoginFailures" }; }
+                    if (count >= 5) { risk = AuditRiskLevel.Critical; descriptor = descriptor with { EventType = AuditEventType.RepeatedLoginFailures, Action = "RepeatedLoginFailures" }; }
                 }
             }
             audit.Record(descriptor.EventType, descriptor.Action, result, descriptor.ResourceType,
@@ -108,12 +108,12 @@ namespace CalteTra.Filters
         {
             "UserInfo" => act switch
             {
-                "Login" => new(AuditEventType.UserLogin, "Login", AuditResourceType.User),
-                "LoginOut" => new(AuditEventType.UserLogout, "Logout", AuditResourceType.User),
+                "Login" => new(AuditEventType.LoginSucceeded, "Login", AuditResourceType.User),
+                "LoginOut" => new(AuditEventType.Logout, "Logout", AuditResourceType.User),
                 "Add" or "Reg" => new(AuditEventType.UserCreated, act, AuditResourceType.User, AuditRiskLevel.Notice),
                 "Delete" => new(AuditEventType.UserDeleted, act, AuditResourceType.User, AuditRiskLevel.High),
-                "SetPermission" => new(AuditEventType.PermissionChanged, act, AuditResourceType.Permission, AuditRiskLevel.High),
-                "ResetPwd" or "ChangePwd" => new(AuditEventType.UserPasswordChanged, act, AuditResourceType.User, AuditRiskLevel.High),
+                "SetPermission" => new(AuditEventType.UserPermissionChanged, act, AuditResourceType.Permission, AuditRiskLevel.High),
+                "ResetPwd" or "ChangePwd" => new(AuditEventType.PasswordReset, act, AuditResourceType.User, AuditRiskLevel.High),
                 _ => null
             },
             "DesktopLogin" => actionName switch
@@ -125,17 +125,17 @@ namespace CalteTra.Filters
             "FilesManage" => act switch
             {
                 "Delete" => new(AuditEventType.FileDeleted, act, AuditResourceType.File, AuditRiskLevel.Notice),
-                "DeleteSomeFiles" => new(AuditEventType.BatchDelete, act, AuditResourceType.File, AuditRiskLevel.High),
-                "SetPermission" => new(AuditEventType.PermissionChanged, "FilePermissionChanged", AuditResourceType.Permission, AuditRiskLevel.Notice),
+                "DeleteSomeFiles" => new(AuditEventType.FilesBatchDeleted, act, AuditResourceType.File, AuditRiskLevel.High),
+                "SetPermission" => new(AuditEventType.UserPermissionChanged, "FilePermissionChanged", AuditResourceType.Permission, AuditRiskLevel.Notice),
                 "Rename" or "MoveFile" or "ShowOrHide" => new(AuditEventType.FileUpdated, act, AuditResourceType.File),
-                "GetListForTV" => new(AuditEventType.HttpPollingAbused, "TvFileListRequest", AuditResourceType.File, AuditRiskLevel.Notice),
+                "GetInfoForTV" => new(AuditEventType.HttpPollingAbused, "TvFileListRequest", AuditResourceType.File, AuditRiskLevel.Notice),
                 _ => null
             },
             "FloderList" => act switch
             {
                 "Add" => new(AuditEventType.FolderCreated, "Create", AuditResourceType.Folder),
                 "Del" => new(AuditEventType.FolderDeleted, "Delete", AuditResourceType.Folder, AuditRiskLevel.Notice),
-                "SetPermission" => new(AuditEventType.PermissionChanged, "FolderPermissionChanged", AuditResourceType.Permission, AuditRiskLevel.Notice),
+                "SetPermission" => new(AuditEventType.UserPermissionChanged, "FolderPermissionChanged", AuditResourceType.Permission, AuditRiskLevel.Notice),
                 "Rename" or "ShowOrHide" => new(AuditEventType.FileUpdated, act, AuditResourceType.Folder),
                 "GetListForTV" => new(AuditEventType.HttpPollingAbused, "TvFolderListRequest", AuditResourceType.Folder, AuditRiskLevel.Notice),
                 _ => null
@@ -143,21 +143,21 @@ namespace CalteTra.Filters
             "DeleteRecord" => act switch
             {
                 "Restore" => new(AuditEventType.RecycleBinRestored, act, AuditResourceType.File),
-                "Delete" => new(AuditEventType.RecycleBinPermanentlyDeleted, act, AuditResourceType.File, AuditRiskLevel.Critical),
-                "Clear" => new(AuditEventType.RecycleBinPermanentlyDeleted, act, AuditResourceType.File, AuditRiskLevel.Critical),
+                "Delete" => new(AuditEventType.PermanentlyDeleted, act, AuditResourceType.File, AuditRiskLevel.Critical),
+                "Clear" => new(AuditEventType.PermanentlyDeleted, act, AuditResourceType.File, AuditRiskLevel.Critical),
                 _ => null
             },
             "SystemInfo" => act switch
             {
-                "S" => new(AuditEventType.SystemShutdown, "Shutdown", AuditResourceType.System, AuditRiskLevel.Critical),
+                "S" => new(AuditEventType.Shutdown, "Shutdown", AuditResourceType.System, AuditRiskLevel.Critical),
                 "FR" => new(AuditEventType.RegistrationForbidden, "ForbiddenReg", AuditResourceType.System, AuditRiskLevel.High),
                 _ => null
             },
             "PermissionList" => act switch
             {
-                "add" => new(AuditEventType.PermissionChanged, "PermissionCreated", AuditResourceType.Permission, AuditRiskLevel.High),
-                "edit" => new(AuditEventType.PermissionChanged, "PermissionEdited", AuditResourceType.Permission, AuditRiskLevel.High),
-                "del" => new(AuditEventType.PermissionChanged, "PermissionDeleted", AuditResourceType.Permission, AuditRiskLevel.Critical),
+                "add" => new(AuditEventType.UserPermissionChanged, "PermissionCreated", AuditResourceType.Permission, AuditRiskLevel.High),
+                "edit" => new(AuditEventType.UserPermissionChanged, "PermissionEdited", AuditResourceType.Permission, AuditRiskLevel.High),
+                "del" => new(AuditEventType.UserPermissionChanged, "PermissionDeleted", AuditResourceType.Permission, AuditRiskLevel.Critical),
                 _ => null
             },
             "FileUpload" when actionName.StartsWith("Complete", StringComparison.OrdinalIgnoreCase) =>
@@ -213,6 +213,6 @@ namespace CalteTra.Filters
         /// first 100.
         /// </summary>
         private static string Limit(string value, int max) => string.IsNullOrEmpty(value) ? "" : value[..Math.Min(value.Length, max)];
-        private sealed record AuditDescriptor(AuditEventType EventType, string Action, AuditResourceType ResourceType, AuditRiskLevel Risk = AuditRiskLevel.Info);
+        private sealed record AuditDescriptor(AuditEventType EventType, string Action, AuditResourceType ResourceType, AuditRiskLevel Risk = AuditRiskLevel.Normal);
     }
 }

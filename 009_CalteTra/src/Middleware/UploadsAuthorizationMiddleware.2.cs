@@ -98,8 +98,8 @@ namespace CalteTra.Middleware
                     if (!CanAccessFile(fileSession, fileSessionModel))
                     {
                         RecordOnce(memoryCache, auditService, visitorContext.VisitId + ":upload-forbidden:" + requestPath,
-                            AuditEventType.FileAccessDenied, "FileAccessDenied",
-                            AuditResult.Denied, requestPath, "SessionPathNotGranted", AuditRiskLevel.Medium, StatusCodes.Status403Forbidden);
+                            AuditEventType.AccessDenied, "FileAccessDenied",
+                            AuditResult.Denied, requestPath, "SessionPathNotGranted", AuditRiskLevel.Suspicious, StatusCodes.Status403Forbidden);
                         await WriteForbiddenAsync(context, "3", "无权访问该文件");
                         return;
                     }
@@ -118,7 +118,7 @@ namespace CalteTra.Middleware
                     var isDownload = string.IsNullOrWhiteSpace(secFetch) || secFetch == "document";
                     RecordOnce(memoryCache, auditService, visitorContext.VisitId + ":upload-ok:" + requestPath,
                         isDownload ? AuditEventType.FileDownloaded : AuditEventType.FilePreviewed,
-                        isDownload ? "FileDownloaded" : "FilePreviewed", AuditResult.Allowed, requestPath, "", AuditRiskLevel.Low,
+                        isDownload ? "FileDownloaded" : "FilePreviewed", AuditResult.Success, requestPath, "", AuditRiskLevel.Normal,
                         context.Response.StatusCode);
                 }
                 return;
@@ -148,8 +148,8 @@ namespace CalteTra.Middleware
                 }
 
                 RecordOnce(memoryCache, auditService, visitorContext.VisitId + ":upload-denied:" + requestPath,
-                    AuditEventType.UploadsUnauthorized, "UploadsUnauthorized",
-                    AuditResult.Denied, requestPath, "MissingAuthentication", AuditRiskLevel.Medium, StatusCodes.Status401Unauthorized);
+                    AuditEventType.InvalidAuthentication, "UploadsUnauthorized",
+                    AuditResult.Denied, requestPath, "MissingAuthentication", AuditRiskLevel.Suspicious, StatusCodes.Status401Unauthorized);
                 await WriteUnauthorizedAsync(context, "MissingAuthentication", "请登录后访问文件");
                 return;
             }
@@ -161,8 +161,8 @@ namespace CalteTra.Middleware
             {
                 ClearInvalidSession(context, sessionStore, fileSessionCookie);
                 RecordOnce(memoryCache, auditService, visitorContext.VisitId + ":upload-invalid:" + requestPath,
-                    AuditEventType.UploadsUnauthorized, "UploadsInvalidToken",
-                    AuditResult.Denied, requestPath, "InvalidToken", AuditRiskLevel.Medium, StatusCodes.Status401Unauthorized);
+                    AuditEventType.InvalidAuthentication, "UploadsInvalidToken",
+                    AuditResult.Denied, requestPath, "InvalidToken", AuditRiskLevel.Suspicious, StatusCodes.Status401Unauthorized);
                 await WriteUnauthorizedAsync(context, "LoginTokenInvalid", "登录状态已失效");
                 return;
             }
@@ -185,8 +185,8 @@ namespace CalteTra.Middleware
             if (!canAccess)
             {
                 RecordOnce(memoryCache, auditService, visitorContext.VisitId + ":upload-forbidden:" + requestPath,
-                    AuditEventType.FileAccessDenied, "FileAccessDenied",
-                    AuditResult.Denied, requestPath, "PermissionDenied", AuditRiskLevel.Medium, StatusCodes.Status403Forbidden);
+                    AuditEventType.AccessDenied, "FileAccessDenied",
+                    AuditResult.Denied, requestPath, "PermissionDenied", AuditRiskLevel.Suspicious, StatusCodes.Status403Forbidden);
                 await WriteForbiddenAsync(context, "3", "无权访问该文件");
                 return;
             }
@@ -198,8 +198,8 @@ namespace CalteTra.Middleware
             // the file id and name rather than the path.
             RecordOnce(memoryCache, auditService, visitorContext.VisitId + ":upload-ok:" + requestPath,
                 isDownloadRequest ? AuditEventType.FileDownloaded : AuditEventType.FilePreviewed,
-                isDownloadRequest ? "FileDownloaded" : "FilePreviewed", AuditResult.Allowed, file.f_id,
-                "", AuditRiskLevel.Low, context.Response.StatusCode, file.f_files_name);
+                isDownloadRequest ? "FileDownloaded" : "FilePreviewed", AuditResult.Success, file.f_id,
+                "", AuditRiskLevel.Normal, context.Response.StatusCode, file.f_files_name);
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ public sealed partial class VisitorTrackingMiddleware
         visit.IpSource = ipSource;
         visit.UserAgent = http.Request.Headers.UserAgent.ToString();
         visit.RequestId = http.TraceIdentifier;
-        visit.AccessType = ClientIpResolver.IsPrivateOrLoopback(visit.IpAddress) ? VisitorAccessType.Intranet : VisitorAccessType.External;
+        visit.AccessType = ClientIpResolver.IsPrivateOrLoopback(visit.IpAddress) ? VisitorAccessType.Lan : VisitorAccessType.Remote;
         visit.ClientType = ClientType(visit.UserAgent);
 
         var token = CalteTra.Filters.BearerTokenReader.GetToken(http.Request);
@@ -41,14 +41,14 @@ public sealed partial class VisitorTrackingMiddleware
         // the file cookie, then TV, then loopback delay calls.
         if (!string.IsNullOrWhiteSpace(token) && fileSessions.TryGetSession(token, out var fileSession) && fileSession is not null)
         {
-            visit.AuthType = VisitorAuthType.Native;
+            visit.AuthType = VisitorAuthType.Bearer;
             authSource = "file:" + token;
             visit.UserId = fileSession.UserId;
             visit.UserName = fileSession.UserName;
         }
         else if (!string.IsNullOrWhiteSpace(token) && !fileSessions.IsFileSessionToken(token))
         {
-            visit.AuthType = VisitorAuthType.Native;
+            visit.AuthType = VisitorAuthType.Bearer;
             authSource = "native:" + token;
             var user = userBLL.ValidateToken(-1, token, out _, out _, out var err);
             if (user is not null && string.IsNullOrWhiteSpace(err) && int.TryParse(user.ui_id, out var uid))
@@ -59,14 +59,14 @@ public sealed partial class VisitorTrackingMiddleware
         }
         else if (http.Request.Cookies.TryGetValue(AppCookies.FileAccessToken, out var fileToken) && fileSessions.TryGetSession(fileToken, out var cookieFileSession) && cookieFileSession is not null)
         {
-            visit.AuthType = VisitorAuthType.File;
+            visit.AuthType = VisitorAuthType.FileCookie;
             authSource = "file:" + fileToken;
             visit.UserId = cookieFileSession.UserId;
             visit.UserName = cookieFileSession.UserName;
         }
         else if (tvSessions.TryValidate(http))
         {
-            visit.AuthType = VisitorAuthType.Tv;
+            visit.AuthType = VisitorAuthType.TvSession;
             visit.AccessType = VisitorAccessType.Tv;
             visit.ClientType = VisitorClientType.Tv;
             authSource = "tv:" + (http.Request.Headers["X-Tv-Code"].ToString());
@@ -74,8 +74,8 @@ public sealed partial class VisitorTrackingMiddleware
         else if (path.StartsWith("/api/delay/", StringComparison.OrdinalIgnoreCase) && System.Net.IPAddress.TryParse(visit.IpAddress, out var ipDelay) && System.Net.IPAddress.IsLoopback(ipDelay))
         {
             visit.AuthType = VisitorAuthType.InternalDelay;
-            visit.AccessType = VisitorAccessType.InternalDelay;
-            visit.ClientType = VisitorClientType.Internal;
+            visit.AccessType = VisitorAccessType.DesktopLocal;
+            visit.ClientType = VisitorClientType.WindowsDesktop;
             authSource = "internal:InternalDelay";
         }
 
@@ -124,7 +124,7 @@ public sealed partial class VisitorTrackingMiddleware
         if (http.Response.StatusCode < StatusCodes.Status400BadRequest && IsWrite(http.Request.Method, path, out var resource))
         {
             var audit = http.RequestServices.GetRequiredService<SecurityAuditService>();
-            audit.Record(AuditEventType.DataChanged, "写接口访问", AuditResult.Success, AuditResourceType.Api, NormalizePath(path), resource, string.Empty, AuditRiskLevel.Low, http.Response.StatusCode, new { visitorId = resource });
+            audit.Record(AuditEventType.DataChanged, "写接口访问", AuditResult.Success, AuditResourceType.Api, NormalizePath(path), resource, string.Empty, AuditRiskLevel.Normal, http.Response.StatusCode, new { visitorId = resource });
         }
     }
 

@@ -49,7 +49,7 @@ public sealed class SecurityAuditService
     public void Record(AuditEventType eventType, string action, AuditResult result,
         AuditResourceType resourceType = AuditResourceType.None,
         string resourceId = "", string resourceName = "", string reasonCode = "",
-        AuditRiskLevel risk = AuditRiskLevel.Low, int httpStatus = 200, object? detail = null)
+        AuditRiskLevel risk = AuditRiskLevel.Normal, int httpStatus = 200, object? detail = null)
     {
         // Without a visit id, each event gets its own random id, so those events cannot be grouped
         // by visit.
