@@ -138,6 +138,19 @@ namespace CalteTra.Tests
         }
 
         [Fact]
+        public async Task ConvertedMp4_InConvertVideo_KeptByPlayDetail()
+        {
+            await Upload("/convert/", "movie.avi", MakeVideo());
+            int id = await FileId("/convert/", "movie.avi");
+            Directory.CreateDirectory(Path.Combine(Uploads, "ConvertVideo"));
+            File.WriteAllBytes(Path.Combine(Uploads, "ConvertVideo", "movie_1.mp4"), MakeVideo());
+            var files = new FileDAL(_factory.Services.GetRequiredService<DataHelper20251029>());
+            files.SetConvertMP4Completed(id, "movie_1.mp4");
+            Assert.Equal("movie_1.mp4", (string)(await Files(new { Act = "GetDetailForPlay", Id = id }))["obj"]!["mp4_file"]!);
+            Assert.Equal("movie_1.mp4", files.GetModel(id, false).f_mp4_file);
+        }
+
+        [Fact]
         public async Task ChunkUpload_SessionChunksCompleteAndCancel()
         {
             var session = await _client.Api("Api/FileUpload/Session", new { Path = "/chunks/", FileName = "c.bin", FileSize = 6, LastModified = 1 }, Admin);

@@ -720,7 +720,7 @@ namespace CalteTra.Controllers.Api
                         var file = fileInfoModelList[i];
                         if (file.f_mp4_file != string.Empty)
                         {
-                            string mp4FilePath = webRootPath + @"/" + file.f_mp4_file;
+                            string mp4FilePath = webRootPath + @"/ConvertVideo/" + file.f_mp4_file;
                             if (!System.IO.File.Exists(mp4FilePath))
                             {
                                 file.f_mp4_file = string.Empty;
@@ -820,7 +820,7 @@ namespace CalteTra.Controllers.Api
                 List<int> ids = new List<int>();
                 if (fileInfoModel.f_mp4_file != string.Empty)
                 {
-                    string mp4FilePath = webRootPath + @"/" + fileInfoModel.f_mp4_file;
+                    string mp4FilePath = webRootPath + @"/ConvertVideo/" + fileInfoModel.f_mp4_file;
                     if (!System.IO.File.Exists(mp4FilePath))
                     {
                         fileInfoModel.f_mp4_file = string.Empty;
@@ -837,7 +837,7 @@ namespace CalteTra.Controllers.Api
                     var file = list_1[i];
                     if (file.f_mp4_file != string.Empty)
                     {
-                        string mp4FilePath = webRootPath + @"/" + file.f_mp4_file;
+                        string mp4FilePath = webRootPath + @"/ConvertVideo/" + file.f_mp4_file;
                         if (!System.IO.File.Exists(mp4FilePath))
                         {
                             file.f_mp4_file = string.Empty;
@@ -1532,7 +1532,7 @@ namespace CalteTra.Controllers.Api
                 {
                     if (fileModel.f_mp4_file != string.Empty)
                     {
-                        string f = webRootPath + @"/" + fileModel.f_mp4_file;
+                        string f = webRootPath + @"/ConvertVideo/" + fileModel.f_mp4_file;
                         if (System.IO.File.Exists(f))
                         {
                             System.IO.File.Delete(f);
