@@ -66,6 +66,8 @@ namespace App
         /// list back as JSON.
         /// </summary>
         private List<string> _configData;
+        // Set when the stored path list could not be parsed, so an add cannot overwrite it.
+        private bool _pathsUnreadable;
         //默认宽度
         private static double WindowWidth = 800;
         //默认高度
@@ -118,6 +120,7 @@ namespace App
         private void LoadPaths()
         {
             _disksList.Children.Clear();
+            _pathsUnreadable = false;
             var tArray = _systemInfoBLL.GetTop1Model();
             if (tArray == null)
             {
@@ -219,6 +222,7 @@ namespace App
                     // Rows added before the failure stay shown. If deserializing threw,
                     // _configData keeps its earlier value.
                     Console.WriteLine("解析 JSON 数据时出错: " + ex.Message);
+                    _pathsUnreadable = ex is JsonException;
                 }
             }
         }
@@ -320,6 +324,11 @@ namespace App
 
         private void ButtonClick(object sender, RoutedEventArgs e)
         {
+            if (_pathsUnreadable)
+            {
+                DarkMessageBox.Show("备份位置配置数据无法读取，暂时不能添加!", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             OpenFolderDialog openFolderDialog = new OpenFolderDialog
             {
                 Title = "请选择备份文件存放地址",
@@ -328,9 +337,9 @@ namespace App
             if (openFolderDialog.ShowDialog() == true)
             {
                 string selectedPath = openFolderDialog.FolderName;
-                // Normalised so "C:\a\" and "C:\a" are the same entry. A drive root such as C:\ is
-                // stored as C:.
-                selectedPath = Path.GetFullPath(selectedPath).TrimEnd(Path.DirectorySeparatorChar);
+                // Normalised so "C:\a\" and "C:\a" are the same entry. A drive root such as C:\ keeps
+                // its separator.
+                selectedPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(selectedPath));
 
                 // A case-insensitive substring test, so any path containing d:\work anywhere is
                 // refused, including d:\workspace.
@@ -342,7 +351,7 @@ namespace App
 
                 // Stored entries get the same normalisation and a case-insensitive compare, so a
                 // differently written form of an existing path still counts as a duplicate.
-                bool exists = _configData.Exists(b => string.Equals(selectedPath, Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase));
+                bool exists = _configData.Exists(b => string.Equals(selectedPath, Path.TrimEndingDirectorySeparator(Path.GetFullPath(b)), StringComparison.OrdinalIgnoreCase));
                 if (exists)
                 {
                     DarkMessageBox.Show("您已经添加了此目录!不要先太笨!", "提示", MessageBoxButton.OK, MessageBoxImage.None);
