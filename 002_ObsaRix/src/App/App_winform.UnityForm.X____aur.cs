@@ -760,7 +760,7 @@ namespace App {
                         if (state != 0) {
                             // The current version comes from app settings and is later passed to
                             // the updater.
-                            Version = double.Parse(System.Configuration.ConfigurationManager.AppSettings[ResourceStrings.aac(-1623164124)].ToString());
+                            Version = double.Parse(System.Configuration.ConfigurationManager.AppSettings[ResourceStrings.aac(-1623164124)].ToString(), System.Globalization.CultureInfo.InvariantCulture);
                             CalteTra.Utils.LogUtils.LogInfo(ResourceStrings.aac(-1623164106), CalteTra.Model.LogType.UpdateInfo);
                             if (ShowProgress) {
                                 CalteTra.Utils.LogUtils.LogInfo(ResourceStrings.aac(-1623164065), CalteTra.Model.LogType.UpdateInfo);
