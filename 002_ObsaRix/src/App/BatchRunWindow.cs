@@ -173,7 +173,17 @@ namespace App
             statusText.Text = ResourceStrings.aac(-1623070136);
             cancellationSource = new CancellationTokenSource();
             string[] fileNames = openFileDialog.FileNames;
-            await RunAllAsync(fileNames, cancellationSource.Token);
+            try
+            {
+                await RunAllAsync(fileNames, cancellationSource.Token);
+            }
+            catch (Exception ex)
+            {
+                openButton.IsEnabled = true;
+                cancelButton.IsEnabled = false;
+                statusText.Text = ex.Message;
+                return;
+            }
             openButton.IsEnabled = true;
             cancelButton.IsEnabled = false;
             // The status reports cancelled whenever cancel was requested, even if every job had
