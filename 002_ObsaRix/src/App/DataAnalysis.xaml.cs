@@ -146,9 +146,19 @@ public sealed partial class PhotoTaggerWindow : Window
         // Only the top folder is searched. Results are grouped by extension in this order, not
         // sorted by name.
         string[] extensions = ["*.jpg", "*.jpeg", "*.png", "*.webp", "*.bmp"];
-        var files = extensions
-            .SelectMany(ext => Directory.EnumerateFiles(dialog.FolderName, ext, SearchOption.TopDirectoryOnly))
-            .ToList();
+        List<string> files;
+        try
+        {
+            files = extensions
+                .SelectMany(ext => Directory.EnumerateFiles(dialog.FolderName, ext, SearchOption.TopDirectoryOnly))
+                .ToList();
+        }
+        catch (Exception ex)
+        {
+            DarkMessageBox.Show("无法读取文件夹：" + ex.Message, "错误",
+                MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.None);
+            return;
+        }
 
         if (files.Count == 0)
         {
@@ -159,20 +169,29 @@ public sealed partial class PhotoTaggerWindow : Window
 
         var btn = (Button)sender!;
         btn.IsEnabled = false;
+        try
+        {
+            ScanProgress.Maximum = files.Count;
+            ScanProgress.Value = 0;
 
-        ScanProgress.Maximum = files.Count;
-        ScanProgress.Value = 0;
+            // Created on the UI thread so each Report runs there, letting the callback set the
+            // progress bar from the worker.
+            var progress = new Progress<int>(v => ScanProgress.Value = v);
+            // Model loading and detection run off the UI thread so the window stays responsive.
+            var results = await Task.Run(() => RunYoloAnalysis(files, progress));
 
-        // Created on the UI thread so each Report runs there, letting the callback set the
-        // progress bar from the worker.
-        var progress = new Progress<int>(v => ScanProgress.Value = v);
-        // Model loading and detection run off the UI thread so the window stays responsive.
-        var results = await Task.Run(() => RunYoloAnalysis(files, progress));
-
-        ResultsGrid.ItemsSource = results;
-        CountText.Text = $"已识别 {results.Count} 张图片。原图已保留，标签写入识别表。";
-
-        btn.IsEnabled = true;
+            ResultsGrid.ItemsSource = results;
+            CountText.Text = $"已识别 {results.Count} 张图片。原图已保留，标签写入识别表。";
+        }
+        catch (Exception ex)
+        {
+            DarkMessageBox.Show("识别失败：" + ex.Message, "错误",
+                MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.None);
+        }
+        finally
+        {
+            btn.IsEnabled = true;
+        }
     }
 
     private List<TagResult> RunYoloAnalysis(List<string> files, IProgress<int> progress)
