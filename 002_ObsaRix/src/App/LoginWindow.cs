@@ -829,8 +829,15 @@ namespace App
                     Phone = usernameText
                 });
                 string getPhoneRes = await apiHelper.PostStringAsync(ResourceStrings.aac(-1623159893), phoneParam);
+                CalteTra.Model.JsonDetailResponse<object>? phoneResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<CalteTra.Model.JsonDetailResponse<object>>(Newtonsoft.Json.JsonConvert.DeserializeObject<string>(getPhoneRes)!)!;
+                if (phoneResponse.Status != CalteTra.Model.ApiStatusCode.Status_Success)
+                {
+                    ObsaRix.View.PopupHelper.ShowMessage(Grid_main, phoneResponse.Message!, ResourceStrings.aac(-1623160364));
+                    Timer_TimeOut();
+                    return;
+                }
                 // Runs ShowPwdPanelDetailLogin synchronously on the UI thread once the post has
-                // returned without throwing.
+                // returned without throwing and the reply reports success.
                 Dispatcher.Invoke(() =>
                 {
                     ShowPwdPanelDetailLogin();
