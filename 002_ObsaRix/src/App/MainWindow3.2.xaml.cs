@@ -465,8 +465,17 @@ public sealed partial class MainWindow3 : Window
     /// </summary>
     private static async Task WaitForStopAsync(Task runningTask, CancellationTokenSource? cancellationSource)
     {
-        await runningTask;
-        cancellationSource?.Dispose();
+        try
+        {
+            await runningTask;
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        finally
+        {
+            cancellationSource?.Dispose();
+        }
     }
 
     /// <summary>
