@@ -151,7 +151,7 @@ namespace App
             // grows from the left, and TemplateBinding carries the Background and gradient
             // Foreground set above into the two borders.
             FrameworkElementFactory templateRoot = new FrameworkElementFactory(typeof(Grid));
-            FrameworkElementFactory backgroundFactory = new FrameworkElementFactory(typeof(Border), "PART_Background");
+            FrameworkElementFactory backgroundFactory = new FrameworkElementFactory(typeof(Border), "PART_Track");
             backgroundFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(cornerRadius));
             backgroundFactory.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
             templateRoot.AppendChild(backgroundFactory);
@@ -314,6 +314,17 @@ namespace App
             {
                 addressText.Foreground = (Brush)new BrushConverter().ConvertFrom("#016243");
                 addressText.Cursor = Cursors.Arrow;
+            };
+            addressText.MouseLeftButtonUp += delegate (object sender, MouseButtonEventArgs e)
+            {
+                try
+                {
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
+                }
+                catch (Exception ex) when (ex is System.ComponentModel.Win32Exception || ex is InvalidOperationException)
+                {
+                    LogUtils.LogError(ChineseCC.ErrorKeyChinese, ChineseCC.ExceptionMessageChinese, ex);
+                }
             };
             Grid.SetColumn(addressText, 0);
             innerGrid.Children.Add(addressText);
