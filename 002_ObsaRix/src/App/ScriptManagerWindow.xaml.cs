@@ -378,7 +378,15 @@ namespace App
             // Deletion happens only after the user answers Yes.
             if (DarkMessageBox.Show(ResourceStrings.aac(-1623135915) + scriptRecord.s_name + ResourceStrings.aac(-1623135874), ResourceStrings.aac(-1623135863), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
-                scriptsBll!.Del(Convert.ToInt32(scriptRecord.s_id));
+                try
+                {
+                    scriptsBll!.Del(Convert.ToInt32(scriptRecord.s_id));
+                }
+                catch (Exception ex)
+                {
+                    WriteLog("删除失败：" + ex.Message);
+                    DarkMessageBox.Show("删除失败: " + ex.Message, "移动端", MessageBoxButton.OK, MessageBoxImage.Hand);
+                }
                 LoadScripts();
             }
         }
@@ -497,6 +505,7 @@ namespace App
                 finally
                 {
                     SetBusy(false);
+                    LoadScripts();
                 }
             }
         }
