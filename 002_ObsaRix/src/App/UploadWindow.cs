@@ -740,6 +740,7 @@ namespace App
                     {
                         SelectFilesButton.Visibility = Visibility.Visible;
                     }
+                    UploadFiles();
                 }
             }
         }
@@ -886,7 +887,7 @@ namespace App
                     try
                     {
                         // 递归计数所有文件
-                        count += Directory.GetFiles(path, "*", SearchOption.AllDirectories).Length;
+                        count += Directory.GetFiles(path, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).Length;
                     }
                     catch
                     {
@@ -946,7 +947,16 @@ namespace App
             CreateCloudFolder(folderPath, targetPath);
 
             // 遍历当前目录的所有文件
-            FileInfo[] files = directory.GetFiles();
+            FileInfo[] files;
+            try
+            {
+                files = directory.GetFiles();
+            }
+            catch (UnauthorizedAccessException)
+            {
+                // 无法访问的目录跳过
+                return;
+            }
  
             foreach (FileInfo file in files)
             {
