@@ -385,17 +385,10 @@ public sealed partial class VipPurchaseWindow : Window
         // The timer is stopped while the request is in flight so ticks cannot overlap. It is
         // restarted at the end only if still current.
         timer.Stop();
-        // Same 5-minute lifetime as the cache. The cached entry for the plan is dropped so the
-        // next refresh fetches a new code instead of redisplaying the expired one.
-        if (DateTime.UtcNow - _qrGeneratedTimeUtc >= TimeSpan.FromMinutes(5))
-        {
-            StopBuyCodeRefreshTimer();
-            _buyCodeResponseCache.Remove(_selectedMembershipPlan);
-            _qrImage.Visibility = Visibility.Collapsed;
-            _qrCodeFallbackText.Text = StringTable.aac(-1623186660);
-            _qrCodeFallbackText.Visibility = Visibility.Visible;
-            return;
-        }
+        // Same 5-minute lifetime as the cache. The payment status is still checked on this tick,
+        // so a payment made just before expiry is not missed.
+        bool expired = DateTime.UtcNow - _qrGeneratedTimeUtc >= TimeSpan.FromMinutes(5);
+        bool paid = false;
         try
         {
             string json = JsonConvert.SerializeObject(new ThreeFieldRequest<string, string, string>(userToken, StringTable.aac(-1623186639), orderId));
@@ -409,10 +402,10 @@ public sealed partial class VipPurchaseWindow : Window
             }
             // Short-circuit order matters. The local expiry sync runs only after the server
             // reports this exact order as paid.
-            if (result?.Status == ApiStatusCode.Status_Success
+            paid = result?.Status == ApiStatusCode.Status_Success
                 && result.obj?.td_status == TransactionDetailStatus.Status_Success
-                && result.obj.td_num == orderId
-                && await SyncWalletExpireTimeAfterPaymentAsync(generation, userToken))
+                && result.obj.td_num == orderId;
+            if (paid && await SyncWalletExpireTimeAfterPaymentAsync(generation, userToken))
             {
                 StopBuyCodeRefreshTimer();
                 // The whole cache is cleared so neither plan reuses a response obtained before
@@ -427,6 +420,17 @@ public sealed partial class VipPurchaseWindow : Window
         }
         catch
         {
+        }
+        // The cached entry for the plan is dropped so the next refresh fetches a new code instead
+        // of redisplaying the expired one. A paid order keeps polling until its sync succeeds.
+        if (expired && !paid && IsCurrentBuyCodeRequest(generation, userToken) && ReferenceEquals(timer, _pollTimer))
+        {
+            StopBuyCodeRefreshTimer();
+            _buyCodeResponseCache.Remove(_selectedMembershipPlan);
+            _qrImage.Visibility = Visibility.Collapsed;
+            _qrCodeFallbackText.Text = StringTable.aac(-1623186660);
+            _qrCodeFallbackText.Visibility = Visibility.Visible;
+            return;
         }
         // Not restarted if a refresh replaced the timer during the await. The old timer stays
         // stopped and detached.
