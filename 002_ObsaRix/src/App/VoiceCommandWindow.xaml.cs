@@ -416,7 +416,7 @@ namespace App
             int bytes = Math.Min(bytesRecorded, buffer.Length);
             for (int i = 0; i + 1 < bytes; i += 2)
             {
-                int sample = Math.Abs((short)BitConverter.ToInt16(buffer, i));
+                int sample = Math.Abs((int)BitConverter.ToInt16(buffer, i));
                 current = Math.Max(current, sample);
             }
             return current;
