@@ -21,6 +21,7 @@ namespace ObsaRix
         private Aria2Service _service = new Aria2Service();
         private HttpClient _http = new HttpClient();
         private DispatcherTimer _timer;
+        private bool _closed;
 
         public ObservableCollection<DownloadItem> Tasks { get; set; } = new ObservableCollection<DownloadItem>();
 
@@ -227,7 +228,7 @@ namespace ObsaRix
             }
             finally
             {
-                _timer.Start();
+                if (!_closed) _timer.Start();
             }
         }
 
@@ -262,6 +263,7 @@ namespace ObsaRix
         {
             // The timer is stopped before the engine so that later ticks do not poll a stopped
             // process.
+            _closed = true;
             _timer?.Stop();
             _service.Stop();
             base.OnClosed(e);
