@@ -340,6 +340,7 @@ namespace ObsaRix.AutoMacro
                                         // saved before it is cleared. A binding whose id matches
                                         // no imported script is never inserted.
                                         var bindingsToInsert = fullImport.VoiceBindings.Where(v => v.vs_script_id.ToString() == originalScriptId).ToList();
+                                        fullImport.VoiceBindings.RemoveAll(v => bindingsToInsert.Contains(v));
                                         foreach (var vs in bindingsToInsert)
                                         {
                                             // Each binding is rewritten to point at the newly
