@@ -24,6 +24,7 @@ namespace ObsaRix.AutoMacro
         private CalteTra.DAL.VoiceScriptsDAL mVoiceScriptsDAL;
         private ScriptsModel _mScriptsModelRename;
         private bool _mBooleanTransferBusy;
+        private bool _mBooleanExecuteBusy;
         private ScrollViewer _mScrollViewerTaskList;
         private double _mDoubleTaskOperationsDesiredWidth;
 
@@ -279,6 +280,7 @@ namespace ObsaRix.AutoMacro
         /// <param name="sender">发送方对象</param>
         private async void BtnExecuteTask_Click(object sender, RoutedEventArgs e)
         {
+            if (_mBooleanExecuteBusy) return;
             if (sender is Button btn && btn.DataContext is ScriptsModel script)
             {
                 // An empty script does nothing and writes no log.
@@ -290,6 +292,7 @@ namespace ObsaRix.AutoMacro
                     var stepList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<ActionStepsModel>>(script.s_script);
                     if (stepList == null || stepList.Count == 0) return;
 
+                    _mBooleanExecuteBusy = true;
                     // The log is cleared for each run.
                     LogTextBox.Clear();
                     PrintLog($"====== 开始执行任务：{script.s_name} ======");
@@ -306,6 +309,10 @@ namespace ObsaRix.AutoMacro
                 catch (Exception ex)
                 {
                     DarkMessageBox.Show("解析任务脚本失败：" + ex.Message);
+                }
+                finally
+                {
+                    _mBooleanExecuteBusy = false;
                 }
             }
         }
