@@ -73,6 +73,7 @@ namespace ObsaRix
         private int totalFilesToProcess = 0;
         private int processedCount = 0;
         private int newAddedCount = 0;
+        private int failedCount = 0;
         private string[] pendingInputPaths;
 
         public AddFilesWindow()
@@ -478,8 +479,9 @@ namespace ObsaRix
             // SwitchToStep cancels whatever is in _cts, so it has to run before the new source is
             // created. Swapping these two lines would cancel the new import at once.
             SwitchToStep(ImportStep.Step3_Progress);
-            _cts = new System.Threading.CancellationTokenSource();
-            var token = _cts.Token;
+            var cts = new System.Threading.CancellationTokenSource();
+            _cts = cts;
+            var token = cts.Token;
             try
             {
                 labProgressText.Content = "正在统计文件数量...";
@@ -489,6 +491,7 @@ namespace ObsaRix
                 totalFilesToProcess = await Task.Run(() => CalcTotalSourceFiles(paths, token), token);
                 processedCount = 0;
                 newAddedCount = 0;
+                failedCount = 0;
                 Lab_FileCount.Content = totalFilesToProcess;
                 Lab_ScanCount.Content = "0";
                 Lab_NewCount.Content = "0";
@@ -515,9 +518,9 @@ namespace ObsaRix
                 {
                     pbProgress.Value = 100;
                     labProgressText.Content = "处理完成";
-                    // Skipped is derived as total minus new, covering everything that was not
-                    // newly inserted. For example, 10 selected with 7 new reports 3 skipped.
-                    System.Windows.MessageBox.Show($"操作完成！\n总文件数：{totalFilesToProcess}\n实际新增：{newAddedCount}\n已跳过重复文件：{totalFilesToProcess - newAddedCount}", "成功", MessageBoxButton.OK, MessageBoxImage.Information);
+                    // Skipped is derived as total minus new minus failed, covering files that
+                    // already existed. For example, 10 selected with 7 new and 1 failed reports 2 skipped.
+                    System.Windows.MessageBox.Show($"操作完成！\n总文件数：{totalFilesToProcess}\n实际新增：{newAddedCount}\n已跳过重复文件：{totalFilesToProcess - newAddedCount - failedCount}\n处理失败：{failedCount}", "成功", MessageBoxButton.OK, MessageBoxImage.Information);
 #pragma warning disable CS0436 // 类型与导入类型冲突
                     SwitchToStep(ImportStep.Step1_SelectTargetFolder);
 #pragma warning restore CS0436 // 类型与导入类型冲突
@@ -526,7 +529,7 @@ namespace ObsaRix
             catch (OperationCanceledException)
             {
                 Console.WriteLine("用户操作取消。");
-                if (!_isClosing)
+                if (!_isClosing && _cts == cts)
                 {
 #pragma warning disable CS0436 // 类型与导入类型冲突
                     SwitchToStep(ImportStep.Step1_SelectTargetFolder);
@@ -535,7 +538,7 @@ namespace ObsaRix
             }
             catch (Exception ex)
             {
-                if (!_isClosing)
+                if (!_isClosing && _cts == cts)
                 {
                     System.Windows.MessageBox.Show("处理异常: " + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
 #pragma warning disable CS0436 // 类型与导入类型冲突
@@ -545,10 +548,11 @@ namespace ObsaRix
             }
             finally
             {
-                // Releases the source and clears the field so that later calls to SwitchToStep or
+                // Releases this run's source and, if no newer run has replaced it, clears the field
+                // so that later calls to SwitchToStep or
                 // Closing find null and skip Cancel through the null-conditional operator.
-                _cts?.Dispose();
-                _cts = null;
+                cts.Dispose();
+                if (_cts == cts) _cts = null;
             }
         }
 
@@ -603,14 +607,19 @@ namespace ObsaRix
             // 确保这个文件夹在数据库里存在记录
             EnsureFolderInDb(sourceDir, targetDbRoute);
             //处理当前文件夹下的所有文件
-            foreach (var file in dirInfo.GetFiles())
+            // A folder that cannot be read is skipped, as CountFilesSafe skips it in the count.
+            System.IO.FileInfo[] dirFiles;
+            try { dirFiles = dirInfo.GetFiles(); } catch (Exception ex) when (ex is UnauthorizedAccessException || ex is System.IO.IOException) { dirFiles = Array.Empty<System.IO.FileInfo>(); }
+            foreach (var file in dirFiles)
             {
                 token.ThrowIfCancellationRequested();
                 // 这些文件属于 targetDbRoute
                 ImportSingleFile(file.FullName, targetDbRoute, token);
             }
             //递归处理子文件夹
-            foreach (var subDir in dirInfo.GetDirectories())
+            System.IO.DirectoryInfo[] subDirs;
+            try { subDirs = dirInfo.GetDirectories(); } catch (Exception ex) when (ex is UnauthorizedAccessException || ex is System.IO.IOException) { subDirs = Array.Empty<System.IO.DirectoryInfo>(); }
+            foreach (var subDir in subDirs)
             {
                 token.ThrowIfCancellationRequested();
                 // 构建下一级的虚拟路径：当前路径 + 子文件夹名 + /
@@ -690,6 +699,8 @@ namespace ObsaRix
             catch (Exception ex)
             {
                 System.Console.WriteLine("处理文件出错 " + sourceFilePath + ": " + ex.Message);
+                failedCount++;
+                if (!_isClosing) UpdateProgress();
             }
         }
 
@@ -833,10 +844,24 @@ namespace ObsaRix
                     try
                     {
                         // 核心：递归统计该文件夹下的所有文件
-                        count += System.IO.Directory.GetFiles(path, "*", System.IO.SearchOption.AllDirectories).Length;
+                        count += CountFilesSafe(path, token);
                     }
                     catch { /* 忽略无权限访问的文件夹 */ }
                 }
+            }
+            return count;
+        }
+
+        private static int CountFilesSafe(string dir, System.Threading.CancellationToken token)
+        {
+            token.ThrowIfCancellationRequested();
+            int count = 0;
+            try { count += System.IO.Directory.GetFiles(dir).Length; } catch { }
+            string[] subDirs;
+            try { subDirs = System.IO.Directory.GetDirectories(dir); } catch { return count; }
+            foreach (var sub in subDirs)
+            {
+                count += CountFilesSafe(sub, token);
             }
             return count;
         }
