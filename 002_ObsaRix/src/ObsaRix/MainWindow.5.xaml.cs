@@ -292,15 +292,17 @@ namespace ObsaRix
             }
 
             WebsiteFirewallApplyState firewallState;
-            // A retry always applies the IPv6 rule directly. A first attempt opens IPv6 only when
-            // enabling with ready addresses; disabling, or enabling without them, applies the
-            // local subnet rule instead.
+            // A retry or a first attempt opens IPv6 only when enabling with ready addresses;
+            // disabling, or enabling without them, applies the local subnet rule instead.
             if (retryOnly)
             {
-                firewallState = await WebsiteFirewallAccess.EnsureIpv6Async(
-                        port,
-                        cancellationToken)
-                    .ConfigureAwait(true);
+                firewallState =
+                    enabled && hasPublicAddressReadiness
+                        ? await EnsureRemoteDeviceIpv6FirewallAsync(cancellationToken)
+                            .ConfigureAwait(true)
+                        : await WebsiteFirewallAccess.EnsureAsync(
+                                port)
+                            .ConfigureAwait(true);
             }
             else
             {
