@@ -407,6 +407,7 @@ namespace ObsaRix
                 return;
             }
 
+            bool paymentConfirmed = false;
             try
             {
                 var request = new { Token = token, Request = "GetDetail", TD_NUM = tradeNum };
@@ -428,6 +429,7 @@ namespace ObsaRix
                     && result.obj?.td_status == TransactionDetailStatus.Status_Success
                     && result.obj.td_num == tradeNum)
                 {
+                    paymentConfirmed = true;
                     // 支付状态确认后，仍需以后端权威会员计算结果本机化，而不是盲目累加。
                     if (await RefreshMembershipAsync(version, token))
                     {
@@ -443,14 +445,25 @@ namespace ObsaRix
                     }
                 }
             }
+            catch (InvalidOperationException ex) when (paymentConfirmed)
+            {
+                // Payment was confirmed but the membership could not be stored; polling stops so
+                // the code is not later shown as expired.
+                StopPolling();
+                _mDictionaryPlanOrders.Clear();
+                _mImageQrCode!.Visibility = Visibility.Hidden;
+                _mTextBlockQrCodeStatus!.Text = ex.Message;
+                _mTextBlockQrCodeStatus.Visibility = Visibility.Visible;
+                return;
+            }
             catch
             {
                 // 网络波动不影响继续轮询；到期后会自动停止。
             }
 
             // Polling resumes only if nothing replaced this timer or this payment while the
-            // request ran. This includes the failure path, where a thrown error, such as a failed
-            // local save in RefreshMembershipAsync, leads to a full retry on the next tick.
+            // request ran. This includes the failure path, where a thrown transport error leads to
+            // a full retry on the next tick.
             if (!IsCurrentPayment(version, token) || !ReferenceEquals(timer, _mDispatcherTimerPolling))
             {
                 return;
