@@ -355,6 +355,7 @@ namespace ObsaRix
                 if (index == currentIndex)
                 {
                     mediaElement.Stop();
+                    mediaElement.Source = null;
                     progressTimer.Stop();
                     isPaused = false; // 重置暂停状态
                 }
