@@ -385,7 +385,7 @@ namespace ObsaRix
 
                 // 规范化路径（去除末尾斜杠，统一分隔符）
                 selectedPath = 
-                    Path.GetFullPath(selectedPath).TrimEnd(Path.DirectorySeparatorChar);
+                    Path.TrimEndingDirectorySeparator(Path.GetFullPath(selectedPath));
 
                 // ========== 3. 检查是否包含yideng ==========
                 if (selectedPath.ToLower().Contains("obsarix"))
@@ -400,7 +400,7 @@ namespace ObsaRix
                 foreach (string existingPath in PathList)
                 {
                     // 规范化列表中的路径，再与新选择的路径对比
-                    string normalizedExisting = Path.GetFullPath(existingPath).TrimEnd(Path.DirectorySeparatorChar);
+                    string normalizedExisting = Path.TrimEndingDirectorySeparator(Path.GetFullPath(existingPath));
                     // 忽略大小写的相等性判断（推荐）
                     if (string.Equals(selectedPath, normalizedExisting, StringComparison.OrdinalIgnoreCase))
                     {
