@@ -192,12 +192,14 @@ namespace ObsaRix
         var conversionTasks = new List<Task>();
         var tasksToMonitor = new List<VideoConversionTask>();
 
-        // The output sits beside the input with an .mp4 extension, so an input that is already
-        // .mp4 maps onto itself.
+        // The output sits beside the input with an .mp4 extension; an input that is already
+        // .mp4 gets a separate output name so it is never written over.
         foreach (string inputFile in videoFiles)
         {
             // 计算输出文件路径：同一文件夹，后缀为mp4
             string outputFile = Path.ChangeExtension(inputFile, ".mp4");
+            if (string.Equals(outputFile, inputFile, StringComparison.OrdinalIgnoreCase))
+                outputFile = Path.Combine(Path.GetDirectoryName(inputFile) ?? string.Empty, Path.GetFileNameWithoutExtension(inputFile) + "_converted.mp4");
 
             // 创建转换任务
             var conversionTask = new VideoConversionTask(inputFile, outputFile);
