@@ -111,10 +111,17 @@ namespace ObsaRix.Test
 
                 string[] supportedExtensions = { "*.jpg", "*.jpeg", "*.png", "*.bmp", "*.webp" };
                 // Each pattern is searched on its own and the results are joined, so a file that
-                // matches two patterns would be listed twice. Folders that cannot be read throw
-                // here, outside any catch.
+                // matches two patterns would be listed twice. Folders that cannot be read are
+                // skipped.
+                var enumOptions = new EnumerationOptions
+                {
+                    RecurseSubdirectories = true,
+                    IgnoreInaccessible = true,
+                    AttributesToSkip = 0,
+                    MatchType = MatchType.Win32
+                };
                 var imageFiles = supportedExtensions
-                    .SelectMany(pattern => Directory.GetFiles(selectedPath, pattern, SearchOption.AllDirectories))
+                    .SelectMany(pattern => Directory.GetFiles(selectedPath, pattern, enumOptions))
                     .ToList();
 
                 if (imageFiles.Count == 0)
@@ -137,14 +144,24 @@ namespace ObsaRix.Test
                 });
 
                 // 4. 异步执行识别管道
-                var results = await Task.Run(() => ProcessImagesPipeline(imageFiles, progressIndicator));
+                try
+                {
+                    var results = await Task.Run(() => ProcessImagesPipeline(imageFiles, progressIndicator));
 
-                // 5. 绑定结果
-                DgResults.ItemsSource = results;
-                // The count is images that produced a result; files that fail to decode or throw
-                // are skipped, so it can be lower than the progress total.
-                TxtStatus.Text = $"处理完成！成功解析 {results.Count} 张图片。";
-                btn.IsEnabled = true;
+                    // 5. 绑定结果
+                    DgResults.ItemsSource = results;
+                    // The count is images that produced a result; files that fail to decode or throw
+                    // are skipped, so it can be lower than the progress total.
+                    TxtStatus.Text = $"处理完成！成功解析 {results.Count} 张图片。";
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"识别任务失败：{ex.Message}", "错误");
+                }
+                finally
+                {
+                    btn.IsEnabled = true;
+                }
             }
         }
 
