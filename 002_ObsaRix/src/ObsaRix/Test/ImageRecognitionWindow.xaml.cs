@@ -242,7 +242,16 @@ namespace ObsaRix.Test
                 // this array order, not by folder. Windows matches patterns case-insensitively. A
                 // pattern with a three-letter extension such as "*.jpg" also matches longer
                 // extensions that start with it.
-                var imageFiles = extensions.SelectMany(pattern => Directory.GetFiles(selectedPath, pattern, SearchOption.AllDirectories)).ToList();
+                List<string> imageFiles;
+                try
+                {
+                    imageFiles = extensions.SelectMany(pattern => Directory.GetFiles(selectedPath, pattern, new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 })).ToList();
+                }
+                catch (Exception ex)
+                {
+                    DarkMessageBox.Show($"无法读取目录：{ex.Message}", "错误");
+                    return;
+                }
 
                 // With no matching files the bar and grid keep their previous state. No run starts
                 // and the button is never disabled.
@@ -253,7 +262,7 @@ namespace ObsaRix.Test
                 }
 
                 // The button is disabled for the whole run so a second scan can't start over the
-                // first. It is enabled again only after the results are bound.
+                // first. It is enabled again after the results are bound or the run fails.
                 var btn = (System.Windows.Controls.Button)sender;
                 btn.IsEnabled = false;
                 // Maximum equals the file count and each report carries the number of files
@@ -272,7 +281,18 @@ namespace ObsaRix.Test
 
                 // The scan runs on a thread-pool thread so the window stays responsive. Controls
                 // are only touched again after the await, which resumes on the UI thread.
-                var results = await Task.Run(() => ProcessImagesPipeline(imageFiles, progressIndicator));
+                List<ImageTagResult> results;
+                try
+                {
+                    results = await Task.Run(() => ProcessImagesPipeline(imageFiles, progressIndicator));
+                }
+                catch (Exception ex)
+                {
+                    TxtStatus.Text = "处理失败。";
+                    DarkMessageBox.Show($"任务失败：{ex.Message}", "错误");
+                    btn.IsEnabled = true;
+                    return;
+                }
 
                 // The grid is filled once, after every file has been handled. No rows appear while
                 // the scan is running.
