@@ -18,6 +18,7 @@ namespace ObsaRix
         private ClientEngine _engine;
         private TorrentManager _manager;
         private DispatcherTimer _timer;
+        private bool _stopping;
         private string _magnet = "magnet:?xt=urn:btih:6d66335632a7f0e9fbe87523aa55dd3eeb6d900c&dn=%E8%81%8A%E6%96%8B%EF%BC%9A%E5%85%B0%E8%8B%A5%E5%AF%BA.6v%E7%94%B5%E5%BD%B1%20%E5%9C%B0%E5%9D%80%E5%8F%91%E5%B8%83%E9%A1%B5%20www.6v123.net%20%E6%94%B6%E8%97%8F%E4%B8%8D%E8%BF%B7%E8%B7%AF";
 
         public TorrentDownloaderWindow()
@@ -135,10 +136,28 @@ namespace ObsaRix
             // stop.
             if (_engine != null)
             {
-                // This runs inside an async void override, so base.OnClosing runs only after the
-                // torrents have stopped.
-                await _engine.StopAllAsync();
+                // The close is held back until the torrents have stopped, then requested again so
+                // base.OnClosing runs only after the engine is gone.
+                e.Cancel = true;
+                if (_stopping) return;
+                _stopping = true;
+                try
+                {
+                    await _engine.StopAllAsync();
+                }
+                catch (Exception)
+                {
+                    // A failed stop must not keep the window open.
+                }
                 _engine.Dispose();
+                _engine = null;
+                // Posted, not called: a stop that completes at once is still inside this Closing,
+                // where Close() throws. Skipped if the window was closed meanwhile.
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (PresentationSource.FromVisual(this) != null) Close();
+                }));
+                return;
             }
             base.OnClosing(e);
         }
