@@ -454,7 +454,7 @@ namespace ObsaRix
             {
                 // 获取相对路径
                 string[] localFolderArr = System.Text.RegularExpressions.Regex.Split(sourceFolder, "uploads");
-                localFolder = localFolderArr[1];
+                localFolder = sourceFolder.Substring(WebsiteUploadsPath.Length);
                 localFolder = localFolder.Replace(@"\", "/");
                 localFolder = localFolder + "/";
 
