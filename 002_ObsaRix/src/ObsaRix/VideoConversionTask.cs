@@ -75,6 +75,8 @@ namespace ObsaRix
 
                     process.Start();
                     processAdded?.Invoke(process);
+                    try
+                    {
                     process.BeginErrorReadLine();
 
                     // Exited can be raised by this event and also observed by WaitForExit, so
@@ -129,6 +131,11 @@ namespace ObsaRix
                     else
                     {
                         Status = $"失败 (退出代码: {process.ExitCode})";
+                    }
+                    }
+                    finally
+                    {
+                        processRemoved?.Invoke(process);
                     }
                 }
             }
