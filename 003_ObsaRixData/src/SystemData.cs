@@ -209,8 +209,8 @@ namespace ObsaRix.Data
                 pl_name nvarchar(200) not null
             )
             //
-            insert into PermissionList (pl_name) values ('管理员');
-            insert into PermissionList (pl_name) values ('游客');
+            insert or ignore into PermissionList (pl_id, pl_name) values (1, '管理员');
+            insert or ignore into PermissionList (pl_id, pl_name) values (2, '游客');
             //
             CREATE TABLE IF NOT EXISTS  WebsiteRecord ( 
                 wr_id INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -450,8 +450,6 @@ namespace ObsaRix.Data
                 trr_addtime datetime not null
             )
             //
-            DROP TABLE IF EXISTS Jobs;
-            //
             CREATE TABLE IF NOT EXISTS Jobs 
             (
                 j_id INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -460,8 +458,6 @@ namespace ObsaRix.Data
                 j_index int not null,
                 j_show int not null default 1
             )
-            //
-            DROP TABLE IF EXISTS WebsiteCategories;
             //
             --网站分类
             CREATE TABLE IF NOT EXISTS WebsiteCategories 
@@ -475,8 +471,6 @@ namespace ObsaRix.Data
                 wc_index int not null,
                 wc_show int not null default 1
             )
-            //
-            DROP TABLE IF EXISTS WebsiteLinks;
             //
             --网站链接
             CREATE TABLE IF NOT EXISTS WebsiteLinks 
