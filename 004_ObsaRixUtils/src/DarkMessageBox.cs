@@ -95,12 +95,13 @@ namespace ObsaRix.Utils
             var dispatcher = (owner as DispatcherObject)?.Dispatcher
                 ?? (Application.Current as DispatcherObject)?.Dispatcher;
             // No dialog is shown once shutdown has begun. The negative choice is returned: Cancel
-            // for YesNoCancel, No for YesNo, otherwise OK.
+            // for YesNoCancel and OKCancel, No for YesNo, otherwise OK.
             if (dispatcher?.HasShutdownStarted == true || dispatcher?.HasShutdownFinished == true)
             {
                 return buttons switch
                 {
                     MessageBoxButton.YesNoCancel => MessageBoxResult.Cancel,
+                    MessageBoxButton.OKCancel => MessageBoxResult.Cancel,
                     MessageBoxButton.YesNo => MessageBoxResult.No,
                     _ => MessageBoxResult.OK
                 };
