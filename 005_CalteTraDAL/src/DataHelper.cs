@@ -351,9 +351,9 @@ namespace CalteTra.DAL
         public int UpdateRecords(string tableName, Dictionary<string, object> values, Dictionary<string, object> wherevalues, string whereClause)
         {
             int RETNUM = 0;
-            // The SET parameters and the wherevalues parameters share one namespace. A key that
-            // appears in both dictionaries is added twice to the same command.
-            string setClause = string.Join(", ", values.Select(item => $"{item.Key} = @{item.Key}"));
+            // The SET clause binds its own prefixed parameters, so a key that also appears in
+            // wherevalues does not change the values written by SET.
+            string setClause = string.Join(", ", values.Select(item => $"{item.Key} = @__set_{item.Key}"));
             string sql = $"UPDATE {tableName} SET {setClause}";
 
             // When whereClause is empty, no WHERE is added and every row in the table is updated.
@@ -369,6 +369,7 @@ namespace CalteTra.DAL
                 {
                     foreach (var item in values)
                     {
+                        command.Parameters.AddWithValue("@__set_" + item.Key, item.Value);
                         command.Parameters.AddWithValue("@" + item.Key, item.Value);
                     }
 
