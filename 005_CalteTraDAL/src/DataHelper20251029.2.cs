@@ -582,6 +582,18 @@ namespace CalteTra.DAL
             // Set the command type
             command.CommandType = commandType;
 
+            if (commandParameters != null)
+            {
+                //添加参数
+                foreach (var paras in commandParameters)
+                {
+                    foreach (var item in paras)
+                    {
+                        command.Parameters.AddWithValue("@" + item.Key, item.Value);
+                    }
+                }
+            }
+
         }
 
     }
