@@ -125,7 +125,7 @@ namespace CalteTra.DAL
             cv.Add("s_name", m.s_name);
             cv.Add("s_script", m.s_script);
             var wherecv = new Dictionary<string, Object>();
-            wherecv.Add("s_id", m.s_id);
+            wherecv.Add("s_id", s_id);
             return dataHelper.UpdateRecords(TableName, cv, wherecv, "s_id=@s_id");
         }
         public int SetWaitingRun(int s_id, string s_script, string s_voice_kw, bool waiting_run)
