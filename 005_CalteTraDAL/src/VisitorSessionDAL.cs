@@ -77,7 +77,7 @@ public sealed class VisitorSessionDAL
         {
             ["vs_visit_id"] = visitId,
             ["vs_last_seen_utc"] = lastSeenUtc,
-            ["vs_last_route_group"] = routeGroup!,
+            ["vs_last_route_group"] = routeGroup ?? string.Empty,
             ["vs_bytes_in"] = Math.Max(0L, bytesIn),
             ["vs_bytes_out"] = Math.Max(0L, bytesOut),
             ["vs_risk_level"] = riskLevel,
