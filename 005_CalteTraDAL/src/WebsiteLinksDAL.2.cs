@@ -42,22 +42,21 @@ namespace CalteTra.DAL
         }
 
         /// <summary>
-        /// Only wl_id limits the update, because the SQL names no wl_user_id parameter, so the
-        /// extra value in p is never used.
+        /// Both wl_id and wl_user_id limit the update, so only the owner's link is changed.
         /// </summary>
         public int UpdateSort(int wl_user_id, int wl_id, int wl_index)
         {
             Dictionary<string, object> p = new Dictionary<string, object>();
             p.Add("wl_id", wl_id);
-            p.Add("wl_user_id", wl_index);
+            p.Add("wl_user_id", wl_user_id);
             p.Add("wl_index", wl_index);
-            string s = "update " + TableName + " set wl_index=@wl_index where wl_id=@wl_id";
+            string s = "update " + TableName + " set wl_index=@wl_index where wl_id=@wl_id and wl_user_id=@wl_user_id";
             return dataHelper.UpdateRecords(p, s);
         }
         public int Change(int wl_id, int wl_user_id, int wl_category_id, string wl_name,WebsiteLinksRequest request)
         {
             StringManage sm = new Utils.StringManage();
-            string wl_first_letters = sm.GetFirstLetters(request.name);
+            string wl_first_letters = sm.GetFirstLetters(wl_name);
             Dictionary<string, object> p = new Dictionary<string, object>();
             p.Add("wl_id", wl_id);
             p.Add("wl_user_id", wl_user_id);
@@ -65,7 +64,7 @@ namespace CalteTra.DAL
             p.Add("wl_url", request.url);
             p.Add("wl_descr", request.descr);
             p.Add("wl_first_letters", wl_first_letters);
-            string s = "update " + TableName + " set wl_deleted=0,wl_name=@wl_name,wl_url=@wl_url,wl_descr=@wl_descr  where wl_id=@wl_id and wl_user_id=@wl_user_id";
+            string s = "update " + TableName + " set wl_deleted=0,wl_name=@wl_name,wl_first_letters=@wl_first_letters,wl_url=@wl_url,wl_descr=@wl_descr  where wl_id=@wl_id and wl_user_id=@wl_user_id";
             return dataHelper.UpdateRecords(p, s);
         }
         public int Del(int wl_id, int wl_user_id)
