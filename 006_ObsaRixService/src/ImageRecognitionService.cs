@@ -99,7 +99,14 @@ namespace ObsaRix.Service {
                             if (!File.Exists(filePath)) {
                                 continue;
                             }
-                            List<ObjectDetection> detections = yolo.Detect(filePath);
+                            List<ObjectDetection> detections;
+                            try {
+                                detections = yolo.Detect(filePath);
+                            } catch (Exception detectEx) {
+                                LogUtils.LogInfo("图像识别失败：" + filePath + " -> " + detectEx.Message, LogType.GetPicTags);
+                                fileService.UpdateTags("无", Convert.ToInt32(file.f_id));
+                                continue;
+                            }
                             List<string> labels = new List<string>();
                             foreach (ObjectDetection detection in detections) {
                                 string label = this.GetLabelName(detection);
