@@ -85,6 +85,19 @@ namespace ObsaRix.Service
             catch (Exception ex)
             {
                 LogUtils.LogInfo("[PackageDownloadService] 背景服务异常:" + ex, LogType.LogErr);
+                try
+                {
+                    await Task.Delay(1000, cancellationToken);
+                }
+                catch (OperationCanceledException)
+                {
+                }
+                lock (_syncRoot)
+                {
+                    // Unless Stop was called, the finally block below starts a new worker after
+                    // this short pause.
+                    if (!cancellationToken.IsCancellationRequested) _restartRequested = true;
+                }
             }
             finally
             {
