@@ -66,7 +66,16 @@ namespace ObsaRix.Service
             }
             FileBLL fileBLL = new FileBLL(_dataHelper);
             // 1. 选取一个待转码视频
-            FileModel fileModel = fileBLL.GetWaitConvertToMP4Video();
+            FileModel fileModel;
+            try
+            {
+                fileModel = fileBLL.GetWaitConvertToMP4Video();
+            }
+            catch
+            {
+                _isConverting = false;
+                throw;
+            }
             // The flag is reset by hand here because this return happens before the try/finally
             // block.
             if (fileModel == null)
