@@ -175,7 +175,7 @@ namespace ObsaRix.Service {
                             vInfo.pix_fmt = frame.TryGetProperty("pix_fmt", out JsonElement pix_fmt) ? pix_fmt.GetString() : String.Empty;
                             vInfo.width = frame.TryGetProperty("width", out JsonElement width) ? width.GetInt32() : 0;
                             vInfo.height = frame.TryGetProperty("height", out JsonElement height) ? height.GetInt32() : 0;
-                            vInfo.has_b_frames = frame.TryGetProperty("side_data_list", out JsonElement side_data_list) && side_data_list.TryGetProperty("has_b_frames", out _);
+                            vInfo.has_b_frames = frame.TryGetProperty("side_data_list", out JsonElement side_data_list) && side_data_list.ValueKind == JsonValueKind.Object && side_data_list.TryGetProperty("has_b_frames", out _);
                             if (frame.TryGetProperty("side_data_list", out JsonElement sideData)) {
                                 // Any side-data entry whose has_b_frames is above zero, as a
                                 // number or a numeric string, marks B-frames.
