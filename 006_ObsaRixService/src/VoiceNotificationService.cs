@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Threading;
 using CalteTra.BLL;
 using CalteTra.DAL;
 using CalteTra.Model;
@@ -78,7 +79,7 @@ namespace ObsaRix.Service
                 catch (Exception ex)
                 {
                     // 简单策略：播放下一个
-                    PlayNext();
+                    Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(PlayNext));
                 }
             });
             
@@ -136,6 +137,8 @@ namespace ObsaRix.Service
             {
                 RequiredMattersBLL requiredMattersBLL = new RequiredMattersBLL(new DataHelper20251029(DbPath));
                 ReadRequiredMatters = true;
+                try
+                {
                 List<RequiredMattersModel> sublist = requiredMattersBLL.GetNoticeList();
                 if (sublist.Count > 0)
                 {
@@ -148,7 +151,7 @@ namespace ObsaRix.Service
                         mRequiredMattersModel = sublist[i];                       
                         // Checks both the playlist and open windows so an item never gets a second
                         // pop-up.
-                        bool isExists = RequiredMattersModelList.Any(item => item.rm_id == this.mRequiredMattersModel.rm_id);
+                        bool isExists = Application.Current.Dispatcher.Invoke(() => RequiredMattersModelList.Any(item => item.rm_id == this.mRequiredMattersModel.rm_id));
                         int currentId = Convert.ToInt32(this.mRequiredMattersModel.rm_id);
                         bool existsWindow = Application.Current.Dispatcher.Invoke(() => FindWindowByTag(currentId) != null);
                         if (!isExists && !existsWindow)
@@ -174,7 +177,7 @@ namespace ObsaRix.Service
                                 audio_url = WebsiteUrl + "/audio/ring.wav";
                                 mRequiredMattersModel.voice_url = audio_url;
                             }
-                            RequiredMattersModelList.Add(mRequiredMattersModel);
+                            Application.Current.Dispatcher.Invoke(() => RequiredMattersModelList.Add(mRequiredMattersModel));
                             
                         }                      
 
@@ -192,9 +195,9 @@ namespace ObsaRix.Service
                 }
                 if (RequiredMattersModelList != null)
                 {
-                    for (int i = 0; i < RequiredMattersModelList.Count; i++)
+                    // The list is copied on the UI thread, which changes it, and the copy is walked.
+                    foreach (RequiredMattersModel rm in Application.Current.Dispatcher.Invoke(() => RequiredMattersModelList.ToList()))
                     {
-                        RequiredMattersModel rm = RequiredMattersModelList[i];
                         bool isExists = false;
                         foreach (RequiredMattersModel item in sublist)
                         {
@@ -212,8 +215,8 @@ namespace ObsaRix.Service
                                 // The window lookup and close run on the UI thread because windows
                                 // belong to it.
                                 Window window = FindWindowByTag(Convert.ToInt32(rm.rm_id));
-                                // This removes the item from RequiredMattersModelList while the
-                                // loop is still walking that list.
+                                // This removes the item from RequiredMattersModelList, not from the
+                                // copy that the loop walks.
                                 CloseNotificationWithAnimation(window, Convert.ToInt32(rm.rm_id));
                             });
 
@@ -222,7 +225,11 @@ namespace ObsaRix.Service
                 }
 
 
-                ReadRequiredMatters = false;
+                }
+                finally
+                {
+                    ReadRequiredMatters = false;
+                }
             }
         }
 
@@ -447,16 +454,22 @@ namespace ObsaRix.Service
 
         private void CloseNotificationWithAnimation(Window notificationWindow, int id)
         {
-            // Removes the item from the playlist and then calls DelAudioItem, which finds no match
-            // because the item is already gone, so the stop and index shift in DelAudioItem are
-            // skipped here.
+            // Calls DelAudioItem, which stops the clip if it is playing and shifts the index, and
+            // then removes the item from the playlist if it is still there.
             for(int i = 0;i< RequiredMattersModelList.Count; i++)
             {
                 RequiredMattersModel rm = RequiredMattersModelList[i];
                 if(id == Convert.ToInt32(rm.rm_id))
                 {
-                    RequiredMattersModelList.Remove(rm);
+                    bool removesCurrent = i == currentIndex;
                     DelAudioItem(id);
+                    RequiredMattersModelList.Remove(rm);
+                    // DelAudioItem stopped the removed clip; playback goes on with the clip that
+                    // followed it (index 0 stays put, otherwise currentIndex was moved back by one).
+                    if (removesCurrent && Playing && RequiredMattersModelList.Count > 0)
+                    {
+                        if (i == 0) PlayCurrent(); else PlayNext();
+                    }
                     break;
                 }
             }
