@@ -384,8 +384,9 @@ namespace CalteTra.Controllers.Api
                 process.Start();
 
                 // 读取标准输出和错误输出（虽然 FFmpeg 生成图片的过程通常只会输出一些状态信息）
+                Task<string> errorTask = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorTask.Result;
 
                 // 等待进程结束
                 process.WaitForExit();
@@ -1105,6 +1106,17 @@ namespace CalteTra.Controllers.Api
                     isSuccess = false;
                     response.Status = status;
                     response.Message = errMsg;
+                }
+            }
+            if (isSuccess && mUserInfoModel.ui_permission_id != 1)
+            {
+                //非管理员只能操作自己的文件
+                FileModel mFileModel = mFileBLL.GetModel(id);
+                if (mFileModel == null || mFileModel.f_user_id.ToString() != mUserInfoModel.ui_id)
+                {
+                    isSuccess = false;
+                    response.Status = ApiStatusCode.Status_Err;
+                    response.Message = "无权操作";
                 }
             }
             if (isSuccess)
