@@ -159,7 +159,7 @@ namespace CalteTra.Controllers.Api
             if (bNext)
             {
                 strRequestFolderPath = request.Path + request.Name;
-                string WebsiteThisUploadsPath = "uploads" + strRequestFolderPath.Replace("/", "\\");
+                string WebsiteThisUploadsPath = "uploads" + strRequestFolderPath.Replace("/", Path.DirectorySeparatorChar.ToString());
                 string FullUploadsPath = Path.Combine(_env.WebRootPath, WebsiteThisUploadsPath);
                 if (!IsInsideFolder(WebsiteUploadsPath, FullUploadsPath))
                 {
@@ -408,6 +408,13 @@ namespace CalteTra.Controllers.Api
                     ge.Status = status;
                     ge.Message = strErr;
                 }
+            }
+
+            if (bNext && ge.IsAdmin == "0")
+            {
+                bNext = false;
+                ge.Status = ApiStatusCode.Status_NoPermission;
+                ge.Message = "无权操作";
             }
 
             if (bNext)
