@@ -171,8 +171,15 @@ namespace CalteTra.Controllers.Api
             {
                 path = req.Path + req.Name;
                 string physRelative = "uploads" + path.Replace('/', Path.DirectorySeparatorChar);
-                string fullPath = Path.Combine(_env.WebRootPath, physRelative);
-                if (!Directory.Exists(fullPath))
+                string fullPath = Path.GetFullPath(Path.Combine(_env.WebRootPath, physRelative));
+                string uploadRoot = Path.GetFullPath(_uploadPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                if (!fullPath.StartsWith(uploadRoot, StringComparison.OrdinalIgnoreCase))
+                {
+                    errCode++;
+                    isSub = false;
+                    resp.Message = "code:" + errCode.ToString();
+                }
+                else if (!Directory.Exists(fullPath))
                 {
                     Directory.CreateDirectory(fullPath);
                 }
@@ -381,6 +388,12 @@ namespace CalteTra.Controllers.Api
             }
 
 
+            if (isSub && !isAdmin)
+            {
+                isSub = false;
+                resp.Status = ApiStatusCode.Status_NoPermission;
+                resp.Message = "no Permission";
+            }
             if (isSub)
             {
                 int upCount = _bll.SetShowOrHide(id, show);
