@@ -123,7 +123,7 @@ namespace CalteTra.Controllers.Api
             // the default, 10001 is a missing category, 10002 a missing title and 10003 missing
             // content.
             cw++;
-            if (flag && request.CategoryId <= 0)
+            if (flag && (request.CategoryId == null || request.CategoryId <= 0))
             {
                 jr.Message ="类别不能为空 错误码：" + cw;
                 flag = false;
@@ -358,7 +358,7 @@ namespace CalteTra.Controllers.Api
             }
 
             cw++;
-            if (flag && request.CategoryId <= 0)
+            if (flag && (request.CategoryId == null || request.CategoryId <= 0))
             {
                 jr.Message = "类别不能为空 错误码：" + cw;
                 flag = false;
