@@ -567,7 +567,7 @@ namespace CalteTra.Controllers.Api
                     // 情况一：请求的日期比当前月份的日期更大 → 当前月的指定日期
                     if (Convert.ToInt32(request.notice_day) > today.Day)
                     {
-                        resultDate = new DateTime(today.Year, today.Month, Convert.ToInt32(request.notice_day));
+                        resultDate = new DateTime(today.Year, today.Month, Math.Min(Convert.ToInt32(request.notice_day), DateTime.DaysInMonth(today.Year, today.Month)));
                     }
                     // 情况二：当前是12月 → 下一年1月的指定日期
                     else if (today.Month == 12)
@@ -577,7 +577,7 @@ namespace CalteTra.Controllers.Api
                     // 情况三：其他情况 → 下一个月的指定日期
                     else
                     {
-                        resultDate = new DateTime(today.Year, today.Month + 1, Convert.ToInt32(request.notice_day));
+                        resultDate = new DateTime(today.Year, today.Month + 1, Math.Min(Convert.ToInt32(request.notice_day), DateTime.DaysInMonth(today.Year, today.Month + 1)));
                     }
                     request.notice_date = resultDate.ToString("yyyy-MM-dd");
                     request.notice_time = "09:00";
@@ -1083,7 +1083,7 @@ namespace CalteTra.Controllers.Api
                     // 情况一：请求的日期比当前月份的日期更大 → 当前月的指定日期
                     if (Convert.ToInt32(request.notice_day) > today.Day)
                     {
-                        resultDate = new DateTime(today.Year, today.Month, Convert.ToInt32(request.notice_day));
+                        resultDate = new DateTime(today.Year, today.Month, Math.Min(Convert.ToInt32(request.notice_day), DateTime.DaysInMonth(today.Year, today.Month)));
                     }
                     // 情况二：当前是12月 → 下一年1月的指定日期
                     else if (today.Month == 12)
@@ -1093,7 +1093,7 @@ namespace CalteTra.Controllers.Api
                     // 情况三：其他情况 → 下一个月的指定日期
                     else
                     {
-                        resultDate = new DateTime(today.Year, today.Month + 1, Convert.ToInt32(request.notice_day)); 
+                        resultDate = new DateTime(today.Year, today.Month + 1, Math.Min(Convert.ToInt32(request.notice_day), DateTime.DaysInMonth(today.Year, today.Month + 1))); 
                     }
                     request.notice_date = resultDate.ToString("yyyy-MM-dd");
                     request.notice_time = "09:00";
