@@ -372,7 +372,7 @@ namespace CalteTra.Controllers.Api
         public void Add()
         {
             #region 接口集
-            //请求：{"act":"Add","permission_id":"","name":"","pwd":""}
+            //请求：{"act":"Add","token":"","permission_id":"","name":"","pwd":""}
             //回复：{"Status":"sef（状态码）","Message":"状态说明"}
             #endregion
             JsonBaseResponse resObj = new JsonBaseResponse();
@@ -410,6 +410,32 @@ namespace CalteTra.Controllers.Api
             }
 
             #endregion
+            //校验Token及管理员权限
+            if (flag)
+            {
+                string message = "";
+                string status = "";
+                bool IsAdmin = false;
+                UserInfoModel userInfoModel = mUserInfoBLL.ValidateToken(1, request.Token, out IsAdmin, out status, out message);
+                if (userInfoModel == null)
+                {
+                    flag = false;
+                    resObj.Status = ApiStatusCode.Status_Token_Err;
+                    resObj.Message = message;
+                }
+                else if (message != "")
+                {
+                    flag = false;
+                    resObj.Status = status;
+                    resObj.Message = message;
+                }
+                else if (!IsAdmin)
+                {
+                    flag = false;
+                    resObj.Status = ApiStatusCode.Status_NoPermission;
+                    resObj.Message = "无权操作";
+                }
+            }
             //校验登录用户名是否存在
             if (flag)
             {
