@@ -482,6 +482,32 @@ namespace CalteTra.Controllers.Api
                 getR.Message = "密码只能由数字和字母组成";
             }
 
+            bool isAdmin = false;
+            string msg = string.Empty;
+            string actionCode = ApiStatusCode.Status_Err;
+            if (isSuccess == true)
+            {
+                UserInfoModel currentUser = getObjBLL.ValidateToken(1, BearerToken, out isAdmin, out actionCode, out msg);
+                if (currentUser == null)
+                {
+                    isSuccess = false;
+                    getR.Status = ApiStatusCode.Status_Token_Err;
+                    getR.Message = "请重新登录！";
+                }
+                else if (msg != string.Empty)
+                {
+                    isSuccess = false;
+                    getR.Status = actionCode;
+                    getR.Message = msg;
+                }
+                else if (isAdmin == false)
+                {
+                    isSuccess = false;
+                    getR.Status = ApiStatusCode.Status_NoPermission;
+                    getR.Message = "非管理员无权执行此操作！";
+                }
+            }
+
             if (isSuccess == true)
             {
                 UserInfoModel getModelAddCompare = getObjBLL.GetTop1Model(req.Name);
