@@ -88,6 +88,31 @@ namespace CalteTra.Controllers.Api
             jsonResult.Status = ApiStatusCode.Status_Err;
             jsonResult.Message = "参数错误";
             bool ok = true;
+            string sysErrorMsg = "";
+            string validateErrorCode = "";
+            UserInfoModel userInfoModel = null;
+            bool isAdmin = false;
+            //验证token
+            if (ok)
+            {
+                userInfoModel = mUserInfoBLL.ValidateToken(-1, request.Token, out isAdmin, out validateErrorCode, out sysErrorMsg);
+                if (userInfoModel == null)
+                {
+                    ok = false;
+                    jsonResult.Status = ApiStatusCode.Status_Token_Err;
+                    jsonResult.Message = "账号或密码错误";
+                }
+                else if (sysErrorMsg == "")
+                {
+                    jsonResult.IsAdmin = isAdmin ? "1" : "0";
+                }
+                else
+                {
+                    ok = false;
+                    jsonResult.Status = validateErrorCode;
+                    jsonResult.Message = sysErrorMsg;
+                }
+            }
             if (ok)
             {
                 WebsiteRecordModel model = new WebsiteRecordModel();
