@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Hosting;
 using System;
 using CalteTra.DAL;
 
@@ -23,6 +24,11 @@ namespace CalteTra.Controllers
         }
        public string Index()
         {
+            if (!_env.IsDevelopment())
+            {
+                Response.StatusCode = 404;
+                return string.Empty;
+            }
             mUserInfoDAL.ResetPwd();
             return "重置成功";
     }
