@@ -190,6 +190,12 @@ namespace CalteTra.Middleware
                 return;
             }
 
+            if (!isUploadsRequest)
+            {
+                await _next(context);
+                return;
+            }
+
             var fileIdentifier = path.Substring(8);
             var targetFileModel = fileBLL.GetModelByUploadPath(fileIdentifier);
             if (targetFileModel == null)
