@@ -476,7 +476,8 @@ namespace CalteTra.Services
         private bool IsNewBusinessPath(int userId, string module, string path)
         {
             var moduleFolder = module == MyLedgerModule ? "我的账本" : "知识库";
-            return path.StartsWith($"/Uploads/{moduleFolder}/{userId}/", StringComparison.OrdinalIgnoreCase);
+            return path.StartsWith($"/Uploads/{moduleFolder}/{userId}/", StringComparison.OrdinalIgnoreCase)
+                && !path.Split('/').Contains("..");
         }
 
         private void DeletePhysicalPath(string? webPath)
