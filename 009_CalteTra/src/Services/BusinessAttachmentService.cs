@@ -187,7 +187,8 @@ namespace CalteTra.Services
                 {
                     attachmentBll.Bind(id, userId, module, businessId);
                 }
-                else if (model.ba_business_id != businessId)
+                else if (model.ba_business_id != businessId
+                    && !existingItems.Any(item => string.Equals(NormalizeAttachmentPath(item.ba_original_path), path, StringComparison.OrdinalIgnoreCase)))
                 {
                     BusinessAttachmentModel info = new BusinessAttachmentModel();
                     info.ba_user_id = userId;
