@@ -14,7 +14,7 @@ namespace CalteTra.Utils
             @"(?:^|[^A-Za-z0-9])(?:EPISODE|EP|E)[\s._-]*0*(?<episode>\d{1,4})(?:[^0-9]|$)",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex LeadingEpisodeRegex = new(
-            @"^\s*[\[\(\{]?\s*0*(?<episode>\d{1,4})(?=[\]\)\}\s._-])",
+            @"^\s*[\[\(\{]?\s*0*(?<episode>\d{1,4})(?=[\]\)\}\s._-]|$)",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         public static EpisodeMetadata Parse(string route, string fileName, string fileType)
