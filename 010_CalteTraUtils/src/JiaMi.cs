@@ -94,7 +94,9 @@ public class JiaMi
     CryptoStream cryptoStreamHmacsha1 = new CryptoStream(memoryStreamAes, rijndaelManaged.CreateDecryptor(StrKeyByAesInt, StrKeyByAesInt), CryptoStreamMode.Read);
     try
     {
-      cryptoStreamHmacsha1.Read(DestrByte, 0, DestrByte.Length);
+      int total = 0, n;
+      while (total < DestrByte.Length && (n = cryptoStreamHmacsha1.Read(DestrByte, total, DestrByte.Length - total)) > 0)
+        total += n;
     }
     finally
     {
