@@ -70,10 +70,10 @@ namespace ObsaRix.View
             newTop = 0;
 
              // Editor width is what remains after the icon, its margin and the editor's own
-             // margin, less left and another Margin. Example: w 300, Margin 20, left 10 gives 300
-             // - 18 - 10 - 10 - 20 = 242. Subtracting left means the Border's outer offset also
-             // narrows the editor. A negative result throws when assigned to Width.
-             icon1W = w - icon1W- Margin/2 - left - Margin;
+             // margin, with half a Margin to spare. Example: w 300, Margin 20 gives 300
+             // - 18 - 10 - 20 = 252. The Border's outer offset does not narrow the editor.
+             // A negative result throws when assigned to Width.
+             icon1W = w - icon1W- Margin/2 - Margin;
              icon1H = h;
             TextBox textBox = new TextBox
             {
