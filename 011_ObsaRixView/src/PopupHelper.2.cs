@@ -178,9 +178,9 @@ namespace ObsaRix.View
                     IsHitTestVisible = false 
                 };
                 // Span values are counts of definitions; a Grid with none gives 0, which is not a
-                // valid span.
-                Grid.SetRowSpan(overlayCanvas, parentGrid.RowDefinitions.Count);
-                Grid.SetColumnSpan(overlayCanvas, parentGrid.ColumnDefinitions.Count);
+                // valid span, so at least 1 is used.
+                Grid.SetRowSpan(overlayCanvas, Math.Max(1, parentGrid.RowDefinitions.Count));
+                Grid.SetColumnSpan(overlayCanvas, Math.Max(1, parentGrid.ColumnDefinitions.Count));
                 Panel.SetZIndex(overlayCanvas, 999);
                 parentGrid.Children.Add(overlayCanvas);
             }
