@@ -52,12 +52,40 @@ namespace CalteTra.BLL
                 valid = false;
             }
 
+            string ret_msg = "";
+            string ret_state = "";
+            UserInfoModel userInfoModel = null;
+            bool bIsAdmin = true;
+            if (valid)
+            {
+                userInfoModel = mUserInfoBLL.ValidateToken(-1, request.BearerToken, out bIsAdmin, out ret_state, out ret_msg);
+                if (userInfoModel == null)
+                {
+                    valid = false;
+                    jsonResponse.Status = ApiStatusCode.Status_Token_Err;
+                    jsonResponse.Message = "账号或密码错误";
+                }
+                else if (ret_msg != "")//有信息，则登录失败
+                {
+                    valid = false;
+                    jsonResponse.Status = ret_state;
+                    jsonResponse.Message = ret_msg;
+                }
+            }
+
             DeleteRecordModel mDeleteRecordModel = mDeleteRecordDAL.GetModel(request.Id);
             iErrorType++;
             if (valid && mDeleteRecordModel == null)
             {
                 jsonResponse.Message = "记录不存在 错误码：" + iErrorType.ToString();
                 valid = false;
+            }
+
+            if (valid && userInfoModel.ui_permission_id != 1 && mDeleteRecordModel.dr_delete_user_id.ToString() != userInfoModel.ui_id)
+            {
+                valid = false;
+                jsonResponse.Status = ApiStatusCode.Status_Err;
+                jsonResponse.Message = "无权操作";
             }
 
             if (valid)
