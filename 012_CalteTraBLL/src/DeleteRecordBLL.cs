@@ -57,12 +57,41 @@ namespace CalteTra.BLL
                 Validated = false;
             }
 
+            //登录验证
+            string AuthenticationErrorMessage = "";
+            string AuthenticationErrorCode = "";
+            UserInfoModel? mUserInfoModel = null;
+            bool Allow = true;
+            if (Validated == true)
+            {
+                mUserInfoModel = mUserInfoBLL.ValidateToken(-1, request.BearerToken, out Allow, out AuthenticationErrorCode, out AuthenticationErrorMessage);
+                if (mUserInfoModel == null)
+                {
+                    Validated = false;
+                    mJsonBaseResponse.Status = ApiStatusCode.Status_Token_Err;
+                    mJsonBaseResponse.Message = "账号或密码错误";
+                }
+                else if (AuthenticationErrorMessage != "")
+                {
+                    Validated = false;
+                    mJsonBaseResponse.Status = AuthenticationErrorCode;
+                    mJsonBaseResponse.Message = AuthenticationErrorMessage;
+                }
+            }
+
             DeleteRecordModel mDeleteRecordModel = mDeleteRecordDAL.GetModel(request.Id);
             Errcode++;
             if (Validated == true && mDeleteRecordModel == null)
             {
                 mJsonBaseResponse.Message = "记录不存在 错误码：" + Errcode;
                 Validated = false;
+            }
+            //如果不是管理员只能还原自己的文件
+            else if (Validated == true && mUserInfoModel.ui_permission_id != 1 && mDeleteRecordModel.dr_delete_user_id.ToString() != mUserInfoModel.ui_id)
+            {
+                Validated = false;
+                mJsonBaseResponse.Status = ApiStatusCode.Status_Err;
+                mJsonBaseResponse.Message = "无权操作";
             }
 
             if (Validated == true)

@@ -90,7 +90,7 @@ namespace CalteTra.Tests
             Assert.Single(Directory.GetFiles(Path.Combine(Uploads, "a"), "z_*.mp4"));
 
             int recordId = new DeleteRecordDAL(t.Db).GetAllIds(userId, false).Single();
-            string json = new DeleteRecordBLL(t.Db, Uploads).Restore(new DeleteRecordRequest { Id = recordId });
+            string json = new DeleteRecordBLL(t.Db, Uploads).Restore(new DeleteRecordRequest { Id = recordId, BearerToken = "u" });
             Assert.Equal(ApiStatusCode.Status_Success, JsonConvert.DeserializeObject<JsonBaseResponse>(json)!.Status);
             Assert.Equal("x.mp4", files.GetModel(id).f_files_rel_name);
             Assert.Equal(new[] { Path.Combine(Uploads, "a", "x.mp4") }, Directory.GetFiles(Path.Combine(Uploads, "a")));
