@@ -481,6 +481,7 @@ namespace CalteTra.BLL
                                 {
                                     Response.Status = (ApiStatusCode.Status_Err);
                                     Response.Message = ("设置文件为已删除失败");
+                                    break;
                                 }
                             }
                         }
