@@ -589,6 +589,9 @@ namespace CalteTra.BLL
                     {
                         flag = 0;
                         ErrMessage = "文件夹命名失败";
+                        // 数据库未修改，将磁盘文件夹移回原名称
+                        Directory.Move(WebSitUploadsPath + new_path.Substring(1, new_path.Length - 1).Replace('/', Path.DirectorySeparatorChar),
+                            WebSitUploadsPath + old_path.Substring(1, old_path.Length - 1).Replace('/', Path.DirectorySeparatorChar));
                     }
                     else
                     {
@@ -764,6 +767,7 @@ namespace CalteTra.BLL
                                 {
                                     response.Status = ApiStatusCode.Status_Err;
                                     response.Message = "设置文件为已删除失败";
+                                    break;
                                 }
                             }
                         }
