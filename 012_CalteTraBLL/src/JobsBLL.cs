@@ -201,7 +201,7 @@ namespace CalteTra.BLL
             if (iResult > 0)
             {
                 jobs = mJobsDAL.GetModel(request.Id);
-                if (jobs == null)
+                if (jobs == null || jobs.j_user_id != j_user_id)
                 {
                     iResult = 0;
                     Response.Status = (ApiStatusCode.Status_Err);
