@@ -108,8 +108,8 @@ namespace CalteTra.BLL
 
 
         /// <summary>
-        /// Deletes the script and its voice keyword links in one transaction. Any zero result
-        /// leaves the scope uncompleted, so both deletes roll back.
+        /// Deletes the script and its voice keyword links in one transaction. A zero result from
+        /// the script delete leaves the scope uncompleted, so both deletes roll back.
         /// </summary>
         public JsonBaseResponse Del(int s_id)
         {
@@ -136,11 +136,11 @@ namespace CalteTra.BLL
                 }
                 else
                 {
-                    // A script with no voice links gives 0 here, so its delete is rolled back too
-                    // and reported as a failure.
-                    iR = this.mVoiceScriptsDAL.DelByScriptId(s_id);
-                    if (iR == 0)
+                    // A script with no voice links gives 0 here, which is not a failure.
+                    int iVs = this.mVoiceScriptsDAL.DelByScriptId(s_id);
+                    if (iVs < 0)
                     {
+                        iR = 0;
                         response.Status = ApiStatusCode.Status_Err;
                         response.Message = "删除关联语音记录失败";
                     }
