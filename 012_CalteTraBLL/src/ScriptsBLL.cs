@@ -418,8 +418,8 @@ namespace CalteTra.BLL
                 Timeout = TimeSpan.FromSeconds(30)
             };
             // The script row and its voice bindings are deleted in one scope. Complete is called
-            // only when both deletes report rows. A zero from either leaves the scope uncompleted,
-            // so disposing it rolls back the enlisted work.
+            // only when the script delete reports rows; a script may have no voice bindings. A
+            // failure leaves the scope uncompleted, so disposing it rolls back the enlisted work.
             using (TransactionScope ts = new TransactionScope(TransactionScopeOption.Required, options))
             {
 
@@ -431,9 +431,9 @@ namespace CalteTra.BLL
                 }
                 else
                 {
-                    iResult = mVoiceScriptsDAL.DelByScriptId(s_id);
-                    if (iResult == 0)
+                    if (mVoiceScriptsDAL.DelByScriptId(s_id) < 0)
                     {
+                        iResult = 0;
                         m_JsonBaseResponse.Status = ApiStatusCode.Status_Err;
                         m_JsonBaseResponse.Message = "删除关联语音记录失败";
                     }
