@@ -1606,6 +1606,17 @@ namespace CalteTra.Controllers.Api
             }
 
 
+            if (isSuccess && model.ui_permission_id != 1)//对于普通用户，只能修改自己的的文件
+            {
+                FileModel fileModel = mFileBLL.GetModel(id);
+                if (fileModel == null || fileModel.f_user_id.ToString() != model.ui_id)
+                {
+                    isSuccess = false;
+                    retResp.Status = ApiStatusCode.Status_Err;
+                    retResp.Message = "只能修改自己的文件";
+                }
+            }
+
             if (isSuccess)
             {
 
