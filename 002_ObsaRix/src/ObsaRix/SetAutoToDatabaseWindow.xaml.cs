@@ -69,6 +69,8 @@ namespace ObsaRix
         private string WebsiteUploadsPath = "";
         // 待扫描文件夹list
         List<string> PathList = new List<string>();
+        // Set when the stored path list could not be parsed, so an add cannot overwrite it.
+        private bool _pathListUnreadable;
 
         /// <summary>
         /// Paths are fixed to a "Website" folder under the executable's directory; the database and
@@ -122,6 +124,7 @@ namespace ObsaRix
         {
             // 清除之前显示的列表项（如果有）
             FolderListPanel.Children.Clear();
+            _pathListUnreadable = false;
             // 从数据库读取
             SystemInfoModel model = mSystemInfoBLL.GetTop1Model();
             // No stored row means nothing to show; PathList keeps whatever it held, so a later add
@@ -213,9 +216,10 @@ namespace ObsaRix
                 }
                 catch (Exception ex)
                 {
-                    // Malformed JSON only logs and leaves the panel empty; PathList keeps its last
-                    // value, and the next add or delete overwrites the stored text with it.
+                    // Malformed JSON logs, leaves the panel empty and blocks adding, so the stored
+                    // text is not overwritten.
                     Console.WriteLine("转换失败：" + ex.Message);
+                    _pathListUnreadable = ex is JsonException;
                 }
             }
         }
@@ -373,6 +377,11 @@ namespace ObsaRix
         /// </summary>
         private void BtnSelectFolder_Click(object sender, RoutedEventArgs e)
         {
+            if (_pathListUnreadable)
+            {
+                MessageBox.Show("文件夹列表数据无法读取，暂时不能添加！", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             var dialog = new OpenFolderDialog
             {
                 Title = "请选择资源文件夹",
