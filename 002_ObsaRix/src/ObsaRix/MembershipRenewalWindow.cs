@@ -394,19 +394,9 @@ namespace ObsaRix
             // overlaps the next tick. It is restarted at the end only if this tick is still
             // current.
             timer.Stop();
-            // Orders expire five minutes after creation. Dropping the cached order of the selected
-            // plan makes the next load create a fresh one instead of showing the expired code
-            // again.
-            if (DateTime.UtcNow - _mDateTimePollingStart >= TimeSpan.FromMinutes(5))
-            {
-                StopPolling();
-                _mDictionaryPlanOrders.Remove(_mStringSelectedPlan);
-                _mImageQrCode!.Visibility = Visibility.Hidden;
-                _mTextBlockQrCodeStatus!.Text = "支付码已过期，请刷新支付码。";
-                _mTextBlockQrCodeStatus.Visibility = Visibility.Visible;
-                return;
-            }
-
+            // Orders expire five minutes after creation. The status is still checked on this tick,
+            // so a payment made just before expiry is not missed.
+            bool expired = DateTime.UtcNow - _mDateTimePollingStart >= TimeSpan.FromMinutes(5);
             bool paymentConfirmed = false;
             try
             {
@@ -466,6 +456,17 @@ namespace ObsaRix
             // a full retry on the next tick.
             if (!IsCurrentPayment(version, token) || !ReferenceEquals(timer, _mDispatcherTimerPolling))
             {
+                return;
+            }
+            // Dropping the cached order of the selected plan makes the next load create a fresh one
+            // instead of showing the expired code again. A paid order keeps polling.
+            if (expired && !paymentConfirmed)
+            {
+                StopPolling();
+                _mDictionaryPlanOrders.Remove(_mStringSelectedPlan);
+                _mImageQrCode!.Visibility = Visibility.Hidden;
+                _mTextBlockQrCodeStatus!.Text = "支付码已过期，请刷新支付码。";
+                _mTextBlockQrCodeStatus.Visibility = Visibility.Visible;
                 return;
             }
             timer.Start();
