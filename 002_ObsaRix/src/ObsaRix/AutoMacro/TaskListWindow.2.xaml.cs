@@ -16,6 +16,7 @@ namespace ObsaRix.AutoMacro
     {
         // 引入设计师脚本同款的底层编译引擎
         private ObsaRix.BLL.ActionExecutor _executor = new ObsaRix.BLL.ActionExecutor();
+        private bool _mBooleanExecuteBusy;
         private CalteTra.BLL.ScriptsBLL mScriptsBLL;
         private CalteTra.DAL.ScriptsDAL mScriptsDAL; // ✨ 新增：数据获取 DAL
         private VoiceScriptsDAL mVoiceScriptsDAL;         // ✨ 新增：语音绑定 DAL
@@ -66,6 +67,7 @@ namespace ObsaRix.AutoMacro
         // ✨ 执行该任务
         private async void BtnExecuteTask_Click(object sender, RoutedEventArgs e)
         {
+            if (_mBooleanExecuteBusy) return;
             if ((sender as Button)?.DataContext is ScriptsModel task)
             {
                 if (string.IsNullOrEmpty(task.s_script)) return;
@@ -77,6 +79,7 @@ namespace ObsaRix.AutoMacro
                     stepList = JsonConvert.DeserializeObject<List<CalteTra.Model.ActionStepsModel>>(task.s_script);
                     if (stepList == null || stepList.Count == 0) return;
 
+                    _mBooleanExecuteBusy = true;
                     LogTextBox.Clear();
                     PrintLog($"====== 开始执行任务：{task.s_name} ======");
 
@@ -98,6 +101,10 @@ namespace ObsaRix.AutoMacro
                 catch (Exception ex)
                 {
                     MessageBox.Show($"解析任务脚本失败：{ex.Message}");
+                }
+                finally
+                {
+                    _mBooleanExecuteBusy = false;
                 }
             }
         }
