@@ -61,8 +61,8 @@ CREATE TABLE IF NOT EXISTS PermissionList (
     pl_name nvarchar(200) not null
 )
 //
-insert into PermissionList (pl_name) values ('管理员');
-insert into PermissionList (pl_name) values ('游客');
+insert or ignore into PermissionList (pl_id, pl_name) values (1, '管理员');
+insert or ignore into PermissionList (pl_id, pl_name) values (2, '游客');
 //
 CREATE TABLE IF NOT EXISTS  WebsiteRecord ( 
     wr_id INTEGER PRIMARY KEY AUTOINCREMENT,
