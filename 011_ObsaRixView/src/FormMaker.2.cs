@@ -154,7 +154,7 @@ namespace ObsaRix.View
              
             newMargin = Margin / 2;
             newTop = 0;
-            icon1W = w - icon1W - Margin / 2 - left - Margin;
+            icon1W = w - icon1W - Margin / 2 - Margin;
             icon1H = h;
 
             Grid grid = new Grid { Width = icon1W, Height = icon1H, Margin = new Thickness(newMargin, newTop, 0, 0) };

@@ -77,9 +77,10 @@ namespace ObsaRix.View
             };
             _margin = Margin / 2;
             top2 = 0;
-            // Text box width: with w = 300, Margin = 20 and left = 10 this is 300 - 18 - 10 - 10 -
-            // 20 = 242. The result must not be negative, since WPF rejects a negative Width.
-            width_icon = w - width_icon - Margin / 2 - left - Margin;
+            // Text box width: with w = 300 and Margin = 20 this is 300 - 18 - 10 - 20 = 252. The
+            // Border's outer offset does not narrow it. The result must not be negative, since WPF
+            // rejects a negative Width.
+            width_icon = w - width_icon - Margin / 2 - Margin;
             height_icon = h;
             mTextBox = new TextBox
             {
@@ -157,7 +158,7 @@ namespace ObsaRix.View
             };
             _margin = Margin / 2;
             top2 = 0;
-            width_icon = w - width_icon - Margin / 2 - left - Margin;
+            width_icon = w - width_icon - Margin / 2 - Margin;
             height_icon = h;
             // A Grid lets the hint and the PasswordBox share one cell and overlap.
             var grid = new Grid { Width = width_icon, Height = height_icon, Margin = new Thickness(_margin, top2, 0, 0) };
