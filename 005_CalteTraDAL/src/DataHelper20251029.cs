@@ -501,7 +501,9 @@ namespace CalteTra.DAL
         public int UpdateRecords(string tableName, Dictionary<string, object> values, Dictionary<string, object> wherevalues, string whereClause = "")
         {
             int n = 0;
-            var setClause = string.Join(", ", values.Select(item => $"{item.Key}=@{item.Key}"));
+            // The SET clause binds its own prefixed parameters, so a key that also appears in
+            // wherevalues does not change the values written by SET.
+            var setClause = string.Join(", ", values.Select(item => $"{item.Key}=@__set_{item.Key}"));
             string sql = "UPDATE " + tableName  + " SET " + setClause;
             if (!string.IsNullOrEmpty(whereClause))
             {
@@ -523,6 +525,7 @@ namespace CalteTra.DAL
                 {
                     foreach (var item in values)
                     {
+                        command.Parameters.AddWithValue($"@__set_{item.Key}", item.Value ?? DBNull.Value);
                         command.Parameters.AddWithValue($"@{item.Key}", item.Value ?? DBNull.Value);
                     }
                     if (wherevalues != null)
