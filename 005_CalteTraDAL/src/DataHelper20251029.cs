@@ -726,6 +726,16 @@ namespace CalteTra.DAL
             command.Connection = connection;
             command.CommandText = commandText;
             command.CommandType = commandType;
+            if (commandParameters != null)
+            {
+                foreach (var paras in commandParameters)
+                {
+                    foreach (var item in paras)
+                    {
+                        command.Parameters.AddWithValue($"@{item.Key}", item.Value ?? DBNull.Value);
+                    }
+                }
+            }
         }
 
         private enum SqlConnectionOwnership
