@@ -73,7 +73,7 @@ namespace CalteTra.DAL
             param.Add("s_script", m.s_script);
 
             Dictionary<string, object> w = new Dictionary<string, object>();
-            w.Add("s_id", m.s_id);
+            w.Add("s_id", s_id);
 
             return dataHelper.UpdateRecords(TableName, param, w, "s_id=@s_id");
         }
