@@ -330,6 +330,9 @@ namespace CalteTra.BLL
                     {
                         iResult = (0);
                         ErrMessage = ("文件夹命名失败");
+                        // 数据库未修改，将磁盘文件夹移回原名称
+                        System.IO.Directory.Move(PhyRootPath + new_folder_path.Substring(1, new_folder_path.Length - 1).Replace("/", "\\"),
+                            PhyRootPath + fl_path.Substring(1, fl_path.Length - 1).Replace("/", "\\"));
                     }
                     else
                     {
