@@ -90,11 +90,27 @@ namespace CalteTra.Tests
             Assert.Single(Directory.GetFiles(Path.Combine(Uploads, "a"), "z_*.mp4"));
 
             int recordId = new DeleteRecordDAL(t.Db).GetAllIds(userId, false).Single();
+            AddUser("v", 3);
+            Assert.Equal(ApiStatusCode.Status_Err, JsonConvert.DeserializeObject<JsonBaseResponse>(new DeleteRecordBLL(t.Db, Uploads).Restore(new DeleteRecordRequest { Id = recordId, BearerToken = "v" }))!.Status);
             string json = new DeleteRecordBLL(t.Db, Uploads).Restore(new DeleteRecordRequest { Id = recordId, BearerToken = "u" });
             Assert.Equal(ApiStatusCode.Status_Success, JsonConvert.DeserializeObject<JsonBaseResponse>(json)!.Status);
             Assert.Equal("x.mp4", files.GetModel(id).f_files_rel_name);
             Assert.Equal(new[] { Path.Combine(Uploads, "a", "x.mp4") }, Directory.GetFiles(Path.Combine(Uploads, "a")));
             Assert.Empty(new DeleteRecordDAL(t.Db).GetAllIds(userId, false));
+        }
+
+        [Fact]
+        public void FolderDelete_StopsAtAFileItCannotMark()
+        {
+            int userId = Convert.ToInt32(AddUser("u", 3).ui_id);
+            int otherId = Convert.ToInt32(AddUser("v", 3).ui_id);
+            new FloderListDAL(t.Db).EnsureUploadFolderPath("/a/", userId, false);
+            AddFile("/a/", "other.mp4", otherId);
+            AddFile("/a/", "mine.mp4", userId);
+            int folderId = Convert.ToInt32(new FloderListDAL(t.Db).GetModelForPath("/a/").fl_id);
+
+            Assert.Equal(ApiStatusCode.Status_Err, new FloderListBLL(t.Db).Delete(Uploads, new FloderListRequest { Id = folderId, BearerToken = "u" }).Status);
+            Assert.True(File.Exists(Path.Combine(Uploads, "a", "other.mp4")));
         }
 
         [Fact]
@@ -127,8 +143,19 @@ namespace CalteTra.Tests
             Assert.Equal(ApiStatusCode.Status_Success, categories.Del(new WebsiteCategoriesRequest { Id = tools }, userId).Status);
             Assert.Equal(new[] { "Manual" }, links.GetList(userId).Select(l => l.wl_name));
 
+            int otherId = Convert.ToInt32(AddUser("v", 3).ui_id);
+            Assert.Equal(ApiStatusCode.Status_Err, new JobsBLL(t.Db).Del(new JobsRequest { Id = job.j_id }, otherId).Status);
             Assert.Equal(ApiStatusCode.Status_Success, new JobsBLL(t.Db).Del(new JobsRequest { Id = job.j_id }, userId).Status);
             Assert.Empty(links.GetList(userId));
+        }
+
+        [Fact]
+        public void Script_WithoutVoiceBindings_IsDeleted()
+        {
+            new ScriptsDAL(t.Db).Insert(new ScriptsModel { s_name = "备份", s_script = "[]" });
+            int id = Convert.ToInt32(new ScriptsDAL(t.Db).GetList().Single().s_id);
+            Assert.Equal(ApiStatusCode.Status_Success, new ScriptsBLL(t.Db).Del(id).Status);
+            Assert.Empty(new ScriptsDAL(t.Db).GetList());
         }
     }
 }

@@ -281,6 +281,8 @@ namespace CalteTra.Tests
             Assert.Equal("200", Status(await Folders(new { Act = "SetPermission", Id = await FolderId("/", "family"), PermissionIds = new[] { 1, group } })));
             Assert.Contains((await Folders(new { Act = "GetList", Path = "/" }, token))["Data"]!, f => (string)f["name"]! == "family");
             Assert.Equal("photo.txt", (string)(await Files(new { Act = "GetList", Path = "/family/" }, token))["Data"]![0]!["files_name"]!);
+            Assert.Equal("3", Status(await Folders(new { Act = "ShowOrHide", Id = await FolderId("/", "family"), Show = "0" }, token)));
+            Assert.Equal("0", Status(await Files(new { Act = "ShowOrHide", Id = await FileId("/family/", "photo.txt"), Show = "off" }, token)));
         }
 
         [Fact]

@@ -45,6 +45,7 @@ namespace CalteTra.Tests
             Assert.Equal((2, 5, "auto_sxe"), (sxe.SeasonNumber, sxe.EpisodeNumber, sxe.Source));
             var chinese = EpisodeNumberParser.Parse("/视频/电视剧/剧名/", "剧名 第12集.mp4", "视频");
             Assert.Equal((1, 12, "auto"), (chinese.SeasonNumber, chinese.EpisodeNumber, chinese.Source));
+            Assert.Equal(5, EpisodeNumberParser.Parse("/视频/电视剧/剧名/", "05.mp4", "视频").EpisodeNumber);
             Assert.Equal(0, EpisodeNumberParser.Parse("/视频/电影/", "Show.S02E05.mkv", "视频").EpisodeNumber);
             Assert.Equal(0, EpisodeNumberParser.Parse("/视频/电视剧/剧名/", "1080 trailer.mp4", "视频").EpisodeNumber);
 

@@ -149,6 +149,8 @@ namespace CalteTra.Tests
             var token = await _client.Login("later", "p123456");
             Assert.Equal("3", await Status("GetUserInfo", new { }, token));
             Assert.Equal("3", await Status("GetList", new { }, token));
+            Assert.Equal("3", await Status("Add", new { Name = "made", Pwd = "p123456", PermissionId = 2 }, token));
+            Assert.Equal("1", await Status("Add", new { Name = "made", Pwd = "p123456", PermissionId = 2 }, null));
         }
 
         [Fact]

@@ -128,6 +128,7 @@ namespace CalteTra.Tests
             Assert.Equal("200", (string)(await Call("Api/WebsiteRecord", new { Act = "Add", JsonStr = "{\"v\":1}" }))["Status"]!);
             Assert.Equal("200", (string)(await Call("Api/WebsiteRecord", new { Act = "UpdateData", JsonStr = "{\"v\":2}" }))["Status"]!);
             Assert.Equal("{\"v\":2}", (string)(await Call("Api/WebsiteRecord", new { Act = "GetData" }))["obj"]!["json"]!);
+            Assert.Equal("1", (string)(await Client.Api("Api/WebsiteRecord", new { Act = "Add", JsonStr = "{\"v\":3}" }, null))["Status"]!);
         }
 
         [Fact]
