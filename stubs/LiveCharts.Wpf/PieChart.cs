@@ -1,5 +1,5 @@
 // Stand-in for the LiveCharts.Wpf package (WPF chart controls), which no registry here serves.
-// Only the members 002_ObsaRix calls. The controls hold their series and settings and draw nothing.
+// Only the members ObsaRix calls. The controls hold their series and settings and draw nothing.
 using System.Windows.Controls;
 using System.Windows.Media;
 using LiveCharts.Wpf.Charts.Base;

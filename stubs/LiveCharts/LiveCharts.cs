@@ -1,5 +1,5 @@
 // Stand-in for the LiveCharts package (chart data types), which no registry here serves.
-// Only the members 002_ObsaRix calls: value lists, the legend position and the series list.
+// Only the members ObsaRix calls: value lists, the legend position and the series list.
 using System.Collections;
 using System.Collections.ObjectModel;
 
@@ -54,7 +54,7 @@ namespace LiveCharts.Defaults
 
 namespace LiveCharts.Charts
 {
-    /// <summary>The chart core of the package; 002 only imports this namespace.</summary>
+    /// <summary>The chart core of the package; the app only imports this namespace.</summary>
     public abstract class ChartCore
     {
     }

@@ -1,5 +1,5 @@
 // Stand-in for the MonoTorrent package (a BitTorrent engine), which no registry here serves.
-// Only the members 002_ObsaRix calls; see MonoTorrent.cs.
+// Only the members ObsaRix calls; see MonoTorrent.cs.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

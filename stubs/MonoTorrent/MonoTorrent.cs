@@ -1,5 +1,5 @@
 // Stand-in for the MonoTorrent package (a BitTorrent engine), which no registry here serves.
-// Only the members 002_ObsaRix (TorrentDownloaderWindow) calls. It joins no swarm and downloads
+// Only the members ObsaRix (TorrentDownloaderWindow) calls. It joins no swarm and downloads
 // nothing: a started torrent waits for metadata at 0% with no connections.
 using System;
 

@@ -12,7 +12,7 @@ using Xunit;
 namespace CalteTra.Tests
 {
     /// <summary>
-    /// 网站（009 的 Program）跑在临时目录上：DataFolder 放数据库，运行目录放 wwwroot 和 App_Data。
+    /// 网站（CalteTra 的 Program）跑在临时目录上：DataFolder 放数据库，运行目录放 wwwroot 和 App_Data。
     /// 请求默认来自 127.0.0.1，头 X-Test-Remote 可以换成其他地址。启动后先注册第一个用户 admin（管理员）。
     /// </summary>
     public sealed class WebServerFactory : WebApplicationFactory<Program>, IAsyncLifetime
