@@ -95,7 +95,7 @@ namespace ObsaRix
                 ? firewallState
                 : WebsiteFirewallApplyState.NotApplied;
         }
-#if UNBINDREMOTEDEVICE_REPEAT // repeat of UnbindRemoteDeviceAsync (the fuller copy is in MainWindow.8.xaml.cs): kept out of the build
+#if UNBINDREMOTEDEVICE_REPEAT // repeat of UnbindRemoteDeviceAsync (the fuller copy is in MainWindow.DeviceRegistration.cs): kept out of the build
         /// <summary>
         /// Asks the cloud service to unbind this device for the current account. Failures come back
         /// as responses rather than exceptions, except cancellation outside shutdown.
