@@ -148,7 +148,7 @@ namespace CalteTra.BLL
                 {
                     bContinue = false;
                     Response.Status = ApiStatusCode.Status_Err;
-                    Response.Message = ("请选择要设置的文件夹");
+                    Response.Message = "请选择要设置的文件夹";
                 }
             }
             if (bContinue)
@@ -157,7 +157,7 @@ namespace CalteTra.BLL
                 {
                     bContinue = false;
                     Response.Status = ApiStatusCode.Status_Err;
-                    Response.Message = ("请选择要设置的权限");
+                    Response.Message = "请选择要设置的权限";
                 }
                 else
                 {
@@ -165,7 +165,7 @@ namespace CalteTra.BLL
                     {
                         bContinue = false;
                         Response.Status = ApiStatusCode.Status_Err;
-                        Response.Message = ("管理员有绝对控制权，不能取消");
+                        Response.Message = "管理员有绝对控制权，不能取消";
                     }
                 }
             }
@@ -269,8 +269,8 @@ namespace CalteTra.BLL
             FloderListModel fm = mFloderListDAL.GetModel(id, false);
             if (fm == null)
             {
-                iResult = (0);
-                ErrMessage = ("文件夹不存在");
+                iResult = 0;
+                ErrMessage = "文件夹不存在";
             }
 
             if (iResult > 0)
@@ -301,19 +301,19 @@ namespace CalteTra.BLL
 
                     if (!IsInsideFolder(PhyRootPath, new_folder_phy_path2))
                     {
-                        iResult = (0);
-                        ErrMessage = ("文件夹名称不正确");
+                        iResult = 0;
+                        ErrMessage = "文件夹名称不正确";
                     }
 
                     if (iResult > 0 && !System.IO.Directory.Exists(new_folder_phy_path))
                     {
-                        iResult = (0);
+                        iResult = 0;
                         ErrMessage = ("文件夹 '" + fl_name + "' 不存在");
                     }
 
                     if (iResult > 0 && (System.IO.Directory.Exists(new_folder_phy_path2)))
                     {
-                        iResult = (0);
+                        iResult = 0;
                         ErrMessage = ("文件夹 '" + new_folder_name + "' 已存在");
                     }
 
@@ -328,8 +328,8 @@ namespace CalteTra.BLL
                     iResult = mFloderListDAL.Rename(id, new_folder_path, new_folder_name);
                     if (iResult == 0)
                     {
-                        iResult = (0);
-                        ErrMessage = ("文件夹命名失败");
+                        iResult = 0;
+                        ErrMessage = "文件夹命名失败";
                         // 数据库未修改，将磁盘文件夹移回原名称
                         System.IO.Directory.Move(PhyRootPath + new_folder_path.Substring(1, new_folder_path.Length - 1).Replace("/", "\\"),
                             PhyRootPath + fl_path.Substring(1, fl_path.Length - 1).Replace("/", "\\"));
@@ -368,7 +368,7 @@ namespace CalteTra.BLL
             List<FileModel> fileModels = null;
             JsonBaseResponse Response = new JsonBaseResponse();
             Response.Status = ApiStatusCode.Status_Err;
-            Response.Message = ("参数错误");
+            Response.Message = "参数错误";
 
             string sErrMsg = "";
             string StatusCode = "";
@@ -398,7 +398,7 @@ namespace CalteTra.BLL
                 {
                     bContinue = false;
                     Response.Status = ApiStatusCode.Status_Err;
-                    Response.Message = ("文件夹不存在或已删除");
+                    Response.Message = "文件夹不存在或已删除";
                 }
                 else if (userInfo.ui_permission_id != 1)
                 {
@@ -406,7 +406,7 @@ namespace CalteTra.BLL
                     {
                         bContinue = false;
                         Response.Status = ApiStatusCode.Status_Err;
-                        Response.Message = ("无权操作");
+                        Response.Message = "无权操作";
                     }
                 }
             }
@@ -449,7 +449,7 @@ namespace CalteTra.BLL
                         if (ii_Result <= 0)
                         {
                             Response.Status = ApiStatusCode.Status_Err;
-                            Response.Message = ("添加删除记录失败");
+                            Response.Message = "添加删除记录失败";
                         }
                     }
 
@@ -483,7 +483,7 @@ namespace CalteTra.BLL
                                 if (ii_Result <= 0)
                                 {
                                     Response.Status = (ApiStatusCode.Status_Err);
-                                    Response.Message = ("设置文件为已删除失败");
+                                    Response.Message = "设置文件为已删除失败";
                                     break;
                                 }
                             }
@@ -512,7 +512,7 @@ namespace CalteTra.BLL
                         }
 
                         Response.Status = (ApiStatusCode.Status_Success);
-                        Response.Message = ("删除成功");
+                        Response.Message = "删除成功";
                     }
                 }
             }

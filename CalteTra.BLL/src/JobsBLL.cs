@@ -43,7 +43,7 @@ namespace CalteTra.BLL
                 {
                     bContinue = false;
                     Response.Status = ApiStatusCode.Status_Err;
-                    Response.Message = ("记录已存在，请不要重复添加");
+                    Response.Message = "记录已存在，请不要重复添加";
                 }
             }
             if (bContinue)
@@ -64,7 +64,7 @@ namespace CalteTra.BLL
                     JobsModel jobsModel = mJobsDAL.GetModel(request.name, j_user_id);
                     Response.obj = jobsModel;
                     Response.Status = ApiStatusCode.Status_Success;
-                    Response.Message = ("添加成功");
+                    Response.Message = "添加成功";
                 }
             }
 
@@ -82,14 +82,14 @@ namespace CalteTra.BLL
                 {
                     bContinue = false;
                     Response.Status = ApiStatusCode.Status_Err;
-                    Response.Message = ("请填写职业名称");
+                    Response.Message = "请填写职业名称";
                 }
             }
             if (bContinue && request.Id <= 0)
             {
                 bContinue = false;
                 Response.Status = ApiStatusCode.Status_Err;
-                Response.Message = ("未传ID值");
+                Response.Message = "未传ID值";
             }
             if (bContinue)
             {
@@ -97,7 +97,7 @@ namespace CalteTra.BLL
                 {
                     bContinue = false;
                     Response.Status = ApiStatusCode.Status_Err;
-                    Response.Message = ("记录已存在，请不要重复添加");
+                    Response.Message = "记录已存在，请不要重复添加";
                 }
             }
             if (bContinue)
@@ -106,12 +106,12 @@ namespace CalteTra.BLL
                 if (iResult == 0)
                 {
                     Response.Status = ApiStatusCode.Status_Err;
-                    Response.Message = ("修改失败");
+                    Response.Message = "修改失败";
                 }
                 else
                 {
                     Response.Status = ApiStatusCode.Status_Success;
-                    Response.Message = ("修改成功");
+                    Response.Message = "修改成功";
                 }
             }
 
@@ -128,7 +128,7 @@ namespace CalteTra.BLL
                 {
                     bContinue = false;
                     Response.Status = ApiStatusCode.Status_Err;
-                    Response.Message = ("排序信息不能为空");
+                    Response.Message = "排序信息不能为空";
                 }
             }
             if (bContinue)
@@ -137,7 +137,7 @@ namespace CalteTra.BLL
                 {
                     bContinue = false;
                     Response.Status = ApiStatusCode.Status_Err;
-                    Response.Message = ("排序信息不能为空");
+                    Response.Message = "排序信息不能为空";
                 }
             }
             if (bContinue)
@@ -164,7 +164,7 @@ namespace CalteTra.BLL
                 if (iResult > 0)
                 {
                     Response.Status = ApiStatusCode.Status_Success;
-                    Response.Message = ("更新成功");
+                    Response.Message = "更新成功";
                 }
             }
 
@@ -195,7 +195,7 @@ namespace CalteTra.BLL
             {
                 iResult = 0;
                 Response.Status = (ApiStatusCode.Status_Err);
-                Response.Message = ("ID值不正确");
+                Response.Message = "ID值不正确";
             }
             JobsModel jobs = null;
             if (iResult > 0)
@@ -205,7 +205,7 @@ namespace CalteTra.BLL
                 {
                     iResult = 0;
                     Response.Status = (ApiStatusCode.Status_Err);
-                    Response.Message = ("未找到关联记录");
+                    Response.Message = "未找到关联记录";
                 }
             }
             if (iResult > 0)
@@ -221,7 +221,7 @@ namespace CalteTra.BLL
                         if (iResult == 0)
                         {
                             Response.Status = (ApiStatusCode.Status_Err);
-                            Response.Message = ("删除失败 未找到关联记录");
+                            Response.Message = "删除失败 未找到关联记录";
                         }
                     }
                     if (iResult > 0)
@@ -244,7 +244,7 @@ namespace CalteTra.BLL
             if (iResult > 0)
             {
                 Response.Status = (ApiStatusCode.Status_Success);
-                Response.Message = ("删除成功");
+                Response.Message = "删除成功";
             }
 
             return Response;

@@ -305,7 +305,7 @@ namespace CalteTra.BLL
                 else
                 {
                     response.Status = ApiStatusCode.Status_Err;
-                    response.Message = ("更新失败");
+                    response.Message = "更新失败";
                 }
             }
 

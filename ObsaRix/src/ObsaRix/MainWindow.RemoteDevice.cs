@@ -33,11 +33,11 @@ namespace ObsaRix
     public partial class MainWindow : Window
     {
         private static double Margin = 20; // 边距
-        private static double FormWidth = (330);
-        private static double FormHeight = (738); // 计算机大屏：738px 390px 最小189
-        private static double MenuIconHeight = (36);
-        private static double MenuTitleHeight = (32);
-        private static double MenuProgreedHeight = (5);
+        private static double FormWidth = 330;
+        private static double FormHeight = 738; // 计算机大屏：738px 390px 最小189
+        private static double MenuIconHeight = 36;
+        private static double MenuTitleHeight = 32;
+        private static double MenuProgreedHeight = 5;
         /// <summary>
         /// Opens the website port for IPv6 only for the signed-in remote device account whose token
         /// matches the stored configuration. When the site is stopped or the account does not
