@@ -16,6 +16,8 @@ namespace CalteTra.Controllers.Api
     {
         IncomeAndExpenditureDetailsRequest request;
         IncomeAndExpenditureDetailsBLL mIncomeAndExpenditureDetailsBLL;
+        UserInfoBLL mUserInfoBLL;
+        int userId;
         private readonly IWebHostEnvironment _env;
         DataHelper20251029 mDataHelper;
 
@@ -24,6 +26,7 @@ namespace CalteTra.Controllers.Api
             _env = env;
             mDataHelper = _dataHelper;
             mIncomeAndExpenditureDetailsBLL = new IncomeAndExpenditureDetailsBLL(mDataHelper);
+            mUserInfoBLL = new UserInfoBLL(mDataHelper);
         }
 
         string res = "";
@@ -31,6 +34,12 @@ namespace CalteTra.Controllers.Api
         public string Post([FromBody] IncomeAndExpenditureDetailsRequest req)
         {
             request = req;
+            UserInfoModel user = mUserInfoBLL.ValidateToken(-1, req.BearerToken, out bool isAdmin, out string status, out string msg);
+            if (user == null || !string.IsNullOrEmpty(msg))
+            {
+                return JsonConvert.SerializeObject(new JsonBaseResponse { Status = status, Message = msg });
+            }
+            userId = Convert.ToInt32(user.ui_id);
             if (req.Act == "GetList")
             {
                 GetList();
@@ -79,6 +88,7 @@ namespace CalteTra.Controllers.Api
                 em.iaed_pur = request.pur;
                 em.iaed_money = request.money;
                 em.iaed_addtime = request.addtime;
+                em.iaed_user_id = userId;
 
                 int i = mIncomeAndExpenditureDetailsBLL.Insert(em);
                 if (i > 0)
@@ -113,7 +123,7 @@ namespace CalteTra.Controllers.Api
                 ge.Message = "类别ID不能为空 错误码：" + errUnderStr;
                 bNext = false;
             }
-            IncomeAndExpenditureDetailsModel em = mIncomeAndExpenditureDetailsBLL.GetModel(request.Id);
+            IncomeAndExpenditureDetailsModel em = mIncomeAndExpenditureDetailsBLL.GetModel(request.Id, userId);
             errUnderStr++;
 
             if (bNext && em == null)
@@ -125,7 +135,7 @@ namespace CalteTra.Controllers.Api
             if (bNext)
             {
                 //删收入支出
-                int i = mIncomeAndExpenditureDetailsBLL.Del(request.Id);
+                int i = mIncomeAndExpenditureDetailsBLL.Del(request.Id, userId);
                 if (i > 0)
                 {
                     ge.Status = ApiStatusCode.Status_Success;
@@ -164,7 +174,7 @@ namespace CalteTra.Controllers.Api
                 bNext = false;
             }
 
-            IncomeAndExpenditureDetailsModel em = mIncomeAndExpenditureDetailsBLL.GetModel(request.Id);
+            IncomeAndExpenditureDetailsModel em = mIncomeAndExpenditureDetailsBLL.GetModel(request.Id, userId);
             errUnderStr++;
             if (bNext && em == null)
             {
@@ -208,7 +218,7 @@ namespace CalteTra.Controllers.Api
                 PageInfo p = new PageInfo();
                 p.PageSize = request.PageSize <= 0 ? 30 : request.PageSize;
                 p.PageIndex = request.PageIndex <= 0 ? 1 : request.PageIndex;
-                List<IncomeAndExpenditureDetailsModel> m = mIncomeAndExpenditureDetailsBLL.GetList(p);
+                List<IncomeAndExpenditureDetailsModel> m = mIncomeAndExpenditureDetailsBLL.GetList(p, userId);
                 if (m != null)
                 {
                     ge.Data = m;
