@@ -224,9 +224,12 @@ namespace CalteTra.DAL
                 mUserInfoModel.ui_id = dt.Rows[0]["ui_id"].ToString();
                 mUserInfoModel.ui_name = dt.Rows[0]["ui_name"].ToString();
                 // An empty token leaves the stored token unchanged, and the returned model then
-                // has no token.
+                // has no token. A token already stored is kept, so the account's other signed-in
+                // devices stay signed in; the new one is stored only when none is (after a logout).
                 if (!string.IsNullOrEmpty(ui_token))
                 {
+                    string storedToken = dt.Rows[0]["ui_token"].ToString();
+                    if (!string.IsNullOrEmpty(storedToken)) ui_token = storedToken;
                     mUserInfoModel.ui_token = ui_token;
                     //修改token
                     string condition_update = @"ui_id=@ui_id";

@@ -558,9 +558,8 @@ namespace App
             {
                 CalteTra.Utils.JiaMi jiaMi = new();
                 string pwdHash = jiaMi.Pwd(pwd);
-                // The token input is the phone number and password joined with no separator, so
-                // changing either one changes the token.
-                string token = jiaMi.Pwd(username + pwd);
+                // The token is random, so it cannot be worked out from the phone number and password.
+                string token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
                 CalteTra.Model.UserInfoModel adminUser = new()
                 {
                     ui_name = username,

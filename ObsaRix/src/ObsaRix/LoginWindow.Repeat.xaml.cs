@@ -581,9 +581,8 @@ namespace ObsaRix
             {
                 JiaMi jiaMi = new JiaMi();
                 string pwdEncoded = jiaMi.Pwd(pwd);
-                // The token is derived from the phone number and the password joined together, so
-                // changing either one changes the token.
-                string tokenEncoded = jiaMi.Pwd(phoneNumber + pwd);
+                // The token is random, so it cannot be worked out from the phone number and password.
+                string tokenEncoded = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
 
                 var admin = new UserInfoModel
                 {

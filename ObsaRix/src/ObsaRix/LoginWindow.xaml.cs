@@ -584,10 +584,9 @@ namespace ObsaRix
             try
             {
                 JiaMi ji = new();
-                // ui_token comes from the phone number plus the password, so the same password
-                // under another phone number gives ji.Pwd a different input.
+                // ui_token is random, so it cannot be worked out from the phone number and password.
                 var ui_pwd = ji.Pwd(pwd);
-                var ui_token = ji.Pwd(phoneText + pwd);
+                var ui_token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
                 UserInfoModel adminModel = new UserInfoModel()
                 {
                     ui_name = phoneText,

@@ -294,10 +294,10 @@ namespace ObsaRix
             }
 
             JiaMi jiaMi = new JiaMi();
-            // pwd is replaced by its hash here. The next line therefore hashes the username joined
-            // with the hashed password, not with the plain text.
+            // pwd is replaced by its hash here. The login token is random, so it cannot be worked
+            // out from the username and password.
             pwd = jiaMi.Pwd(pwd);
-            string web_index_pwd = jiaMi.Pwd(zh + pwd);
+            string web_index_pwd = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
 
             int result = mUserInfoBLL.ResetManagerCount(zh, pwd, web_index_pwd);
             // A result of 0 is treated as failure and the user is told to register first. Any

@@ -310,7 +310,7 @@ namespace CalteTra.Controllers.Api
             else
             {
                 pwd = jiaMi.Pwd(request.Pwd);
-                token = jiaMi.Pwd(request.Name + request.Pwd);
+                token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
             }
 
             #endregion
@@ -470,7 +470,7 @@ namespace CalteTra.Controllers.Api
             if (flag)
             {
                 pwd = jiaMi.Pwd(request.Pwd);
-                token = jiaMi.Pwd(request.Name + request.Pwd);
+                token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
                 List<UserInfoModel> lst = mUserInfoBLL.GetList();
                 UserInfoModel userInfoModel1 = new UserInfoModel();
                 userInfoModel1.ui_name = request.Name;
@@ -576,7 +576,7 @@ namespace CalteTra.Controllers.Api
                 else
                 {
                     pwd = jiaMi.Pwd(request.Pwd);
-                    token = jiaMi.Pwd(request.Name + request.Pwd);
+                    token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
                 }
             }
             #endregion
@@ -590,10 +590,6 @@ namespace CalteTra.Controllers.Api
                     flag = false;
                     resObj.Status = ApiStatusCode.Status_Err;
                     resObj.Message = "账户或密码错误";
-                }
-                else
-                {
-                    userInfoModel.ui_token = token;
                 }
             }
             if (flag)

@@ -11,6 +11,7 @@ using System.Web;
 using Microsoft.AspNetCore.Hosting;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using CalteTra.Services;
 
 /// <summary>
@@ -373,7 +374,7 @@ namespace CalteTra.Controllers.Api
             else
             {
                 getPwdMd5Str = getJieMi.Pwd(req.Pwd);
-                getTokenMd5Str = getJieMi.Pwd(req.Name + req.Pwd);
+                getTokenMd5Str = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
             }
 
             if (isSuccess == true)
@@ -540,7 +541,7 @@ namespace CalteTra.Controllers.Api
             if (isSuccess == true)
             {
                 getPwdMd5Str = getJieMi.Pwd(req.Pwd);
-                getTokenMd5Str = getJieMi.Pwd(req.Name + req.Pwd);
+                getTokenMd5Str = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
 
                 List<UserInfoModel> list = getObjBLL.GetList();
                 getModel = new UserInfoModel();
@@ -703,7 +704,7 @@ namespace CalteTra.Controllers.Api
                 else
                 {
                     getPwdMd5Str = getJieMi.Pwd(req.Pwd);
-                    getTokenMd5Str = getJieMi.Pwd(req.Name + req.Pwd);
+                    getTokenMd5Str = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
                 }
             }
 
@@ -719,10 +720,6 @@ namespace CalteTra.Controllers.Api
                     isSuccess = false;
                     getR.Status = ApiStatusCode.Status_Err;
                     getR.Message = "无此用户！";
-                }
-                else
-                {
-                    getModel.ui_token = getTokenMd5Str;
                 }
             }
 
