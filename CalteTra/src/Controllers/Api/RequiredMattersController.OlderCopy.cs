@@ -513,21 +513,22 @@ namespace CalteTra.Controllers.Api
                 }
                 if (flag)
                 {
-                    // 计算下周一的日期
+                    // 计算下一个所选的星期几的日期（1-7 为周一至周日，不是数字时按周一）
                     DateTime today = DateTime.Now;
                     // DayOfWeek中，周日为0，周一到周六为1-6
                     int dayOfWeek = (int)today.DayOfWeek;
-                    // 计算从今天到下周一的天数（确保下周一总是在未来）
-                    int daysUntilNextMonday = (8 - dayOfWeek) % 7;
-                    // 如果计算结果为0（今天是周一），则加上7天指向下周一
-                    if (daysUntilNextMonday == 0)
+                    int noticeWeekDay = int.TryParse(request.notice_week, out int week) ? week % 7 : 1;
+                    // 计算从今天到所选星期几的天数（确保总是在未来）
+                    int daysUntilWeekDay = (7 + noticeWeekDay - dayOfWeek) % 7;
+                    // 如果计算结果为0（今天就是所选的星期几），则加上7天指向下周
+                    if (daysUntilWeekDay == 0)
                     {
-                        daysUntilNextMonday = 7;
+                        daysUntilWeekDay = 7;
                     }
-                    // 计算下周一的完整日期
-                    DateTime nextMonday = today.AddDays(daysUntilNextMonday);
+                    // 计算所选星期几的完整日期
+                    DateTime noticeDay = today.AddDays(daysUntilWeekDay);
 
-                    request.notice_date = nextMonday.ToString("yyyy-MM-dd");
+                    request.notice_date = noticeDay.ToString("yyyy-MM-dd");
 
                     request.notice_time = "09:00";
                 }
@@ -1029,21 +1030,22 @@ namespace CalteTra.Controllers.Api
                 }
                 if (flag)
                 {
-                    // 计算下周一的日期
+                    // 计算下一个所选的星期几的日期（1-7 为周一至周日，不是数字时按周一）
                     DateTime today = DateTime.Now;
                     // DayOfWeek中，周日为0，周一到周六为1-6
                     int dayOfWeek = (int)today.DayOfWeek;
-                    // 计算从今天到下周一的天数（确保下周一总是在未来）
-                    int daysUntilNextMonday = (8 - dayOfWeek) % 7;
-                    // 如果计算结果为0（今天是周一），则加上7天指向下周一
-                    if (daysUntilNextMonday == 0)
+                    int noticeWeekDay = int.TryParse(request.notice_week, out int week) ? week % 7 : 1;
+                    // 计算从今天到所选星期几的天数（确保总是在未来）
+                    int daysUntilWeekDay = (7 + noticeWeekDay - dayOfWeek) % 7;
+                    // 如果计算结果为0（今天就是所选的星期几），则加上7天指向下周
+                    if (daysUntilWeekDay == 0)
                     {
-                        daysUntilNextMonday = 7;
+                        daysUntilWeekDay = 7;
                     }
-                    // 计算下周一的完整日期
-                    DateTime nextMonday = today.AddDays(daysUntilNextMonday);
+                    // 计算所选星期几的完整日期
+                    DateTime noticeDay = today.AddDays(daysUntilWeekDay);
 
-                    request.notice_date = nextMonday.ToString("yyyy-MM-dd");
+                    request.notice_date = noticeDay.ToString("yyyy-MM-dd");
                     
                     request.notice_time = "09:00";
                 }

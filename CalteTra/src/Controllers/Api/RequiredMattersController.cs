@@ -675,10 +675,11 @@ namespace CalteTra.Controllers.Api
                 if (status)
                 {
                     var eventTime = DateTime.Now;
-                    // 计算到下一个周一
-                    var daysUntilMonday = ((int)DayOfWeek.Monday - (int)eventTime.DayOfWeek + 7) % 7;
-                    if (daysUntilMonday == 0) daysUntilMonday = 7; // 如果今天是周一，则跳到下周一
-                    eventTime = eventTime.AddDays(daysUntilMonday);
+                    // 计算到下一个所选的星期几（1-7 为周一至周日，不是数字时按周一）
+                    var noticeWeekDay = int.TryParse(_request.notice_week, out int week) ? week % 7 : (int)DayOfWeek.Monday;
+                    var daysUntilWeekDay = (noticeWeekDay - (int)eventTime.DayOfWeek + 7) % 7;
+                    if (daysUntilWeekDay == 0) daysUntilWeekDay = 7; // 如果今天就是所选的星期几，则跳到下周
+                    eventTime = eventTime.AddDays(daysUntilWeekDay);
 
                     _request.notice_date = eventTime.ToString(RequiredMattersConfig.DATE_FORMAT);
                     _request.notice_time = Msg_Default_Notice_eventTime;
@@ -1542,9 +1543,10 @@ namespace CalteTra.Controllers.Api
                 if (status)
                 {
                     var eventTime = DateTime.Now;
-                    var daysUntilMonday = ((int)DayOfWeek.Monday - (int)eventTime.DayOfWeek + 7) % 7;
-                    if (daysUntilMonday == 0) daysUntilMonday = 7;
-                    eventTime = eventTime.AddDays(daysUntilMonday);
+                    var noticeWeekDay = int.TryParse(_request.notice_week, out int week) ? week % 7 : (int)DayOfWeek.Monday;
+                    var daysUntilWeekDay = (noticeWeekDay - (int)eventTime.DayOfWeek + 7) % 7;
+                    if (daysUntilWeekDay == 0) daysUntilWeekDay = 7;
+                    eventTime = eventTime.AddDays(daysUntilWeekDay);
                     _request.notice_date = eventTime.ToString(RequiredMattersConfig.DATE_FORMAT);
                     _request.notice_time = Msg_Default_Notice_eventTime;
                 }
