@@ -1855,7 +1855,7 @@ namespace CalteTra.Controllers.Api
                     {
                         var retErr = fileInfoModelList.FindAll(x =>
                         {
-                            string[] arr = x.f_permission_ids.Split(',');
+                            string[] arr = x.f_permission_ids.Trim('[', ']').Split(',');
                             return !arr.Contains(userInfoModel.ui_permission_id.ToString());
 
                         });

@@ -215,8 +215,8 @@ namespace CalteTra.Controllers.Api
             bool tagBind = mRecordDataJson.JobTypeDataArr.Any(a => a.Tag == WebsiteTags.CardBind);
             bool inputCalc = mRecordDataJson.TypeDataArr.Any(a => a.Tag == WebsiteTags.AmountInputCalculator);
             // Only evaluated when no job itself carries the CardBind tag, because that case
-            // already rejects the import.
-            bool tagCalc = !tagBind && mRecordDataJson.JobTypeDataArr.Any(a => a.TypeDataArr.Any(t => t.Tag == WebsiteTags.CardBind));
+            // already rejects the import; it finds the calculator tag on a job's own categories.
+            bool tagCalc = !tagBind && mRecordDataJson.JobTypeDataArr.Any(a => a.TypeDataArr.Any(t => t.Tag == WebsiteTags.AmountInputCalculator));
             // Any dynamic marker rejects the whole payload before anything is written, so an
             // import never ends half-applied for this reason.
             if (blnPartial || tagBind || inputCalc || tagCalc)
