@@ -15,9 +15,8 @@ namespace CalteTra.DAL
         }
         public WebsiteRecordModel GetData()
         {
-            // With an empty condition and no order, the row returned is whichever SQLite gives
-            // first, which need not be the newest.
-            DataTable dt_item = dataHelper.QueryTop1Record("WebsiteRecord", "",null);
+            // The newest row, as WebsiteRecordDAL reads it.
+            DataTable dt_item = dataHelper.QueryTop1Record("WebsiteRecord", "wr_id>0 order by wr_id desc",null);
             WebsiteRecordModel model = null;
             if (dt_item.Rows.Count > 0)
             {

@@ -37,13 +37,21 @@ namespace CalteTra.Filters
             if (descriptor is null) { await next(); return; }
             ActionExecutedContext executed;
             // A thrown exception is logged as a high-risk failure with status 500 and then
-            // rethrown unchanged, so the pipeline's own error handling still runs.
+            // rethrown unchanged, so the pipeline's own error handling still runs. The action's
+            // own exception comes back on the executed context, is logged the same way and left
+            // there for the pipeline.
             try { executed = await next(); }
             catch
             {
                 audit.Record(descriptor.EventType, descriptor.Action, AuditResult.Failure, descriptor.ResourceType,
                     actionResourceId, GetResourceName(request), "UnhandledException", AuditRiskLevel.High, 500, null);
                 throw;
+            }
+            if (executed.Exception is not null && !executed.ExceptionHandled)
+            {
+                audit.Record(descriptor.EventType, descriptor.Action, AuditResult.Failure, descriptor.ResourceType,
+                    actionResourceId, GetResourceName(request), "UnhandledException", AuditRiskLevel.High, 500, null);
+                return;
             }
 
             // Outcome is read from the serialized body; if it is not a JSON object, Status and

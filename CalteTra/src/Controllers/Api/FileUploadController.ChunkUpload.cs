@@ -369,8 +369,9 @@ namespace CalteTra.Controllers.Api
 
                 try
                 {
-                    // The part file is moved before the database insert. If a later step throws,
-                    // the catch moves it back so the upload can be retried.
+                    // The part file is moved before the database insert. If a step before the
+                    // record is written throws, the catch moves it back so the upload can be
+                    // retried; once the record is written the file stays where it points.
                     System.IO.File.Move(partPath, destinationPath);
 
                     string permissionIds = EnsureFolderAndGetPermissions(routePath, session.UserId);
@@ -417,7 +418,7 @@ namespace CalteTra.Controllers.Api
                 }
                 catch (Exception ex)
                 {
-                    if (System.IO.File.Exists(destinationPath) && !System.IO.File.Exists(partPath))
+                    if (!session.IsCompleted && System.IO.File.Exists(destinationPath) && !System.IO.File.Exists(partPath))
                     {
                         System.IO.File.Move(destinationPath, partPath);
                     }
