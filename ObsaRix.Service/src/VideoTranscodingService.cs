@@ -147,8 +147,11 @@ namespace ObsaRix.Service {
                 ffprobeTimeout.CancelAfter(TimeSpan.FromSeconds(30));
                 CommandResult probe;
                 try {
+                    // Frames are read from the first two seconds only: the codec details come from
+                    // the first ones, and the format still gives the whole duration.
                     probe = await ProcessRunner.RunCapturedAsync(this.ffprobePath, [
                         "-v", "error",
+                        "-read_intervals", "%+2",
                         "-show_frames",
                         "-show_format",
                         "-of", "json",

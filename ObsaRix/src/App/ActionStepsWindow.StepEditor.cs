@@ -185,14 +185,18 @@ namespace App
         }
 
         /// <summary>
-        /// Formats the picked point as "x,y", e.g. "412,86"; the status string from the picker is
-        /// dropped.
+        /// Reads the colour of the picked point; a pick cancelled by a key or by closing the
+        /// overlay leaves the colour as it was.
         /// </summary>
         private void BeginColorPick(Action<string> f)
         {
-            this.CopySelectedSteps(delegate (int pX, int pY, string _)
+            this.CopySelectedSteps(delegate (int pX, int pY, string status)
             {
-                f($"{pX},{pY}");
+                if (status == ResourceStrings.aac(-1623135508) || status == ResourceStrings.aac(-1623134081))
+                {
+                    return;
+                }
+                f(ReadPixelColor(pX, pY));
             });
         }
 
@@ -282,6 +286,7 @@ namespace App
             try
             {
                 window.ShowDialog();
+                isBusy = false;
             }
             catch
             {

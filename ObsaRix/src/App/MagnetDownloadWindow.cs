@@ -79,14 +79,15 @@ namespace App
             // Disabled before the first await so a second click can't add the torrent again while
             // a start is pending; it is re-enabled only on failure.
             startButton.IsEnabled = false;
-            // The download folder sits next to the executable and is created on first use.
-            string text = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ResourceStrings.aac(-1623091291));
-            if (!Directory.Exists(text))
-            {
-                Directory.CreateDirectory(text);
-            }
             try
             {
+                // The download folder sits next to the executable and is created on first use; a
+                // folder that cannot be created is reported like any other failed start.
+                string text = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ResourceStrings.aac(-1623091291));
+                if (!Directory.Exists(text))
+                {
+                    Directory.CreateDirectory(text);
+                }
                 // Port forwarding lets the engine map its listening port on the router so peers
                 // can connect in.
                 EngineSettings settings = new EngineSettingsBuilder
