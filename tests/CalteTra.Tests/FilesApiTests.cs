@@ -31,11 +31,11 @@ namespace CalteTra.Tests
         private Task<JObject> Files(object body, string? token = null) => _client.Api("Api/FilesManage", body, token ?? Admin);
         private Task<JObject> Folders(object body, string? token = null) => _client.Api("Api/FloderList", body, token ?? Admin);
 
-        private async Task<JObject> Upload(string folder, string name, byte[] content)
+        private async Task<JObject> Upload(string folder, string name, byte[] content, string? token = null)
         {
             var form = new MultipartFormDataContent { { new ByteArrayContent(content), "file", name } };
             var request = new HttpRequestMessage(HttpMethod.Post, "Api/FilesManage/UploadFiles/1?type=" + Uri.EscapeDataString(folder)) { Content = form };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Admin);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token ?? Admin);
             var response = await _client.SendAsync(request);
             var text = await response.Content.ReadAsStringAsync();
             return JObject.Parse(text.StartsWith('"') ? JToken.Parse(text).ToString() : text);
@@ -283,6 +283,8 @@ namespace CalteTra.Tests
             Assert.Equal("photo.txt", (string)(await Files(new { Act = "GetList", Path = "/family/" }, token))["Data"]![0]!["files_name"]!);
             Assert.Equal("3", Status(await Folders(new { Act = "ShowOrHide", Id = await FolderId("/", "family"), Show = "0" }, token)));
             Assert.Equal("0", Status(await Files(new { Act = "ShowOrHide", Id = await FileId("/family/", "photo.txt"), Show = "off" }, token)));
+            await Upload("/family/", "kid.txt", new byte[] { 1 }, token);
+            Assert.Equal("200", Status(await Files(new { Act = "GetMoveFilesInfoAndCreateFolder", FileIdArr = new[] { await FileId("/family/", "kid.txt") }, FloderIdArr = Array.Empty<int>(), SourcePath = "/family/", MovePath = "/" }, token)));
         }
 
         [Fact]

@@ -160,6 +160,15 @@ namespace CalteTra.Tests
         }
 
         [Fact]
+        public async Task Reminder_WeeklyFirstNoticeOnTheChosenWeekday()
+        {
+            var day = DateTime.Now.AddDays(DateTime.Now.DayOfWeek == DayOfWeek.Saturday ? 3 : 2);
+            Assert.Equal("200", Status(await Act("Api/RequiredMatters", "Add", new { tt = "倒垃圾", ct = "", type = "每周", notice_week = ((int)day.DayOfWeek).ToString() })));
+            var reminder = (await Act("Api/RequiredMatters", "GetList", new { type = "每周" }))["Data"]!.First(r => (string)r["tt"]! == "倒垃圾");
+            Assert.Equal(day.ToString("yyyy-MM-dd"), (string)reminder["notice_date"]!);
+        }
+
+        [Fact]
         public async Task Reminder_MonthlyDayOutOfRangeRefused()
         {
             var reply = await Act("Api/RequiredMatters", "Add", new { tt = "交房租", ct = "", type = "每月", notice_day = "32" });
@@ -196,6 +205,12 @@ namespace CalteTra.Tests
             Assert.Equal("0", Status(await Act("api/Journal", "JournalGetDetail", new { Id = id }, other)));
             Assert.Equal("0", Status(await Act("api/Journal", "JournalDel", new { Id = id }, other)));
             Assert.Equal("200", Status(await Act("api/Journal", "JournalGetDetail", new { Id = id })));
+
+            await Act("IncomeAndExpenditureDetails/Post", "AddIncomeAndExpenditureDetails", new { tt = "1", dowhat = "私账", pur = "p", money = "9" });
+            int entry = (int)(await Act("IncomeAndExpenditureDetails/Post", "GetList", new { }))["Data"]!.First(e => (string)e["dowhat"]! == "私账")["id"]!;
+            Assert.Equal("0", Status(await Act("IncomeAndExpenditureDetails/Post", "DelIncomeAndExpenditureDetails", new { Id = entry }, other)));
+            Assert.DoesNotContain((await Act("IncomeAndExpenditureDetails/Post", "GetList", new { }, other))["Data"]!, e => (int)e["id"]! == entry);
+            Assert.Equal("1", Status(await _client.Api("IncomeAndExpenditureDetails/Post", new { Act = "GetList" })));
         }
 
         [Fact]

@@ -138,6 +138,7 @@ namespace CalteTra.Tests
             Assert.Equal("200", await Status("Delete", new { UserId = acc2 }, Admin));
             Assert.Equal("200", await Status("LoginOut", new { }, token));
             Assert.Equal("1", await Status("GetUserInfo", new { }, token));
+            Assert.NotEqual(token, await _client.Login("acc1", "a123456"));
         }
 
         [Fact]

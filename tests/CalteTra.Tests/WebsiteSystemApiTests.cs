@@ -120,6 +120,8 @@ namespace CalteTra.Tests
             Assert.True((bool)saved["obj"]!["IsPartial"]!);
             var dynamicData = await Call("api/WebsiteManage", new { Act = "ImportData", JsonStr = "{\"TypeDataArr\":[{\"Title\":\"t\",\"Tag\":\"AmountInputCalculator\"}],\"JobTypeDataArr\":[]}" });
             Assert.Equal("0", (string)dynamicData["Status"]!);
+            var dynamicJobData = await Call("api/WebsiteManage", new { Act = "ImportData", JsonStr = "{\"TypeDataArr\":[],\"JobTypeDataArr\":[{\"Job\":\"计算职业\",\"TypeDataArr\":[{\"Title\":\"t\",\"Tag\":\"AmountInputCalculator\"}]}]}" });
+            Assert.Equal("0", (string)dynamicJobData["Status"]!);
         }
 
         [Fact]
