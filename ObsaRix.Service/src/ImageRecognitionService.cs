@@ -94,9 +94,10 @@ namespace ObsaRix.Service {
                     using (Yolov8 yolo = new Yolov8(modelPath)) {
                         foreach (FileModel file in pendingPics) {
                             string filePath = Path.Combine(this.uploadDirectory, (file.f_route + file.f_files_rel_name).TrimStart('/'));
-                            // A picture whose file is missing gets no tags written here, so if the
-                            // pending query still selects it, the final check reports work left.
+                            // A picture whose file is missing is marked "无", so it leaves the
+                            // pending query and does not hold back the pictures after it.
                             if (!File.Exists(filePath)) {
+                                fileService.UpdateTags("无", Convert.ToInt32(file.f_id));
                                 continue;
                             }
                             List<ObjectDetection> detections;
@@ -113,8 +114,8 @@ namespace ObsaRix.Service {
                                 labels.Add(label);
                             }
                             // Several objects of the same class give one tag, e.g. two "bus"
-                            // detections store a single "公交车".
-                            string tags = string.Join(',', labels.Distinct().ToArray());
+                            // detections store a single "公交车". No detection stores "无".
+                            string tags = labels.Count > 0 ? string.Join(',', labels.Distinct().ToArray()) : "无";
                             fileService.UpdateTags(tags, Convert.ToInt32(file.f_id));
                         }
                     }
