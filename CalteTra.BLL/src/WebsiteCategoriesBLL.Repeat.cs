@@ -339,7 +339,7 @@ namespace CalteTra.BLL
                     {
                         // Links are removed in the same transaction as their category, so the two
                         // deletes are kept or dropped together.
-                        mWebsiteLinksDAL.Del(Convert.ToInt32(model.wc_id), wc_user_id);
+                        mWebsiteLinksDAL.DelWidthCatId(Convert.ToInt32(model.wc_id), wc_user_id);
                     }
 
                     if (yune > 0)
